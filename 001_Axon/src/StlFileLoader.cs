@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows.Media.Media3D;
+
+namespace Axon
+{
+    /// <summary>
+    /// Loads an STL file on a BackgroundWorker, reports progress and hands the collected vertex
+    /// list to a completion callback. Each call replaces the previous worker and callback.
+    /// </summary>
+    class StlFileLoader
+    {
+        public delegate void LoadStlFileCompletedEventHandler(List<Point3D> loadThreadStlMeshPositions);
+
+        private LoadStlFileCompletedEventHandler loadStlFileCompletedEventHandler = null;
+
+        private BackgroundWorker loadThreadBgWorker = null;
+        private int lastLoadPercent;
+        private List<Point3D> loadThreadStlMeshPositions;
+
+
+        internal void BeginLoadStlFile(string filePath, ProgressChangedEventHandler progressChangedEventHandler,
+            LoadStlFileCompletedEventHandler loadStlFileCompletedEventHandler)
+        {
+            this.loadStlFileCompletedEventHandler = loadStlFileCompletedEventHandler;
+
+            // Reset so that every load reports progress again from the start.
+            lastLoadPercent = 0;
+
+            loadThreadBgWorker = new BackgroundWorker();
+            loadThreadBgWorker.DoWork += new DoWorkEventHandler(LoadStlFileThreadProc);
+            loadThreadBgWorker.WorkerReportsProgress = true;
+            loadThreadBgWorker.ProgressChanged += progressChangedEventHandler;
+            loadThreadBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(loadThreadBgWorker_RunWorkerCompleted);
+            loadThreadBgWorker.RunWorkerAsync(filePath); // String file path is the argument to the background thread.
+        }
+
+
+        /// <summary>
+        /// Tries ASCII first and falls back to binary only when the ASCII reader returns false.
+        /// Both readers add into the same list.
+        /// </summary>
+        private void LoadStlFileThreadProc(Object sender, DoWorkEventArgs stateInfo) // Must return void.
+        {
+            loadThreadStlMeshPositions = new List<Point3D>();
+
+            try
+            {
+                bool fileLoaded = StlFileReaderWriter.ReadAsciiStlFile((string)stateInfo.Argument,
+                    new StlFileReaderWriter.AddVertexPointsDelegate(AddVertexPoints));
+
+                if (!fileLoaded)
+                {
+                    fileLoaded = StlFileReaderWriter.ReadBinaryStlFile((string)stateInfo.Argument,
+                        new StlFileReaderWriter.AddVertexPointsDelegate(AddVertexPoints));
+                }
+            }
+            catch (ApplicationException e)
+            {
+                // On an ApplicationException, the completion callback receives null instead of a
+                // partial mesh. Other exception types leave the partial list in place.
+                loadThreadStlMeshPositions = null;
+
+                throw e;
+            }
+        }
+
+
+        private void AddVertexPoints(double pointX, double pointY, double pointZ, byte percent)
+        {
+            loadThreadStlMeshPositions.Add(new Point3D(pointX, pointY, pointZ));
+
+            // Reports only when the percent rises, so repeated values from many vertices do not
+            // flood the UI thread with progress events.
+            if (loadThreadBgWorker != null && lastLoadPercent < percent)
+            {
+                lastLoadPercent = percent;
+
+                loadThreadBgWorker.ReportProgress(percent);
+            }
+        }
+
+
+        private void loadThreadBgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // Errors are logged only. The callback still runs, with null after an
+            // ApplicationException.
+            if (e.Error != null)
+            {
+                DiagsLog.WriteLine("Error loading STL file", e.Error);
+            }
+
+            if (loadStlFileCompletedEventHandler != null)
+            {
+                loadStlFileCompletedEventHandler(loadThreadStlMeshPositions);
+            }
+        }
+    }
+}
