@@ -1467,7 +1467,7 @@ namespace Norvirex
                     crgFile.WriteLine(dummyStr);
                     crgFile.WriteLine("-axis z");
 
-                    if (type == MODEL_TYPE.STL_PART)
+                    if (type == MODEL_TYPE.STL)
                     {
                         crgFile.WriteLine("-zSmooth T");
                         crgFile.WriteLine("-zFilter T");
@@ -1489,7 +1489,7 @@ namespace Norvirex
                     }
                     // Only part models get -sla500. Support models take the "-raw T" branch above
                     // instead of the border and smoothing options.
-                    if (type == MODEL_TYPE.STL_PART)
+                    if (type == MODEL_TYPE.STL)
                         crgFile.WriteLine("-sla500 0");
                     crgFile.WriteLine("-reorient F");
                     crgFile.WriteLine("-bfb T");

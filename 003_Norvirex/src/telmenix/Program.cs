@@ -843,11 +843,11 @@ namespace telmenix
 				if (buildStyleProfile.SupportMaterialLayerThicknessProfile != null)
 				{
 					//support styles are lines(Curtain) or points(FinePoint) 
-					if (buildStyleProfile.SupportType == BuildConfigData.BuildStyleProfile.SupportType_.Curtain)
+					if (buildStyleProfile.SupportType == BuildConfigData.BuildStyleProfile.SupportType_.Lines)
 					{
 						supportFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\" + buildStyleProfile.SupportMaterialLayerThicknessProfile.SupportTypeLinesFileName;
 					}
-					else if (buildStyleProfile.SupportType == BuildConfigData.BuildStyleProfile.SupportType_.FinePoint)
+					else if (buildStyleProfile.SupportType == BuildConfigData.BuildStyleProfile.SupportType_.Points)
 					{
 						supportFile = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\" + buildStyleProfile.SupportMaterialLayerThicknessProfile.SupportTypePointsFileName;
 					}
@@ -910,7 +910,7 @@ namespace telmenix
 
 			// A freshly constructed matrix is passed, and the model's transforms are already baked
 			// into the work file.
-			Norvirex.ModelMatrix currentModelMatrix = new telmenix.Norvirex.ModelMatrix();
+			Norvirex.ModelMatrix currentModelMatrix = new Norvirex.ModelMatrix();
 
 
 			// set new support parameters
@@ -1961,10 +1961,10 @@ namespace telmenix
 
 				// Reads the first model, so at least one model must have loaded from the XML
 				// before this point.
-				float bXMin = ((telmenix.Norvirex.Model) ModelList[0]).MinExtents[0];
-				float bXMax = ((telmenix.Norvirex.Model) ModelList[0]).MaxExtents[0];
-				float bYMin = ((telmenix.Norvirex.Model) ModelList[0]).MinExtents[1];
-				float bYMax = ((telmenix.Norvirex.Model) ModelList[0]).MaxExtents[1];
+				float bXMin = ((Norvirex.Model) ModelList[0]).MinExtents[0];
+				float bXMax = ((Norvirex.Model) ModelList[0]).MaxExtents[0];
+				float bYMin = ((Norvirex.Model) ModelList[0]).MinExtents[1];
+				float bYMax = ((Norvirex.Model) ModelList[0]).MaxExtents[1];
 
 				//Set offset of part to center build
 				SetPlatformCenterOffsets(-(bXMin + (bXMax - bXMin) / 2.0f), -(bYMin + (bYMax - bYMin) / 2.0f));
@@ -1985,7 +1985,7 @@ namespace telmenix
 						}
 					}
 
-					telmenix.Norvirex.Model firstModel = (telmenix.Norvirex.Model) ModelList[0];
+					Norvirex.Model firstModel = (Norvirex.Model) ModelList[0];
 					string CubeFileName = firstModel.ModelName;
 					CubeFileName = CubeFileName.Substring(CubeFileName.LastIndexOf("\\") + 1);
 					if (buildStyleProfile == null)
