@@ -7,7 +7,7 @@ namespace Axon
     /// </summary>
     public partial class DlgMessage : Window
     {
-        public DlgMessage(Window owner, string message, bool showCancel)
+        public DlgMessage(Window owner, string message, bool showCancel = false)
         {
             InitializeComponent();
             Owner = owner;

@@ -9,7 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using AxonDataTypes;
+using static Axon.AxonDataTypes;
 using System.IO;
 using System.Diagnostics.Contracts;
 using System.Windows.Media.Media3D;
@@ -189,7 +189,7 @@ namespace Axon
                 previousRotateZ = TxtRotateZ.Text;
 
                 // add text selection handlers
-                EventManager.RegisterClassHandler(typeof(Microsoft.Windows.Controls.Ribbon.RibbonTextBox), Microsoft.Windows.Controls.Ribbon.RibbonTextBox.MouseUpEvent, new RoutedEventHandler(TextBox_GotFocus));
+                EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Ribbon.RibbonTextBox), System.Windows.Controls.Ribbon.RibbonTextBox.MouseUpEvent, new RoutedEventHandler(TextBox_GotFocus));
         }
 
         private void RibbonWindow_ContentRendered(object sender, EventArgs e)
@@ -1110,7 +1110,7 @@ namespace Axon
             string fillPattern = iniFile.IniReadString(BuildIniFileSection, "fill pattern");
             if (fillPattern != "A" && fillPattern != "B" && fillPattern != "C" && fillPattern != "D")
                 throw new ApplicationException("Fill pattern must be either A B C D");
-            selectedBuildStyleProfile.FillDensity[0] = fillDensity;
+            selectedBuildStyleProfile.FillPattern[0] = (FillPattern)(fillPattern[0] - 'A');
             // speed multiplier
             float speedMultiplier = iniFile.IniReadFloat(BuildIniFileSection, "speed multiplier", 0);
             // A missing key reads as 0 and is rejected, so the multiplier must always be given.
@@ -1146,7 +1146,7 @@ namespace Axon
 
         private void SelectAll(object sender)
         {
-            (sender as Microsoft.Windows.Controls.Ribbon.RibbonTextBox).SelectAll();
+            (sender as System.Windows.Controls.Ribbon.RibbonTextBox).SelectAll();
         }
 
         private void FirstRunCheck()
@@ -1880,7 +1880,7 @@ namespace Axon
         {
             if (objectGeometryModel3D != null)
             {
-                Microsoft.Windows.Controls.Ribbon.RibbonRadioButton radioButton = sender as Microsoft.Windows.Controls.Ribbon.RibbonRadioButton;
+                System.Windows.Controls.Ribbon.RibbonRadioButton radioButton = sender as System.Windows.Controls.Ribbon.RibbonRadioButton;
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Remove(inchUnitsScaleTransform);
@@ -2091,7 +2091,7 @@ namespace Axon
             ValidateRotationAmount(TxtRotateZ, ref previousRotateZ);
         }
 
-        private void ValidateRotationAmount(Microsoft.Windows.Controls.Ribbon.RibbonTextBox textBox, ref string previousValue)
+        private void ValidateRotationAmount(System.Windows.Controls.Ribbon.RibbonTextBox textBox, ref string previousValue)
         {
             bool x = true;
             try

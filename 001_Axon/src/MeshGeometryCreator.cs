@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Media.Media3D;
-using AxonDataTypes;
+using static Axon.AxonDataTypes;
 
 namespace Axon
 {
