@@ -779,9 +779,11 @@ namespace telmenix
 							}
 
 							//ApplyModifiers
-							if (currentModel.Scale != (float) 1.0)
+							// The job's values, not the model's: ResetMatrixList (after unit conversion or
+							// scaling) sets the model's Scale and Rotate values back to 1 and 0.
+							if (modelScale != (float) 1.0)
 							{
-								currentModel.XYZScaleParts(currentModel.Scale, currentModel.Scale, currentModel.Scale);
+								currentModel.XYZScaleParts(modelScale, modelScale, modelScale);
 								currentModel.ApplyModelMatrix();
 								currentModel.ResetMatrixList();
 								// Scale is reset to 1 after being baked in so it is not applied
@@ -789,10 +791,10 @@ namespace telmenix
 								currentModel.Scale = (float) 1.0;
 							}
 
-							if ((currentModel.RotateX != (float) 0.0) || (currentModel.RotateY != (float) 0.0) || (currentModel.RotateZ != (float) 0.0))
+							if ((rotateX != (float) 0.0) || (rotateY != (float) 0.0) || (rotateZ != (float) 0.0))
 							{
 								// Rotation is about the extents centre, after scaling.
-								currentModel.RotateAboutExtentsCenter(currentModel.RotateX, currentModel.RotateY, currentModel.RotateZ, 1, 1, 1);
+								currentModel.RotateAboutExtentsCenter(rotateX, rotateY, rotateZ, 1, 1, 1);
 								currentModel.ApplyModelMatrix();
 								currentModel.ResetMatrixList();
 								currentModel.RotateX = (float) 0.0;
