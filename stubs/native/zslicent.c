@@ -1,7 +1,8 @@
 /* Stand-in for the maker's zslicent slicing library, which can't be had: only the functions the
  * code calls. zsliceAPI slices at once: it reads the .crg's -stlFile, -zs, -raft and -sliceFile,
  * reads the binary STL and writes one line per layer (raft layers first, then the model's from
- * its lowest to its highest Z, at least one). Paths may use '\' as separator. */
+ * its lowest to its highest Z, at least one); the current-layer counter then equals the total.
+ * Paths may use '\' as separator. */
 #include <math.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -63,9 +64,10 @@ int zsliceAPI(const char *crg)
     float zs = 0.0f, zmin, zmax;
     int raft = 0, layers, i, status;
     FILE *f = open_path(crg, "r"), *out;
+    int readable = f != NULL;
 
     current_layer = total_layers = 0;
-    if (f != NULL) {
+    if (readable) {
         while (fgets(line, sizeof line, f) != NULL) {
             line[strcspn(line, "\r\n")] = '\0';
             if (strncmp(line, "-stlFile ", 9) == 0) snprintf(stl, sizeof stl, "%s", line + 9);
@@ -75,7 +77,7 @@ int zsliceAPI(const char *crg)
         }
         fclose(f);
     }
-    status = f == NULL || zs <= 0.0f || abort_flag ? 1 : stl_z_range(stl, &zmin, &zmax);
+    status = !readable || zs <= 0.0f || abort_flag ? 1 : stl_z_range(stl, &zmin, &zmax);
     out = status == 0 ? open_path(sli, "w") : NULL;
     if (out == NULL) {
         /* A slice that can't run ends at once, so the caller's layer polling stops. */
