@@ -8,4 +8,4 @@ for c in stubs/native/*.c; do
 done
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 cp "$packages"/xunit.runner.console/2.9.3/tools/net48/* bin/
-MONO_IOMAP=all mono bin/xunit.console.exe bin/Tests.dll -noshadow "$@"
+MONO_IOMAP=all mono bin/xunit.console.exe bin/Tests.dll -noshadow -noappdomain "$@"

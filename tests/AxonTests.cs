@@ -12,12 +12,12 @@ namespace Tests
     /// Axon's non-WPF classes under mono. Its profiles go to LocalApplicationData (TestEnv) and its
     /// Skeinforge profiles under USERPROFILE, both temporary folders.
     /// </summary>
+    [Collection("Axon")]
     public class AxonTests
     {
         static AxonTests()
         {
             Directory.CreateDirectory(TestEnv.AppData);
-            Environment.SetEnvironmentVariable("USERPROFILE", TestEnv.Dir("userprofile"));
         }
 
         static string WriteFile(string name, string text)

@@ -4,8 +4,8 @@ using System.IO;
 namespace Tests
 {
     /// <summary>
-    /// Points the folders the code reads (LocalApplicationData through XDG_DATA_HOME) at one
-    /// temporary folder, before any class under test reads them.
+    /// Points the folders the code reads (LocalApplicationData through XDG_DATA_HOME, USERPROFILE)
+    /// at one temporary folder, before any class under test reads them.
     /// </summary>
     static class TestEnv
     {
@@ -17,6 +17,7 @@ namespace Tests
         {
             Directory.CreateDirectory(AppData);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
+            Environment.SetEnvironmentVariable("USERPROFILE", Dir("userprofile"));
         }
 
         public static string Dir(string name)
