@@ -866,9 +866,8 @@ namespace Axon
             alignZToBedTranslateTransform3D.OffsetZ = -translatedMeshLimits.MinZ;
             UpdateObjectSizeAndPosition(geometryModel3D); // Required after a translation
 
-            // After the second update MinZ is about 0, so this returns roughly zero, not the lift
-            // that was applied.
-            return -translatedMeshLimits.MinZ;
+            // The lift that was applied; after the second update MinZ is about 0.
+            return alignZToBedTranslateTransform3D.OffsetZ;
         }
 
         private void CentreObjectOnBed(GeometryModel3D geometryModel3D)
