@@ -9,6 +9,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "open_path.h"
 
 static bool ctl2odf_abort, gendefaults_abort;
 static int remove_overhang_regions;
@@ -21,16 +22,6 @@ void SetSupportGenerationParams(int removeOverhangRegions, double overhangRegion
 {
     remove_overhang_regions = removeOverhangRegions;
     overhang_region_threshold_mm = overhangRegionThresholdMM;
-}
-
-static FILE *open_path(const char *path, const char *mode)
-{
-    char name[4096];
-    snprintf(name, sizeof name, "%s", path);
-    for (char *p = name; *p; p++)
-        if (*p == '\\')
-            *p = '/';
-    return fopen(name, mode);
 }
 
 /* The name with its extension (after the last '.' of the last path part) replaced. */

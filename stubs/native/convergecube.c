@@ -8,6 +8,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <openssl/blowfish.h>
+#include "open_path.h"
 
 static BF_KEY bf_key;
 static int abort_flag;
@@ -34,16 +35,6 @@ static int model_count;
 static char settings[MAX_ITEMS][2][64], drm_keys[MAX_ITEMS][64], firmware[64];
 static int setting_count, drm_count;
 static float offset_x, offset_y;
-
-static FILE *open_path(const char *path, const char *mode)
-{
-    char name[4096];
-    snprintf(name, sizeof name, "%s", path);
-    for (char *p = name; *p; p++)
-        if (*p == '\\')
-            *p = '/';
-    return fopen(name, mode);
-}
 
 static void forget_models(void)
 {

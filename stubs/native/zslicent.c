@@ -8,6 +8,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include "open_path.h"
 
 static int abort_flag, current_layer, total_layers;
 
@@ -15,16 +16,6 @@ void zsliceAbortAPI(int abort) { abort_flag = abort; }
 int getCurrentLayerAPI(void) { return current_layer; }
 int getTotalLayersAPI(void) { return total_layers; }
 int waitForSliceToComplete(int millisec) { return 0; }
-
-static FILE *open_path(const char *path, const char *mode)
-{
-    char name[4096];
-    snprintf(name, sizeof name, "%s", path);
-    for (char *p = name; *p; p++)
-        if (*p == '\\')
-            *p = '/';
-    return fopen(name, mode);
-}
 
 /* Lowest and highest vertex Z of a binary STL; 0 when it can't be read. */
 static int stl_z_range(const char *file, float *zmin, float *zmax)
