@@ -318,14 +318,15 @@ namespace BuildConfigData
         }
 
         /// <summary>
-        /// The name array is copied so that editing a clone's part names leaves the original
-        /// unchanged. The MaterialProfile references and the private part array stay shared with
-        /// the original.
+        /// The name array and the private part array are copied so that editing a clone's part
+        /// names, or loading its materials, leaves the original unchanged. The MaterialProfile
+        /// references stay shared with the original.
         /// </summary>
         public object Clone()
         {
             BuildStyleProfile ret = (BuildStyleProfile)this.MemberwiseClone();
             ret.PartMaterialProfileName = (string[])ret.PartMaterialProfileName.Clone();
+            ret.partMaterialProfile = (MaterialProfile[])ret.partMaterialProfile.Clone();
             return ret;
         }
 
