@@ -59,6 +59,8 @@ namespace Tests
             Assert.Equal(PrinterConfig.PrinterType_.BFB3000BedV2, loadedPrinter.PrinterType);
             Assert.Equal(2, loadedPrinter.NumExtruders);
             Assert.Equal("PLA Enc", loadedPrinter.Extruder1MaterialProfile.Name);
+            using (new FileStream(printerPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.ThrowsAny<IOException>(() => printer.Save());
         }
 
         [Fact]
@@ -85,6 +87,12 @@ namespace Tests
             Assert.Equal("Part M", style.PartMaterialProfile(0).Name);
             Assert.Equal(215, style.PartMaterialLayerThicknessProfile(0).Part_Temperature);
             Assert.Null(style.PartMaterialProfile(1));
+
+            var clone = (BuildStyleProfile)style.Clone();
+            clone.PartMaterialProfileName[0] = "Raft M";
+            clone.LoadMaterials();
+            Assert.Equal("Raft M", clone.PartMaterialProfile(0).Name);
+            Assert.Equal("Part M", style.PartMaterialProfile(0).Name);
         }
 
         [Theory]

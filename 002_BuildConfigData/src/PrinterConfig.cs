@@ -214,8 +214,8 @@ namespace BuildConfigData
         }
 
         /// <summary>
-        /// Writes to the fixed config path and swallows every failure, so a failed save is silent.
-        /// The folder is not created here.
+        /// Writes to the fixed config path. The folder is not created here; any failure is
+        /// rethrown to the caller.
         /// </summary>
         public void Save()
         {
@@ -247,9 +247,9 @@ namespace BuildConfigData
                 fs = new FileStream(filename, FileMode.Create);
                 fs.Write(data, 0, data.Length);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-            
+                throw e;
             }
             finally
             {
