@@ -895,9 +895,10 @@ namespace Axon
 
         private void OpenGcodeFile(string filePath)
         {
-            // Closing first may ask about an unsaved build. If the user cancels, the old layers
-            // stay and loading still goes on.
-            CloseGcodeModel();
+            // Closing first may ask about an unsaved build. If the user cancels, the old build
+            // stays and nothing is loaded.
+            if (CloseGcodeModel())
+                return;
 
             // Resetting the slider before the list is replaced fires ValueChanged while
             // gcodeLayers may still be null, which that handler allows for.
@@ -1871,7 +1872,10 @@ namespace Axon
                         File.Copy(exportedSolmelorFilePath, fileDialog.FileName, true);
                     warnSaveBuildFile = false;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    new DlgMessage(this, "Error saving build file: " + ex.Message).ShowDialog();
+                }
             }
         }
 
@@ -1910,9 +1914,12 @@ namespace Axon
         private void RdoScale_Unchecked(object sender, RoutedEventArgs e)
         {
             // Both radio buttons are unchecked when a model is opened or a scale is undone, so
-            // this also runs with no model in some sequences.
-            Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
-            transform3DGroup.Children.Remove(inchUnitsScaleTransform);
+            // this also runs with no model in some sequences, and then has nothing to undo.
+            if (objectGeometryModel3D != null)
+            {
+                Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
+                transform3DGroup.Children.Remove(inchUnitsScaleTransform);
+            }
         }
 
         private void BtnScaleUp_Click(object sender, RoutedEventArgs e)
@@ -2343,6 +2350,8 @@ namespace Axon
                         else
                             MessageBox.Show(this, "Build error: " + ex);
                     }
+                    else
+                        MessageBox.Show(this, "Build error: " + ex);
                 }
                 catch (Exception ex)
                 {
@@ -2482,6 +2491,14 @@ namespace Axon
 
         private void OnBuildEndNoExportedFile()
         {
+            // An unattended build has no progress dialog: the failure is logged and the application
+            // exits, as it does when such a build ends well.
+            if (automatedBuildFilePath != null)
+            {
+                DiagsLog.WriteLine("The build process has encountered a problem and has halted.");
+                OnBuildEndExitApplication();
+                return;
+            }
             // A null or true result means the dialog was not cancelled, so the failure was not
             // caused by the user.
             bool? dlgBuildProgressResult = dlgBuildProgress.DialogResult;
