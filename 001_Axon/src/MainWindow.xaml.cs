@@ -821,21 +821,20 @@ namespace Axon
                     // exactly what is drawn.
                     translatedMesh.Positions.Add(transform3DGroup.Value.Transform(mesh.Positions[i]));
 
-                    // The else-if means a single vertex cannot set both min and max. With a
-                    // one-vertex mesh, the max values would stay at -9999.
+                    // Min and max are checked apart, so the first vertex sets both.
                     if (translatedMesh.Positions[i].Z < translatedMeshLimits.MinZ)
                         translatedMeshLimits.MinZ = translatedMesh.Positions[i].Z;
-                    else if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ)
+                    if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ)
                         translatedMeshLimits.MaxZ = translatedMesh.Positions[i].Z;
 
                     if (translatedMesh.Positions[i].X < translatedMeshLimits.MinX)
                         translatedMeshLimits.MinX = translatedMesh.Positions[i].X;
-                    else if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX)
+                    if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX)
                         translatedMeshLimits.MaxX = translatedMesh.Positions[i].X;
 
                     if (translatedMesh.Positions[i].Y < translatedMeshLimits.MinY)
                         translatedMeshLimits.MinY = translatedMesh.Positions[i].Y;
-                    else if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY)
+                    if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY)
                         translatedMeshLimits.MaxY = translatedMesh.Positions[i].Y;
                 }
 
@@ -1282,17 +1281,17 @@ namespace Axon
                 if (mouseMoveDeltaX != 0 && mouseMoveDeltaY != 0)
                 {
                     // Asin of |dy| over the move length gives the angle from the X axis within the
-                    // first quadrant (0 to 90 degrees). The branches below then add 90, 180 or 270
-                    // degrees for the other three quadrants, so quadRads covers 0 to 2π. For
-                    // example, dx = -3 and dy = 4 gives asin(0.8), about 53 degrees, plus 90,
-                    // about 143 degrees.
+                    // first quadrant (0 to 90 degrees). The branches below then take it from 180,
+                    // add it to 180 or take it from 360 degrees for the other three quadrants, so
+                    // quadRads covers 0 to 2π. For example, dx = -3 and dy = 4 gives asin(0.8),
+                    // about 53 degrees, taken from 180, about 127 degrees.
                     quadRads = Math.Asin(Math.Abs(mouseMoveDeltaY) / Math.Sqrt((Math.Pow(mouseMoveDeltaX, 2)) + (Math.Pow(mouseMoveDeltaY, 2))));
                     if (mouseMoveDeltaX < 0 && mouseMoveDeltaY > 0)
-                        quadRads = quadRads + (Math.PI / 2); // 90 degrees
+                        quadRads = (Math.PI / 2 * 2) - quadRads; // 180 degrees
                     else if (mouseMoveDeltaX < 0 && mouseMoveDeltaY < 0)
                         quadRads = quadRads + (Math.PI / 2 * 2); // 180
                     else if (mouseMoveDeltaX > 0 && mouseMoveDeltaY < 0)
-                        quadRads = quadRads + (Math.PI / 2 * 3); // 270 degrees
+                        quadRads = (Math.PI / 2 * 4) - quadRads; // 360 degrees
                 }
                 else if (mouseMoveDeltaX == 0 && mouseMoveDeltaY != 0)
                     quadRads = (Math.Sign(mouseMoveDeltaY) > 0) ?
