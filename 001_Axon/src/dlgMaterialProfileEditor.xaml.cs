@@ -15,23 +15,26 @@ namespace Axon
     
     private MaterialProfile lastSelectedMaterialProfile = null;
 
-    public DlgMaterialProfileEditor()
+    static DlgMaterialProfileEditor()
     {
-      InitializeComponent();
-
       // Registers a handler for every TextBox in the application for as long as it runs, not just
-      // this dialog; each new dialog adds another.
+      // this dialog; a class handler can't be removed, so it is registered once for all dialogs.
       EventManager.RegisterClassHandler(typeof(TextBox), UIElement.MouseUpEvent, new RoutedEventHandler(TextBox_GotFocus));
     }
 
-    void TextBox_GotFocus(object sender, RoutedEventArgs e)
+    public DlgMaterialProfileEditor()
+    {
+      InitializeComponent();
+    }
+
+    static void TextBox_GotFocus(object sender, RoutedEventArgs e)
     {
       // Deferred so the select-all runs after the mouse-up has placed the caret, which would
       // otherwise clear the selection.
-      this.Dispatcher.BeginInvoke(new Action<object>(SelectAll), sender);
+      (sender as TextBox).Dispatcher.BeginInvoke(new Action<object>(SelectAll), sender);
     }
 
-    void SelectAll(object sender)
+    static void SelectAll(object sender)
     {
       (sender as TextBox).SelectAll();
     }
