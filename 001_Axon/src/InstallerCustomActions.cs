@@ -93,11 +93,11 @@ namespace Axon
 					Process p = Process.Start(target);
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
 				// Any failure in the Python check or launch ends up here and does not stop the
 				// data archiving below.
-				MessageBox.Show("", "Error installing Python");
+				MessageBox.Show(ex.Message, "Error installing Python");
 			}
 
 			try
