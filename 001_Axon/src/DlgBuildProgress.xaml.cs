@@ -163,8 +163,8 @@ namespace Axon
                     {
                         // Splitting on runs of non-digits gives an empty first entry and, because
                         // the message ends in a non-digit, an empty last one, so "Build time is 2
-                        // hours 5 minutes." yields 4 entries and "Build time is 5 minutes." yields
-                        // 3.
+                        // hours 5 minutes 3 seconds." yields 5 entries and "Build time is 5
+                        // minutes 3 seconds." yields 4.
                         string[] Numbers = Regex.Split(progress, @"\D+");
                         double timeMinutes = 0;
 
