@@ -821,21 +821,20 @@ namespace Axon
                     // exactly what is drawn.
                     translatedMesh.Positions.Add(transform3DGroup.Value.Transform(mesh.Positions[i]));
 
-                    // The else-if means a single vertex cannot set both min and max. With a
-                    // one-vertex mesh, the max values would stay at -9999.
+                    // Min and max are checked apart, so the first vertex sets both.
                     if (translatedMesh.Positions[i].Z < translatedMeshLimits.MinZ)
                         translatedMeshLimits.MinZ = translatedMesh.Positions[i].Z;
-                    else if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ)
+                    if (translatedMesh.Positions[i].Z > translatedMeshLimits.MaxZ)
                         translatedMeshLimits.MaxZ = translatedMesh.Positions[i].Z;
 
                     if (translatedMesh.Positions[i].X < translatedMeshLimits.MinX)
                         translatedMeshLimits.MinX = translatedMesh.Positions[i].X;
-                    else if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX)
+                    if (translatedMesh.Positions[i].X > translatedMeshLimits.MaxX)
                         translatedMeshLimits.MaxX = translatedMesh.Positions[i].X;
 
                     if (translatedMesh.Positions[i].Y < translatedMeshLimits.MinY)
                         translatedMeshLimits.MinY = translatedMesh.Positions[i].Y;
-                    else if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY)
+                    if (translatedMesh.Positions[i].Y > translatedMeshLimits.MaxY)
                         translatedMeshLimits.MaxY = translatedMesh.Positions[i].Y;
                 }
 
@@ -895,9 +894,10 @@ namespace Axon
 
         private void OpenGcodeFile(string filePath)
         {
-            // Closing first may ask about an unsaved build. If the user cancels, the old layers
-            // stay and loading still goes on.
-            CloseGcodeModel();
+            // Closing first may ask about an unsaved build. If the user cancels, the old build
+            // stays and nothing is loaded.
+            if (CloseGcodeModel())
+                return;
 
             // Resetting the slider before the list is replaced fires ValueChanged while
             // gcodeLayers may still be null, which that handler allows for.
@@ -1281,17 +1281,17 @@ namespace Axon
                 if (mouseMoveDeltaX != 0 && mouseMoveDeltaY != 0)
                 {
                     // Asin of |dy| over the move length gives the angle from the X axis within the
-                    // first quadrant (0 to 90 degrees). The branches below then add 90, 180 or 270
-                    // degrees for the other three quadrants, so quadRads covers 0 to 2π. For
-                    // example, dx = -3 and dy = 4 gives asin(0.8), about 53 degrees, plus 90,
-                    // about 143 degrees.
+                    // first quadrant (0 to 90 degrees). The branches below then take it from 180,
+                    // add it to 180 or take it from 360 degrees for the other three quadrants, so
+                    // quadRads covers 0 to 2π. For example, dx = -3 and dy = 4 gives asin(0.8),
+                    // about 53 degrees, taken from 180, about 127 degrees.
                     quadRads = Math.Asin(Math.Abs(mouseMoveDeltaY) / Math.Sqrt((Math.Pow(mouseMoveDeltaX, 2)) + (Math.Pow(mouseMoveDeltaY, 2))));
                     if (mouseMoveDeltaX < 0 && mouseMoveDeltaY > 0)
-                        quadRads = quadRads + (Math.PI / 2); // 90 degrees
+                        quadRads = (Math.PI / 2 * 2) - quadRads; // 180 degrees
                     else if (mouseMoveDeltaX < 0 && mouseMoveDeltaY < 0)
                         quadRads = quadRads + (Math.PI / 2 * 2); // 180
                     else if (mouseMoveDeltaX > 0 && mouseMoveDeltaY < 0)
-                        quadRads = quadRads + (Math.PI / 2 * 3); // 270 degrees
+                        quadRads = (Math.PI / 2 * 4) - quadRads; // 360 degrees
                 }
                 else if (mouseMoveDeltaX == 0 && mouseMoveDeltaY != 0)
                     quadRads = (Math.Sign(mouseMoveDeltaY) > 0) ?
@@ -1871,7 +1871,10 @@ namespace Axon
                         File.Copy(exportedSolmelorFilePath, fileDialog.FileName, true);
                     warnSaveBuildFile = false;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    new DlgMessage(this, "Error saving build file: " + ex.Message).ShowDialog();
+                }
             }
         }
 
@@ -1910,9 +1913,12 @@ namespace Axon
         private void RdoScale_Unchecked(object sender, RoutedEventArgs e)
         {
             // Both radio buttons are unchecked when a model is opened or a scale is undone, so
-            // this also runs with no model in some sequences.
-            Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
-            transform3DGroup.Children.Remove(inchUnitsScaleTransform);
+            // this also runs with no model in some sequences, and then has nothing to undo.
+            if (objectGeometryModel3D != null)
+            {
+                Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
+                transform3DGroup.Children.Remove(inchUnitsScaleTransform);
+            }
         }
 
         private void BtnScaleUp_Click(object sender, RoutedEventArgs e)
@@ -2343,6 +2349,8 @@ namespace Axon
                         else
                             MessageBox.Show(this, "Build error: " + ex);
                     }
+                    else
+                        MessageBox.Show(this, "Build error: " + ex);
                 }
                 catch (Exception ex)
                 {
@@ -2482,6 +2490,14 @@ namespace Axon
 
         private void OnBuildEndNoExportedFile()
         {
+            // An unattended build has no progress dialog: the failure is logged and the application
+            // exits, as it does when such a build ends well.
+            if (automatedBuildFilePath != null)
+            {
+                DiagsLog.WriteLine("The build process has encountered a problem and has halted.");
+                OnBuildEndExitApplication();
+                return;
+            }
             // A null or true result means the dialog was not cancelled, so the failure was not
             // caused by the user.
             bool? dlgBuildProgressResult = dlgBuildProgress.DialogResult;
