@@ -177,5 +177,24 @@ namespace Tests
             Assert.Equal(expected, result.ToString());
             Assert.Equal(expected == "Bad", File.Exists(stl.Replace(".stl", "_v.stl")));
         }
+
+        [Fact]
+        public void ASecondBuildReplacesTheFirst()
+        {
+            ProfileManager.InitialiseSkeinforgeProfile(Style("ABS white", "PLA white", "PLA white"), 0, AxonDataTypes.DynamicSkeinforgeProfileName);
+            string dir = TestEnv.Dir("rebuild");
+            List<string> ended = new List<string>();
+            ManualResetEvent completed = new ManualResetEvent(false);
+
+            // The first build's process is killed; only the second reports, once.
+            SkeinforgeGcodeBuild build = new SkeinforgeGcodeBuild();
+            build.BuildSkeinforgeGcode(WriteBox(Path.Combine(dir, "first.stl"), 0, 10, 2), AxonDataTypes.DynamicSkeinforgeProfileName,
+                line => { }, path => { lock (ended) ended.Add("first: " + path); });
+            build.BuildSkeinforgeGcode(WriteBox(Path.Combine(dir, "second.stl"), 0, 10, 2), AxonDataTypes.DynamicSkeinforgeProfileName,
+                line => { }, path => { lock (ended) ended.Add(path); completed.Set(); });
+            Assert.True(completed.WaitOne(60000));
+            Thread.Sleep(3000);
+            Assert.Equal(new[] { Path.Combine(dir, "second_export.gcode") }, ended);
+        }
     }
 }

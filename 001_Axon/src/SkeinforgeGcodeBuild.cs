@@ -37,8 +37,9 @@ namespace Axon
       buildCompletedsuccessfully = false;
 
       // Only one build may run at a time; any earlier process is killed before the shared settings
-      // file is rewritten.
+      // file is rewritten, and dropped so that its Exited handler leaves this build alone.
       KillBuildProcess();
+      skeinforgeProcess = null;
 
       // Edit the "profile selection" field in the extrusion.csv file in Skeinforge to match the user selectable output profile in SD: Start
       string[] textLines;
@@ -95,6 +96,7 @@ namespace Axon
       }
       catch (Exception ex)
       {
+        skeinforgeProcess.Dispose();
         skeinforgeProcess = null;
         throw new ApplicationException("Error invoking Skeinforge process", ex);
       }
@@ -127,13 +129,17 @@ namespace Axon
       // Catch all exceptions so we don't crash
       try
       {
+        // A process killed for a newer build is no longer the current one and reports nothing.
+        if (sender != skeinforgeProcess)
+          return;
         skeinforgeProcess = null;
         if (skeinforgeProgressEventHandler != null)
           skeinforgeProgressEventHandler(string.Empty);
 
-        // Gives the asynchronous output reader time to deliver the final lines, including the
+        // Waits until the asynchronous output reader has delivered the final lines, including the
         // success marker, before it is checked.
-        Thread.Sleep(1500);
+        ((Process)sender).WaitForExit();
+        ((Process)sender).Dispose();
 
         // Same four-character extension assumption as the input path: "part.stl" gives
         // "part_export.gcode".
@@ -152,7 +158,7 @@ namespace Axon
 
     public void KillBuildProcess()
     {
-      if (skeinforgeProcess != null)
+      if (skeinforgeProcess != null && !skeinforgeProcess.HasExited)
         skeinforgeProcess.Kill();
     }
 
