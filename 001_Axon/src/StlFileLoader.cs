@@ -7,7 +7,8 @@ namespace Axon
 {
     /// <summary>
     /// Loads an STL file on a BackgroundWorker, reports progress and hands the collected vertex
-    /// list to a completion callback. Each call replaces the previous worker and callback.
+    /// list to a completion callback. Each call runs on its own copy of the fields, so a load begun
+    /// before the previous one ends keeps its own mesh, progress and callback.
     /// </summary>
     class StlFileLoader
     {
@@ -29,10 +30,11 @@ namespace Axon
             lastLoadPercent = 0;
 
             loadThreadBgWorker = new BackgroundWorker();
-            loadThreadBgWorker.DoWork += new DoWorkEventHandler(LoadStlFileThreadProc);
+            StlFileLoader load = (StlFileLoader)MemberwiseClone();
+            loadThreadBgWorker.DoWork += new DoWorkEventHandler(load.LoadStlFileThreadProc);
             loadThreadBgWorker.WorkerReportsProgress = true;
             loadThreadBgWorker.ProgressChanged += progressChangedEventHandler;
-            loadThreadBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(loadThreadBgWorker_RunWorkerCompleted);
+            loadThreadBgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(load.loadThreadBgWorker_RunWorkerCompleted);
             loadThreadBgWorker.RunWorkerAsync(filePath); // String file path is the argument to the background thread.
         }
 
