@@ -87,14 +87,20 @@ namespace Axon
 	    private MaterialProfile[] partMaterialProfile = new MaterialProfile[MaxMaterials];
 
 	    /// <summary>
-	    /// PartMaterialProfileName gets its own array, so renaming part materials in the copy
-	    /// leaves this profile's names unchanged.
+	    /// The per-material arrays get their own copies, so editing part materials or their
+	    /// settings in the copy leaves this profile unchanged.
 	    /// </summary>
 	    public object Clone()
 	    {
 		    BuildStyleProfile profile = (BuildStyleProfile)this.MemberwiseClone();
 
             profile.PartMaterialProfileName = (string[])profile.PartMaterialProfileName.Clone();
+            profile.FillDensity = (int[])profile.FillDensity.Clone();
+            profile.FillPattern = (AxonDataTypes.FillPattern[])profile.FillPattern.Clone();
+            profile.SpeedMultiplier = (float[])profile.SpeedMultiplier.Clone();
+            profile.ThinWall = (bool[])profile.ThinWall.Clone();
+            profile.NumExtraSkins = (int[])profile.NumExtraSkins.Clone();
+            profile.InfillInDirectionOfBridge = (bool[])profile.InfillInDirectionOfBridge.Clone();
 
 			return profile;
 
