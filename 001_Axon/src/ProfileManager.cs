@@ -215,7 +215,7 @@ namespace Axon
 
         /// <summary>
         /// Returns the Default profile first, then the rest in the order Directory.GetFiles gives
-        /// them. When no file ends with the default name, the list has no leading default.
+        /// them. When no file has the default name, the list has no leading default.
         /// </summary>
         internal static List<BuildStyleProfile> LoadBuildStyleProfiles()
         {
@@ -224,7 +224,7 @@ namespace Axon
 
             // We want the default build style profile to appear at the top of the list
             foreach (string profilePath in profilePaths)
-                if (profilePath.EndsWith(ProfileManager.DefaultBuildStyleProfileName + ProfileManager.BuildStyleProfileExt))
+                if (Path.GetFileName(profilePath) == ProfileManager.DefaultBuildStyleProfileName + ProfileManager.BuildStyleProfileExt)
                 {
                     buildStyleProfiles.Add(BuildStyleProfile.Load(profilePath));
                     // Stops after the first match, so Default is never added twice.
@@ -232,7 +232,7 @@ namespace Axon
                 }
 
             foreach (string profilePath in profilePaths)
-                if (!profilePath.EndsWith(ProfileManager.DefaultBuildStyleProfileName + ProfileManager.BuildStyleProfileExt))
+                if (Path.GetFileName(profilePath) != ProfileManager.DefaultBuildStyleProfileName + ProfileManager.BuildStyleProfileExt)
                     buildStyleProfiles.Add(BuildStyleProfile.Load(profilePath));
 
             return buildStyleProfiles;
@@ -613,6 +613,8 @@ namespace Axon
                             / buildStyleProfile.PartMaterialLayerThicknessProfile(partMaterialIdx).Flowrate;
                         sw.WriteLine("Support Flow Rate over Operating Flow Rate (ratio):\t" + supportFlowRateOverOperatingFlowRate.ToString("F4", cultureInfo));
                     }
+                    else
+                        sw.WriteLine(line);
                 }
                 else if (line.StartsWith("None"))
                 {
@@ -815,7 +817,7 @@ namespace Axon
             string toolCmd = ((int)GetExtruderFromMaterial(printerConfig, buildStyleProfile.RaftMaterialProfile)).ToString("d");
             macroLines.Add(String.Format("M{0}04 S{1}",
                                            toolCmd,
-                                           buildStyleProfile.RaftMaterialProfile.RaftTemperature));
+                                           buildStyleProfile.RaftMaterialProfile.RaftTemperature.ToString(cultureInfo)));
             macroLines.Add("M106");
 
             macroLines.Add(String.Format("M55{0} P{1} S{2}",
@@ -851,7 +853,7 @@ namespace Axon
             string toolCmd = ((int)GetExtruderFromMaterial(printerConfig, buildStyleProfile.SupportMaterialProfile)).ToString("d");
             macroLines.Add(String.Format("M{0}04 S{1}",
                                          toolCmd,
-                                         temperature));
+                                         temperature.ToString(cultureInfo)));
             macroLines.Add("M106");
 
             macroLines.Add(String.Format("M55{0} P{1} S{2}",
@@ -891,7 +893,7 @@ namespace Axon
             string toolCmd = ((int)GetExtruderFromMaterial(printerConfig, buildStyleProfile.PartMaterialProfile(partMaterialIdx))).ToString("d");
             macroLines.Add(String.Format("M{0}04 S{1}",
                                           toolCmd,
-                                          temperature));
+                                          temperature.ToString(cultureInfo)));
             macroLines.Add("M106");
 
             macroLines.Add(String.Format("M55{0} P{1} S{2}",
