@@ -239,5 +239,36 @@ namespace Tests
             Assert.Equal(new[] { "#EndMaterial", "M106", "M562 P9600 S900", "M204 S140", "M542", "M543" },
                 ProfileManager.GenerateMacroEndMaterial(printerConfig, style.PartMaterialProfile(0)));
         }
+
+        [Fact]
+        public void BuildStyleNamedLikeDefaultIsListedBesideIt()
+        {
+            ProfileManager.InitialiseProfiles();
+            BuildStyleProfile oldDefault = ProfileManager.CreateNewBuildStyleProfile(ProfileManager.LoadBuildStyleProfile("Default"), "OldDefault");
+            try
+            {
+                List<BuildStyleProfile> styles = ProfileManager.LoadBuildStyleProfiles();
+                Assert.Equal("Default", styles[0].Name);
+                Assert.Single(styles, s => s.Name == "OldDefault");
+            }
+            finally
+            {
+                ProfileManager.DeleteBuildStyleProfile(oldDefault);
+            }
+        }
+
+        [Fact]
+        public void ClonedBuildStyleKeepsItsOwnSettings()
+        {
+            ProfileManager.InitialiseProfiles();
+            BuildStyleProfile style = ProfileManager.LoadBuildStyleProfile("Default");
+            BuildStyleProfile copy = (BuildStyleProfile)style.Clone();
+            copy.FillDensity[0] = 50;
+            copy.SpeedMultiplier[1] = 2f;
+            copy.ThinWall[0] = !style.ThinWall[0];
+            Assert.Equal(20, style.FillDensity[0]);
+            Assert.Equal(1f, style.SpeedMultiplier[1]);
+            Assert.NotEqual(copy.ThinWall[0], style.ThinWall[0]);
+        }
     }
 }
