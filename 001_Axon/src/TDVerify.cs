@@ -42,6 +42,9 @@ namespace Axon
       // "part.stl" becomes "part_v.stl".
       string outputFilePath = inputFilePath.Insert(inputFilePath.Length - 4, "_v");
 
+      // An earlier run's result file would otherwise be read as this run's when the verifier
+      // writes none.
+      File.Delete(tdVerifyResultFilePath);
       doVerify(inputFilePath, outputFilePath, "-vmf");
     }
 
