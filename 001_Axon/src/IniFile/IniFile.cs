@@ -18,8 +18,8 @@ namespace IniFile
     [DllImport("kernel32")]
     private static extern int GetPrivateProfileString(string section, string key, string defaultValue, StringBuilder retVal, int size, string filePath);
 
-    [DllImport("kernel32")]
-    private static extern long WritePrivateProfileInt(string section, string key, int value, string filePath);
+    [DllImport("kernel32", EntryPoint = "WritePrivateProfileString")]
+    private static extern long WritePrivateProfileInt(string section, string key, string value, string filePath);
 
     [DllImport("kernel32", EntryPoint = "GetPrivateProfileIntA")]
     private static extern int GetPrivateProfileInt(string section, string key, int defaultValue, string filePath);
@@ -47,7 +47,7 @@ namespace IniFile
 
     public void IniWriteInt(string section, string key, int value)
     {
-      WritePrivateProfileInt(section, key, value, path);
+      WritePrivateProfileInt(section, key, value.ToString(CultureInfo.InvariantCulture), path);
     }
 
     public int IniReadInt(string section, string key, int defaultValue)
