@@ -101,6 +101,31 @@ namespace Tests
         }
 
         [Fact]
+        public void SameMaterialRaftGoesBackToTheLayerTemperatureAfterTheFirstLayer()
+        {
+            // Raft and part in one material, whose raft and first-layer temperatures (260) are the
+            // same and whose layer temperature is 250.
+            MaterialProfile material = MaterialProfile.Load("ABS white");
+            material.Name = "ABS cooler";
+            material.GetMaterialLayerThicknessProfile(0.25f).Temperature = 250f;
+            material.Save();
+            PrinterConfig printerConfig = PrinterConfig.Load();
+            printerConfig.Extruder1MaterialProfile = material;
+            BuildStyleProfile style = Style("ABS cooler", "ABS cooler", "ABS cooler");
+            string stl = WriteBox(Path.Combine(TestEnv.Dir("same"), "part.stl"), 0, 10, 2);
+            string exported = null;
+            ManualResetEvent ended = new ManualResetEvent(false);
+
+            ProfileManager.InitialiseSkeinforgeProfile(style, 0, AxonDataTypes.DynamicSkeinforgeProfileName);
+            new SkeinforgeGcodeBuild().BuildSkeinforgeGcode(stl, AxonDataTypes.DynamicSkeinforgeProfileName, line => { }, path => { exported = path; ended.Set(); });
+            Assert.True(ended.WaitOne(60000));
+
+            // The first layer above the raft ends with the layer temperature.
+            string[] lines = File.ReadAllLines(new SkeinforgeGcodeProcessor().ProcessGcodeFile(printerConfig, style, 0, exported));
+            Assert.Equal(new[] { "M104 S250 P1" }, lines.SkipWhile(line => !line.Contains("Z1.250")).TakeWhile(line => !line.Contains("Z1.500")).Where(line => line.StartsWith("M104")));
+        }
+
+        [Fact]
         public void MultiMaterialBuildInterleavesTheMaterialsByZ()
         {
             BuildStyleProfile style = Style("ABS white", "ABS white", "PLA white");

@@ -399,16 +399,16 @@ namespace Axon
                             layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
                         }
                     }
-                    if (buildStyleProfile.PartMaterialLayerThicknessProfile(partMaterialIdx).Temperature != firstLayerTemp)
-                    {
-                        RevertFirstLayerTemperature(buildStyleProfile, partMaterialIdx, layerEndNode);
-                    }
                 }
                 else
                 {
                     // do fans instead.
                     if (buildStyleProfile.PartMaterialProfile(partMaterialIdx).PartFanOn == true)
                         layerStartNode.List.AddAfter(layerStartNode, "M106");
+                }
+                if (buildStyleProfile.PartMaterialLayerThicknessProfile(partMaterialIdx).Temperature != firstLayerTemp)
+                {
+                    RevertFirstLayerTemperature(buildStyleProfile, partMaterialIdx, layerEndNode);
                 }
 
             }
