@@ -239,5 +239,18 @@ namespace Tests
             Assert.Equal(new[] { "#EndMaterial", "M106", "M562 P9600 S900", "M204 S140", "M542", "M543" },
                 ProfileManager.GenerateMacroEndMaterial(printerConfig, style.PartMaterialProfile(0)));
         }
+
+        [Fact]
+        public void OpeningABuildFileReadsMovesWithMoreWordsAfterZ()
+        {
+            // A feed rate and an extrusion amount after Z, and M501, which switches no extruder on.
+            string path = WriteFile("words.gcode", "G1 X0.0 Y0.0 Z1.0 F1200.0 E0.0\r\nM101\r\nG1 X5.0 Y0.0 Z1.0 F1200.0 E0.5\r\nM501\r\nG1 X5.0 Y5.0 Z1.25 F1200.0 E1.0\r\n");
+
+            List<double> heights = new List<double>();
+            List<byte> extruders = new List<byte>();
+            GcodeFileReader.ReadGcodeFile(path, (x, y, z, extruder, percent) => { heights.Add(z); extruders.Add(extruder); });
+            Assert.Equal(new[] { 1.0, 1.0, 1.25 }, heights);
+            Assert.Equal(new byte[] { 0, 1, 1 }, extruders);
+        }
     }
 }

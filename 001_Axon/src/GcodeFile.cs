@@ -79,8 +79,8 @@ namespace Axon
                 FileStream inputFileStream = File.OpenRead(filePath);
                 int extra = (int)inputFileStream.Length % 8;
                 // The buffer is rounded up to whole blocks and the tail is left as zero bytes. A
-                // length that is already a multiple of 8 still gains 8 extra bytes.
-                byte[] fileData = new byte[inputFileStream.Length + 8 - extra];
+                // length that is already a multiple of 8 gains nothing.
+                byte[] fileData = new byte[inputFileStream.Length + (8 - extra) % 8];
                 inputFileStream.Read(fileData, 0, (int)inputFileStream.Length);
                 inputFileStream.Close();
 
@@ -108,10 +108,9 @@ namespace Axon
             GcodeStatistics gcodeStatistics = new GcodeStatistics();
 
             CultureInfo enGbCultureInfo = new CultureInfo("en-GB", false);  // to force use of point charater instead of comma(,)
-            Regex g1Match = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(.*)\s");
-            // The single character before "01" in an M?01 command is parsed as the extruder
-            // number. A non-digit there makes byte.Parse throw, and that exception is not wrapped.
-            Regex mMatch = new Regex(@"^M(.)01");  // for extruder control commands, and use the first snipet (.) to track which extruder is active
+            Regex g1Match = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(\S*)\s");
+            // The digit 0 to 3 before "01" in an M?01 command is parsed as the extruder number.
+            Regex mMatch = new Regex(@"^M([0-3])01");  // for extruder control commands, and use the first snipet ([0-3]) to track which extruder is active
             Regex m103Match = new Regex(@"^M103");  // for extruder turn off command
             
             StreamReader gcodeFileStreamReader = null;

@@ -11,16 +11,16 @@ namespace Axon
     {
 
         /// <summary>
-        /// Captures the character before "01". For example, M201 makes extruder 2 active and M101
-        /// makes extruder 1 active.
+        /// Captures the extruder digit, 0 to 3, before "01". For example, M201 makes extruder 2
+        /// active and M101 makes extruder 1 active.
         /// </summary>
-        private static Regex Mn01MatchRegex = new Regex(@"^M(.)01");
+        private static Regex Mn01MatchRegex = new Regex(@"^M([0-3])01");
         private static Regex M103MatchRegex = new Regex(@"^M103");
         /// <summary>
         /// Requires X, Y and Z in that order, each followed by whitespace. G1 lines without all
         /// three are not plotted.
         /// </summary>
-        private static Regex G1MatchRegex = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(.*)\s");
+        private static Regex G1MatchRegex = new Regex(@"^G1\sX(.*)\sY(.*)\sZ(\S*)\s");
 
         public delegate void AddG1PointDelegate(double pointX, double pointY, double pointZ, byte activeExtruder, byte percent);
 
