@@ -140,7 +140,8 @@ namespace Axon
     private void DrawLineSimple(double x1, double y1, double x2, double y2, double z, byte activeExtruder)
     {
       // A vertical segment divides by zero and Atan gives ±π/2, which still gives a horizontal
-      // offset. A zero-length move gives NaN vertices.
+      // offset. A zero-length move draws nothing, as it would give NaN vertices.
+      if (x2 == x1 && y2 == y1) return;
       double theta = Math.Atan((y2 - y1) / (x2 - x1));// atan(x) return in radians
 
       double phi = Math.PI - theta;
