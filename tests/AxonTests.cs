@@ -270,5 +270,18 @@ namespace Tests
             Assert.Equal(1f, style.SpeedMultiplier[1]);
             Assert.NotEqual(copy.ThinWall[0], style.ThinWall[0]);
         }
+
+        [Fact]
+        public void OpeningABuildFileReadsMovesWithMoreWordsAfterZ()
+        {
+            // A feed rate and an extrusion amount after Z, and M501, which switches no extruder on.
+            string path = WriteFile("words.gcode", "G1 X0.0 Y0.0 Z1.0 F1200.0 E0.0\r\nM101\r\nG1 X5.0 Y0.0 Z1.0 F1200.0 E0.5\r\nM501\r\nG1 X5.0 Y5.0 Z1.25 F1200.0 E1.0\r\n");
+
+            List<double> heights = new List<double>();
+            List<byte> extruders = new List<byte>();
+            GcodeFileReader.ReadGcodeFile(path, (x, y, z, extruder, percent) => { heights.Add(z); extruders.Add(extruder); });
+            Assert.Equal(new[] { 1.0, 1.0, 1.25 }, heights);
+            Assert.Equal(new byte[] { 0, 1, 1 }, extruders);
+        }
     }
 }
