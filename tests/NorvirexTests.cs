@@ -96,7 +96,12 @@ namespace Tests
                 StlFiles.WriteBinary(path, tris, tris.Length);
             }
 
-            Model m = StlFiles.Read(path);
+            Model m;
+            // Read while another program holds the file open for reading.
+            using (File.OpenRead(path))
+            {
+                m = StlFiles.Read(path);
+            }
 
             Assert.Equal(ascii ? ModelFormat.ASCII : ModelFormat.BINARY, m.Format);
             Assert.Equal(6, m.NumberOfTriangles);
@@ -107,6 +112,8 @@ namespace Tests
                 // (1/3) · base 2×2 · height 3
                 Assert.Equal(4f, m.Volume, 4);
             }
+            m.recalcVolume();
+            Assert.Equal(4f, m.Volume, 4);
         }
 
         [Fact]
@@ -119,8 +126,10 @@ namespace Tests
             Assert.NotEqual("OK", m.ReadSTL(path));
         }
 
-        [Fact]
-        public void WriteSTLWritesTransformedVertices()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void WriteSTLWritesTransformedVertices(bool rotationMatrix)
         {
             string dir = TestEnv.Dir("stl");
             StlFiles.WriteBinary(Path.Combine(dir, "p.stl"), StlFiles.Pyramid(1, 3), 6);
@@ -128,9 +137,22 @@ namespace Tests
 
             m.XYZScaleParts(2, 2, 2);
             m.ComputeExtents();
-            m.RotateAboutExtentsCenter(0, 0, 90, 1, 1, 1);
+            if (rotationMatrix)
+            {
+                var rz = new ModelMatrix();
+                rz.SetElementValue(0, 0, 0);
+                rz.SetElementValue(0, 1, -1);
+                rz.SetElementValue(1, 0, 1);
+                rz.SetElementValue(1, 1, 0);
+                m.RotateAboutExtentsCenter(rz);
+            }
+            else
+            {
+                m.RotateAboutExtentsCenter(0, 0, 90, 1, 1, 1);
+            }
             m.RelativeTranslate(10, 0, 5);
             Assert.Equal("OK", m.WriteSTL(Path.Combine(dir, "out.stl")));
+            Assert.False(m.ModifiedState);
 
             Model written = StlFiles.Read(Path.Combine(dir, "out.stl"));
             AssertExtents(written, new float[] { 9, -1, 5 }, new float[] { 13, 3, 11 });
@@ -200,7 +222,16 @@ namespace Tests
             string stem = work.Substring(0, work.Length - 4);
             var m = new Model(new float[3], 0.25f, type, 1) { ModelUnits = Units.MM };
 
-            m.CreateSliceParamsFile(work, type);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                m.CreateSliceParamsFile(work, type);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var expected = new List<string> { "-stlFile " + work, "-data T", "-HiFi T" };
             expected.AddRange(middle.Split('|'));

@@ -564,6 +564,7 @@ namespace Norvirex
             Vertex v2;
             Vertex v3;
             int i;
+            m_Volume = 0;
             for (i = 0; i < m_NumberOfTriangles; i++)
             {
                 v1 = m_Triangles[i].Vertices[0];
@@ -913,7 +914,7 @@ namespace Norvirex
 
             try
             {
-                using (b = new BinaryReader(File.Open(filename, FileMode.Open)))
+                using (b = new BinaryReader(File.OpenRead(filename)))
                 {
                     Vertex v;
                     Triangle t;
@@ -1046,10 +1047,10 @@ namespace Norvirex
                 if (b != null)
                 {
                     b.Close();
-                    ModifiedExtentState = false;
-                    ModifiedState = false;
                 }
             }
+            ModifiedExtentState = false;
+            ModifiedState = false;
             return ("OK");
         }
 
@@ -1308,7 +1309,7 @@ namespace Norvirex
 
         public void RotateAboutExtentsCenter(ModelMatrix RotMatrix)
         {
-            ModelMatrix temp = RotMatrix;
+            ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
             ModelMatrix TrasToorgn = new ModelMatrix();
             ModelMatrix RotationMatrix = new ModelMatrix();
@@ -1458,7 +1459,7 @@ namespace Norvirex
                     crgFile.WriteLine(line);
                     crgFile.WriteLine("-res 400");
                     line = "-zs " + m_layerThickness.ToString(nfi);
-                    string strLineWidthComp = m_lineWidthCompensation.ToString("0.000");
+                    string strLineWidthComp = m_lineWidthCompensation.ToString("0.000", nfi);
                     crgFile.WriteLine(line);
                     string dummyStr;
                     // line still holds "-zs <thickness>", so the same setting appears again inside
