@@ -137,6 +137,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ReadXmlFileStartsEachModelFromDefaults()
+        {
+            string dir = TestEnv.Dir("job");
+            StlFiles.WriteBinary(Path.Combine(dir, "a.stl"), StlFiles.Pyramid(1, 3), 6);
+            string a = "<id>1</id><name>" + Win(Path.Combine(dir, "a.stl")) + "</name><type>STL</type><units>MM</units>";
+            string job = Job(dir, a + "<scale>2</scale>", a);
+
+            var prog = new Program();
+            Assert.Equal(0, Call(prog, "readXmlFile", job, Config.Load()));
+            Assert.Equal(new[] { 6f, 3f }, Models(prog).Select(m => m.ExtentZ));
+        }
+
+        [Fact]
         public void AbortBuildRemovesWorkFiles()
         {
             string dir = TestEnv.Dir("job");

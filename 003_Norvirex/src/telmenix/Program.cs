@@ -346,9 +346,24 @@ namespace telmenix
 
 						// Element names such as id, name and type count as model fields only
 						// between <Model> and </Model>.
+						// Each Model starts from the defaults above, not from the previous model's values.
 						if ((reader.NodeType == System.Xml.XmlNodeType.Element) && (reader.Name == "Model"))
 						{
 							modelNode = true;
+							modelID = 0;
+							modelName = "";
+							modelUnits = Norvirex.Units.MM;
+							modelLayerThickness = 0.25f;
+							modelType = Norvirex.MODEL_TYPE.STL;
+							multipleBorders = 1;
+							multipleBordersOffset = 0.400000005960464f;
+							newComp = randomizeBoundaries = newRetraction = overrideConfigurationParams = false;
+							createRaft = createSupports = true;
+							supportAngle = 30.0f;
+							lineWidthCompensation = hatchRetraction = fillRetraction = fillSpacing = fillDownSpacing = fillMinimum = (float) 0.0;
+							modelScale = (float) 1.0;
+							translateX = translateY = rotateX = rotateY = rotateZ = (float) 0.0;
+							numberOfSkins = 2;
 						}
 
 						if ((reader.IsStartElement()) || (reader.MoveToContent() == System.Xml.XmlNodeType.Element))
@@ -688,8 +703,7 @@ namespace telmenix
 						}
 
 						// The model is built when </Model> closes. Fields not given inside this
-						// Model keep the previous model's values, because the locals are never
-						// reset.
+						// Model keep their defaults, because the locals are reset at <Model>.
 						if ((reader.NodeType == System.Xml.XmlNodeType.EndElement) && (reader.Name == "Model"))
 						{
 							modelNode = false;
@@ -719,7 +733,7 @@ namespace telmenix
 							currentModel.NewRetraction = newRetraction;
 							currentModel.HatchRetraction = hatchRetraction;
 							currentModel.FillRetraction = fillRetraction;
-							currentModel.FillSpacing = fillDownSpacing;
+							currentModel.FillDownSpacing = fillDownSpacing;
 							currentModel.FillSpacing = fillSpacing;
 							currentModel.FillMinium = fillMinimum;
 							currentModel.Scale = modelScale;
