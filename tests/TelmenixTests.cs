@@ -150,6 +150,26 @@ namespace Tests
         }
 
         [Fact]
+        public void WriteSTLAndPrintModelsReportFailures()
+        {
+            string dir = TestEnv.Dir("job");
+            StlFiles.WriteBinary(Path.Combine(dir, "a.stl"), StlFiles.Pyramid(3, 4), 6);
+            string job = Job(dir, "<id>1</id><name>" + Win(Path.Combine(dir, "a.stl")) + "</name><type>STL</type><units>MM</units>");
+            var (prog, config) = ReadPlaceAndWrite(job);
+            Model model = Models(prog)[0];
+            string work = model.ModelWorkName;
+            model.ModelWorkName = Win(Path.Combine(dir, "none", "a_norvirex.stl"));
+            Assert.NotEqual("OK", Call(prog, "WriteSTL", model));
+            model.ModelWorkName = work;
+
+            var phases = new List<string>();
+            prog.OnProgressUpdate += (phase, percent) => phases.Add(phase);
+            Call(prog, "PrintModels", Win(Path.Combine(dir, "none", "a.cube")), config, null, null, (byte) 0);
+            Assert.Contains("Slicing layers", phases);
+            Assert.DoesNotContain("Build complete", phases);
+        }
+
+        [Fact]
         public void AbortBuildRemovesWorkFiles()
         {
             string dir = TestEnv.Dir("job");

@@ -1296,7 +1296,7 @@ namespace telmenix
 					// reports at least layer 1, so getTotalLayersAPI below reads a real layer
 					// count.
 					Thread.Sleep(2000);
-					while (getCurrentLayerAPI() < 1)
+					while ((getCurrentLayerAPI() < 1) && (!abortPrint))
 					{
 						//Give zslice time to spin up
 						Thread.Sleep(1000);
@@ -1505,8 +1505,12 @@ namespace telmenix
 					{
 						LogMessage("Process completed successfully", LogFilePath);
 					}
+					else
+					{
+						LogMessage("Cube file creation error: " + retStatus.ToString(), LogFilePath);
+					}
 
-					if (!abortPrint && OnProgressUpdate != null)
+					if (retStatus == 0 && !abortPrint && OnProgressUpdate != null)
 					{
 						OnProgressUpdate("Build complete", 0);
 					}
@@ -1897,7 +1901,10 @@ namespace telmenix
 			}
 			catch (Exception ee)
 			{
-				writer.Close();
+				if (writer != null)
+				{
+					writer.Close();
+				}
 				ms.Close();
 				ms.Dispose();
 				return ee.Message;
@@ -1997,7 +2004,13 @@ namespace telmenix
 						// used as given.
 						if (currentModel.ModelType == Norvirex.MODEL_TYPE.STL)
 						{
-							WriteSTL(currentModel);
+							string writeStatus = WriteSTL(currentModel);
+							if (writeStatus != "OK")
+							{
+								LogMessage("Work file write error: " + writeStatus, LogFilePath);
+								Console.WriteLine("Abort TelmeNix");
+								Environment.Exit(-1);
+							}
 						}
 					}
 
