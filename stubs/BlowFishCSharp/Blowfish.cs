@@ -9,10 +9,12 @@ namespace BlowFishCSharp
     public class Blowfish
     {
         private readonly BlowfishEngine engine = new BlowfishEngine();
+        private readonly BlowfishEngine decipher = new BlowfishEngine();
 
         public Blowfish(byte[] key)
         {
             engine.Init(true, new KeyParameter(key));
+            decipher.Init(false, new KeyParameter(key));
         }
 
         /// <summary>Enciphers the whole 8-byte blocks of data in place (ECB).</summary>
@@ -20,6 +22,13 @@ namespace BlowFishCSharp
         {
             for (int i = 0; i + 8 <= length; i += 8)
                 engine.ProcessBlock(data, i, data, i);
+        }
+
+        /// <summary>Deciphers the whole 8-byte blocks of data in place (ECB).</summary>
+        public void Decipher(byte[] data, int length)
+        {
+            for (int i = 0; i + 8 <= length; i += 8)
+                decipher.ProcessBlock(data, i, data, i);
         }
 
         public static string UnScrambleKey(string key)

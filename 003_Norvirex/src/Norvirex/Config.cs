@@ -102,6 +102,8 @@ namespace Norvirex
   public static Config Load()
   {
    string FileName;
+   byte[] Bytes,Key;
+   int PadBytes;
 
    Type type;
    Config retval;
@@ -119,8 +121,14 @@ namespace Norvirex
     FileName = GetAssemblyPath();
     FileName += "\\" + filename;
 
-    using (FileStream input = new FileStream(FileName,
-			   FileMode.Open, FileAccess.Read))
+    // The file holds what Save writes: the enciphered XML padded to whole 8-byte blocks,
+    // then the number of pad bytes
+    Bytes = File.ReadAllBytes(FileName);
+    PadBytes = BitConverter.ToInt32(Bytes, Bytes.Length - 4);
+    Key = Encoding.ASCII.GetBytes(BlowFishCSharp.Blowfish.UnScrambleKey(""));
+    new Blowfish(Key).Decipher(Bytes, Bytes.Length - 4);
+
+    using (MemoryStream input = new MemoryStream(Bytes, 0, Bytes.Length - 4 - PadBytes))
     {
      // Read the stream, creating a config object on success
      retval = (Config)deser.Deserialize(input);
