@@ -177,5 +177,34 @@ namespace Tests
             Assert.Equal(expected, result.ToString());
             Assert.Equal(expected == "Bad", File.Exists(stl.Replace(".stl", "_v.stl")));
         }
+
+        [Theory]
+        [InlineData("combined.stl")]
+        [InlineData("a.stl")]
+        public void MultiMaterialBuildThatFailsStillCompletes(string missing)
+        {
+            string dir = TestEnv.Dir("multifail");
+            string[] stl = new[] { "combined.stl", "a.stl", "b.stl" }.Select(name => Path.Combine(dir, name)).ToArray();
+            foreach (string path in stl.Where(path => !path.EndsWith(missing)))
+                WriteBox(path, 0, 10, 2);
+            string merged = "";
+            ManualResetEvent completed = new ManualResetEvent(false);
+
+            // A slicer build that ends without a file ends the whole build with a null path.
+            new MultiMaterialBuilder().MultiMaterialBuild(PrinterConfig.Load(), Style("ABS white", "ABS white", "PLA white"),
+                stl[0], 0, stl[1], 0, stl[2], 0, progress => { }, (path, statistics) => { merged = path; completed.Set(); });
+            Assert.True(completed.WaitOne(30000));
+            Assert.Null(merged);
+        }
+
+        [Fact]
+        public void ZOffsetShiftsAMoveWithMoreFieldsAfterZ()
+        {
+            string gcode = Path.Combine(TestEnv.Dir("zoffset"), "a.gcode");
+            File.WriteAllText(gcode, "G1 X1.000 Y2.000 Z1.250 F960.0 E0.5\n");
+            string shifted = (string)typeof(MultiMaterialBuilder).GetMethod("AddZOffset", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(new MultiMaterialBuilder(), new object[] { gcode, 1.5f });
+            Assert.Equal(new[] { "G1 X1.000 Y2.000 Z2.750 F960.0 E0.5" }, File.ReadAllLines(shifted));
+        }
     }
 }

@@ -73,7 +73,7 @@ namespace Axon
         private void CombinedBuildCompleted(string exportedSolmelorFilePath)
         {
             // A null path ends the chain here: later steps do not start and the complete event is
-            // not raised.
+            // raised with a null path.
             if (exportedSolmelorFilePath != null)
             {
                 //start next process
@@ -83,6 +83,7 @@ namespace Axon
                 skeinforgeGcodeBuild = new SkeinforgeGcodeBuild();
                 skeinforgeGcodeBuild.BuildSkeinforgeGcode(material1StlfilePath, "MMBmaterial1", multiMaterialBuildProgressEventHandler, new SkeinforgeGcodeBuild.SkeinforgeBuildCompletedEventHandler(Material1BuildCompleted));
             }
+            else Material2BuildCompleted(null);
         }
 
         //callback function
@@ -97,6 +98,7 @@ namespace Axon
                 skeinforgeGcodeBuild = new SkeinforgeGcodeBuild();
                 skeinforgeGcodeBuild.BuildSkeinforgeGcode(material2StlfilePath, "MMBmaterial2", multiMaterialBuildProgressEventHandler, new SkeinforgeGcodeBuild.SkeinforgeBuildCompletedEventHandler(Material2BuildCompleted));
             }
+            else Material2BuildCompleted(null);
         }
 
         //callback function
@@ -156,8 +158,8 @@ namespace Axon
                 }
                 catch { };
             }
-            // Reached on failure of the last build too, so the complete event can get a null path
-            // and null statistics.
+            // Reached on failure of any of the three builds too, so the complete event can get a
+            // null path and null statistics.
             if (multiMaterialBuildProgressEventHandler != null) multiMaterialBuildProgressEventHandler("^");
             if (multiMaterialBuildProgressEventHandler != null) multiMaterialBuildProgressEventHandler(String.Empty);
             if (multiBuildCompleteEvent != null) multiBuildCompleteEvent(mergedFilePath, gcodeStatistics);
@@ -178,30 +180,35 @@ namespace Axon
 
             string tline;
             // Only lines with X, Y and Z in that order match, and the Z value must be followed by
-            // whitespace.
-            Regex regexG1lines = new Regex(@"^G1\sX.*\sY.*\sZ(.*)\s");
+            // whitespace, which ends it.
+            Regex regexG1lines = new Regex(@"^G1\sX.*\sY.*\sZ(.*?)\s");
             Match matchG1lines;
             
-            tline = solmelorFileReader.ReadLine();
-            while (tline != null)     // EOF = null
+            try
             {
-                //find G1 move lines
-                matchG1lines = regexG1lines.Match(tline);
-                if (matchG1lines.Success)
-                {
-                    // add z offset only if z greater than 1
-                    float zNow = float.Parse(matchG1lines.Groups[1].Value, new CultureInfo("en-GB", false));
-                    // Only Z above 1 is shifted, so Z0.5 stays. Z1.250 plus 1.5 becomes Z2.750,
-                    // written with a dot and three decimals.
-                    if (zNow > 1) tline = tline.Replace("Z" + matchG1lines.Groups[1].Value, "Z" + (zNow + zOffset).ToString("F3", CultureInfo.InvariantCulture));
-                }
-
-                solmelorZoffsetWriter.WriteLine(tline);
                 tline = solmelorFileReader.ReadLine();
-            }
+                while (tline != null)     // EOF = null
+                {
+                    //find G1 move lines
+                    matchG1lines = regexG1lines.Match(tline);
+                    if (matchG1lines.Success)
+                    {
+                        // add z offset only if z greater than 1
+                        float zNow = float.Parse(matchG1lines.Groups[1].Value, new CultureInfo("en-GB", false));
+                        // Only Z above 1 is shifted, so Z0.5 stays. Z1.250 plus 1.5 becomes Z2.750,
+                        // written with a dot and three decimals.
+                        if (zNow > 1) tline = tline.Replace("Z" + matchG1lines.Groups[1].Value, "Z" + (zNow + zOffset).ToString("F3", CultureInfo.InvariantCulture));
+                    }
 
-            solmelorFileReader.Close();
-            solmelorZoffsetWriter.Close();
+                    solmelorZoffsetWriter.WriteLine(tline);
+                    tline = solmelorFileReader.ReadLine();
+                }
+            }
+            finally
+            {
+                solmelorFileReader.Close();
+                solmelorZoffsetWriter.Close();
+            }
 
             //delete solmelor file as no longer needed
             try
