@@ -64,11 +64,11 @@ namespace Axon
 		private float layerThickness = 0;
 
 		/// <summary>
-		/// Group 1 runs from the last "Z" in the line up to the last whitespace. So "G1 X1 Y2 Z0.3
-		/// F4200.0" gives "0.3". If there is no whitespace after the Z value, the line does not
-		/// match.
+		/// Group 1 runs from the last "Z" in the line up to the next whitespace. So "G1 X1 Y2 Z0.3
+		/// F4200.0 E1.0" gives "0.3". If there is no whitespace after the Z value, the line does
+		/// not match.
 		/// </summary>
-		private static Regex G1MatchRegex = new Regex(@"^G1.*Z(.*)\s");
+		private static Regex G1MatchRegex = new Regex(@"^G1.*Z(.*?)\s");
 
 		public NORLAVEXGcodeMerge()
         {
@@ -159,10 +159,10 @@ namespace Axon
 			bool firstLayer = false;
 			// Each pass handles two layers, because zHeight also grows by layerThickness midway
 			// through the body. The first layer is written as raft/support, A, B, C, and the
-			// second in the reverse order. Layers are found by exact float key lookup, so a Z
-			// parsed from a file is written only if the accumulated zHeight reaches the same float
-			// value. For example, a thickness of 0.25 gives the keys 0, 0.25, 0.5 and so on.
-			for (float zHeight = 0; zHeight < 200.0f / layerThickness; zHeight += layerThickness)
+			// second in the reverse order. Layers are found by float key lookup, with zHeight and
+			// the Z parsed from the files both rounded to three decimals, so a sum that drifts
+			// still finds its layer. For example, a thickness of 0.3 gives the keys 0, 0.3, 0.6.
+			for (float zHeight = 0; zHeight < 200.0f / layerThickness; zHeight = (float)Math.Round(zHeight + layerThickness, 3))
 			{
 				if (raftSupportLayers.ContainsKey(zHeight))
 				{
@@ -236,7 +236,7 @@ namespace Axon
 
 				// This moves to the second layer of the pass. The for-increment then moves past
 				// it.
-				zHeight += layerThickness;
+				zHeight = (float)Math.Round(zHeight + layerThickness, 3);
 
 				// On every second layer the materials are written in the opposite order, so the last extruder
 				// used on one layer is the first one used on the next and needless extruder changes are avoided.
@@ -406,7 +406,7 @@ namespace Axon
 			{
 				match = G1MatchRegex.Match(line);
 				if (match.Success)
-					lastXY = float.Parse(match.Groups[1].Value, cultureInfo);
+					lastXY = (float)Math.Round(float.Parse(match.Groups[1].Value, cultureInfo), 3);
 				// Only lines ending in exactly "F4200.0" are changed, so that line becomes
 				// "...F30000.0".
 				if (line.StartsWith("G1") && line.EndsWith("F4200.0"))
@@ -448,7 +448,7 @@ namespace Axon
 						match = G1MatchRegex.Match(line);
 						if (match.Success)
 						{
-							float newZ = float.Parse(match.Groups[1].Value, cultureInfo);
+							float newZ = (float)Math.Round(float.Parse(match.Groups[1].Value, cultureInfo), 3);
 
 							// Support moves at or below the raft's last Z are dropped, because the
 							// raft block already covers them.
@@ -500,7 +500,7 @@ namespace Axon
 					match = G1MatchRegex.Match(line);
 					if (match.Success)
 					{
-						float newZ = float.Parse(match.Groups[1].Value, cultureInfo);
+						float newZ = (float)Math.Round(float.Parse(match.Groups[1].Value, cultureInfo), 3);
 						// Part moves at or below the raft top are skipped, so part layers start
 						// above the raft.
 						if (newZ > lastRaftLayerZ)

@@ -59,7 +59,7 @@ namespace Axon
             norlavexGcodeBuild = new NORLAVEXGcodeBuild();
             // Slicing is asynchronous. Progress and completion arrive at
             // CombinedBuildProgressHandler, and that handler starts step 2.
-            norlavexGcodeBuild.BeginBuildNORLAVEXGcode(materialStlFilePath[0], printerConfig, buildStyleProfile, 0, CombinedBuildProgressHandler);
+            norlavexGcodeBuild.BeginBuildNORLAVEXGcode(materialStlFilePath[0], printerConfig, this.buildStyleProfile, 0, CombinedBuildProgressHandler);
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace Axon
             StreamWriter gcodeStreamWriter = new StreamWriter((Stream)gcodeMemoryStream);
 
             // Skip everything before #End component: 1
-            Regex g1Match = new Regex(@"^G1\sX.*\sY.*\sZ(.*)\s");
+            Regex g1Match = new Regex(@"^G1\sX.*\sY.*\sZ(.*?)\s");
             Match regExMatch;
 
             string gcodeLine = gcodeFileStreamReader.ReadLine();
@@ -293,7 +293,7 @@ namespace Axon
                 regExMatch = g1Match.Match(gcodeLine);
                 if (regExMatch.Success == true)
                 {
-                    // Group 1 is everything between "Z" and the last whitespace on the line. The
+                    // Group 1 is everything between "Z" and the next whitespace on the line. The
                     // regex needs trailing whitespace, so a G1 line that ends right after its Z
                     // value is copied unchanged.
                     float zValue = float.Parse(regExMatch.Groups[1].Value, enGbCultureInfo);
