@@ -184,31 +184,26 @@ namespace Axon
             Regex regexG1lines = new Regex(@"^G1\sX.*\sY.*\sZ(.*?)\s");
             Match matchG1lines;
             
-            try
+            tline = solmelorFileReader.ReadLine();
+            while (tline != null)     // EOF = null
             {
-                tline = solmelorFileReader.ReadLine();
-                while (tline != null)     // EOF = null
+                //find G1 move lines
+                matchG1lines = regexG1lines.Match(tline);
+                if (matchG1lines.Success)
                 {
-                    //find G1 move lines
-                    matchG1lines = regexG1lines.Match(tline);
-                    if (matchG1lines.Success)
-                    {
-                        // add z offset only if z greater than 1
-                        float zNow = float.Parse(matchG1lines.Groups[1].Value, new CultureInfo("en-GB", false));
-                        // Only Z above 1 is shifted, so Z0.5 stays. Z1.250 plus 1.5 becomes Z2.750,
-                        // written with a dot and three decimals.
-                        if (zNow > 1) tline = tline.Replace("Z" + matchG1lines.Groups[1].Value, "Z" + (zNow + zOffset).ToString("F3", CultureInfo.InvariantCulture));
-                    }
-
-                    solmelorZoffsetWriter.WriteLine(tline);
-                    tline = solmelorFileReader.ReadLine();
+                    // add z offset only if z greater than 1
+                    float zNow = float.Parse(matchG1lines.Groups[1].Value, new CultureInfo("en-GB", false));
+                    // Only Z above 1 is shifted, so Z0.5 stays. Z1.250 plus 1.5 becomes Z2.750,
+                    // written with a dot and three decimals.
+                    if (zNow > 1) tline = tline.Replace("Z" + matchG1lines.Groups[1].Value, "Z" + (zNow + zOffset).ToString("F3", CultureInfo.InvariantCulture));
                 }
+
+                solmelorZoffsetWriter.WriteLine(tline);
+                tline = solmelorFileReader.ReadLine();
             }
-            finally
-            {
-                solmelorFileReader.Close();
-                solmelorZoffsetWriter.Close();
-            }
+
+            solmelorFileReader.Close();
+            solmelorZoffsetWriter.Close();
 
             //delete solmelor file as no longer needed
             try
