@@ -73,7 +73,7 @@ namespace Axon
         private void CombinedBuildCompleted(string exportedSolmelorFilePath)
         {
             // A null path ends the chain here: later steps do not start and the complete event is
-            // not raised.
+            // raised with a null path.
             if (exportedSolmelorFilePath != null)
             {
                 //start next process
@@ -83,6 +83,7 @@ namespace Axon
                 skeinforgeGcodeBuild = new SkeinforgeGcodeBuild();
                 skeinforgeGcodeBuild.BuildSkeinforgeGcode(material1StlfilePath, "MMBmaterial1", multiMaterialBuildProgressEventHandler, new SkeinforgeGcodeBuild.SkeinforgeBuildCompletedEventHandler(Material1BuildCompleted));
             }
+            else Material2BuildCompleted(null);
         }
 
         //callback function
@@ -97,6 +98,7 @@ namespace Axon
                 skeinforgeGcodeBuild = new SkeinforgeGcodeBuild();
                 skeinforgeGcodeBuild.BuildSkeinforgeGcode(material2StlfilePath, "MMBmaterial2", multiMaterialBuildProgressEventHandler, new SkeinforgeGcodeBuild.SkeinforgeBuildCompletedEventHandler(Material2BuildCompleted));
             }
+            else Material2BuildCompleted(null);
         }
 
         //callback function
@@ -156,8 +158,8 @@ namespace Axon
                 }
                 catch { };
             }
-            // Reached on failure of the last build too, so the complete event can get a null path
-            // and null statistics.
+            // Reached on failure of any of the three builds too, so the complete event can get a
+            // null path and null statistics.
             if (multiMaterialBuildProgressEventHandler != null) multiMaterialBuildProgressEventHandler("^");
             if (multiMaterialBuildProgressEventHandler != null) multiMaterialBuildProgressEventHandler(String.Empty);
             if (multiBuildCompleteEvent != null) multiBuildCompleteEvent(mergedFilePath, gcodeStatistics);
@@ -178,8 +180,8 @@ namespace Axon
 
             string tline;
             // Only lines with X, Y and Z in that order match, and the Z value must be followed by
-            // whitespace.
-            Regex regexG1lines = new Regex(@"^G1\sX.*\sY.*\sZ(.*)\s");
+            // whitespace, which ends it.
+            Regex regexG1lines = new Regex(@"^G1\sX.*\sY.*\sZ(.*?)\s");
             Match matchG1lines;
             
             tline = solmelorFileReader.ReadLine();
