@@ -2527,8 +2527,11 @@ namespace Axon
 
         private void MultiMaterialBuildCompleted(string mergedFilePath, GcodeStatistics gcodeStatistics)
         {
+            // A null path means one of the slicer builds failed, which ends as a single build does
+            if (mergedFilePath == null)
+                Dispatcher.BeginInvoke(new Action(OnBuildEndNoExportedFile));
             // Place the file into the place where the user wants it
-            if (automatedBuildFilePath == null)         // Not automatic build
+            else if (automatedBuildFilePath == null)         // Not automatic build
             {
                 exportedSolmelorFilePath = mergedFilePath;
                 Dispatcher.BeginInvoke(new Action<string>(OpenExportedGcodeFile), mergedFilePath);
