@@ -58,10 +58,10 @@ namespace Axon
                         new StlFileReaderWriter.AddVertexPointsDelegate(AddVertexPoints));
                 }
             }
-            catch (ApplicationException e)
+            catch (Exception e)
             {
-                // On an ApplicationException, the completion callback receives null instead of a
-                // partial mesh. Other exception types leave the partial list in place.
+                // On any error, such as a vertex that fails to parse, the completion callback
+                // receives null instead of a partial mesh.
                 loadThreadStlMeshPositions = null;
 
                 throw e;
@@ -86,8 +86,7 @@ namespace Axon
 
         private void loadThreadBgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Errors are logged only. The callback still runs, with null after an
-            // ApplicationException.
+            // Errors are logged only. The callback still runs, with null after an error.
             if (e.Error != null)
             {
                 DiagsLog.WriteLine("Error loading STL file", e.Error);
