@@ -111,24 +111,24 @@ namespace BuildConfigData
         /// </summary>
         public PrinterConfig.Extruder GetExtruderFromMaterial(MaterialProfile materialProfile)
         {
-            Extruder matExtrudee = Extruder.None;
+            Extruder extruder = Extruder.None;
             if (materialProfile != null &&
                 materialProfile.Name != "None")
             {
                 if (materialProfile.Name.CompareTo(Extruder1MaterialProfile.Name) == 0)
                 {
-                    matExtrudee = Extruder.E1;
+                    extruder = Extruder.E1;
                 }
                 else if (materialProfile.Name.CompareTo(Extruder2MaterialProfile.Name) == 0)
                 {
-                    matExtrudee = Extruder.E2;
+                    extruder = Extruder.E2;
                 }
                 else if (materialProfile.Name.CompareTo(Extruder3MaterialProfile.Name) == 0)
                 {
-                    matExtrudee = Extruder.E3;
+                    extruder = Extruder.E3;
                 }
             }
-            return matExtrudee;
+            return extruder;
         }
         public MaterialProfile GetMaterialFromExtruder(PrinterConfig.Extruder extruder)
         {
