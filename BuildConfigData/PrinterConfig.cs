@@ -62,24 +62,24 @@ namespace BuildConfigData
             {
                 // Maps the extruder setup to a row in table plane 0: 1 for a single E1, 2 for E1
                 // of two, and 3 for E2 of two. Any other combination stays on row 0.
-                Byte numExtruders = 0;
+                Byte marginRow = 0;
                 if (printerConfig.NumExtruders == 1 &&
                     (extruder == Extruder.E1))
                 {
-                    numExtruders = 1;
+                    marginRow = 1;
                 }
                 else if (printerConfig.NumExtruders == 2 &&
                     (extruder == Extruder.E1))
                 {
-                    numExtruders = 2;
+                    marginRow = 2;
                 }
                 else if (printerConfig.NumExtruders == 2 &&
                     (extruder == Extruder.E2))
                 {
-                    numExtruders = 3;
+                    marginRow = 3;
                 }
 
-                rVal = MarginValues[0, numExtruders, (int)margin];
+                rVal = MarginValues[0, marginRow, (int)margin];
             }
             return rVal;
         }
