@@ -1936,12 +1936,12 @@ namespace Axon
             try
             {
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
-                ScaleTransform3D rotation = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
+                ScaleTransform3D scale = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
 
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 // Each scale is appended, so repeated scales multiply. 150 percent twice gives
                 // 2.25.
-                transform3DGroup.Children.Add(rotation);
+                transform3DGroup.Children.Add(scale);
 
                 AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
@@ -1981,17 +1981,17 @@ namespace Axon
 
         private void TxtScalePC_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            bool x = true;
+            bool invalid = true;
             try
             {
                 float scalePC = float.Parse(TxtScalePC.Text);
                 // Only values strictly between 1 and 10000 percent are kept. Anything else, or
                 // text that does not parse, falls back to the last good value.
                 if (scalePC > 1 && scalePC < 10000)
-                    x = false;
+                    invalid = false;
             }
             catch { }
-            if (x == true)
+            if (invalid == true)
                 TxtScalePC.Text = previousScalePC;
             else
                 previousScalePC = TxtScalePC.Text;
@@ -2021,10 +2021,10 @@ namespace Axon
             try
             {
                 float rotateY = float.Parse(TxtRotateY.Text);
-                RotateTransform3D Mysquareseg4 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (double)rotateY));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (double)rotateY));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
-                transform3DGroup.Children.Add(Mysquareseg4);
+                transform3DGroup.Children.Add(rotation);
 
                 AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
@@ -2098,18 +2098,18 @@ namespace Axon
 
         private void ValidateRotationAmount(System.Windows.Controls.Ribbon.RibbonTextBox textBox, ref string previousValue)
         {
-            bool x = true;
+            bool invalid = true;
             try
             {
                 float rotate = float.Parse(textBox.Text);
                 // Angles must be strictly inside -360..360 degrees.
                 if (rotate > -360 && rotate < 360)
-                    x = false;
+                    invalid = false;
             }
             catch
             {
             }
-            if (x)
+            if (invalid)
                 textBox.Text = previousValue;   // Restore to the old value
             else
                 previousValue = textBox.Text;           // Save it
