@@ -1552,7 +1552,7 @@ namespace Axon
 
                 // Update the bed alignment, calc the size of the selected plane
                 centreToBedTranslateTransform3D.OffsetZ = 0;
-                double z = AlignObjectToBed(objectGeometryModel3D);
+                AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
 
                 // Stop ends the hit test after the object is handled, so faces further along the
@@ -1955,17 +1955,15 @@ namespace Axon
             Transform3DGroup modelTransform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
 
             Transform3DGroup tempTransform3DGroup = new Transform3DGroup();
-            foreach (Transform3D Transform3D in modelTransform3DGroup.Children)
+            foreach (Transform3D transform3D in modelTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 // Every ScaleTransform3D is removed, including the shared unit scale, which is
                 // then reset to 1 and added back.
                 if (transform3D.GetType() == typeof(ScaleTransform3D))
                     tempTransform3DGroup.Children.Add(transform3D);
             }
-            foreach (Transform3D Transform3D in tempTransform3DGroup.Children)
+            foreach (Transform3D transform3D in tempTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 modelTransform3DGroup.Children.Remove(transform3D);
             }
             //Reset the inch/mm transform matrix
@@ -2059,17 +2057,15 @@ namespace Axon
             Transform3DGroup modelTransform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
 
             Transform3DGroup tempTransform3DGroup = new Transform3DGroup();
-            foreach (Transform3D Transform3D in modelTransform3DGroup.Children)
+            foreach (Transform3D transform3D in modelTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 // Only RotateTransform3D children are removed. Translates and scales stay, so
                 // undoing rotation keeps position and size.
                 if (transform3D.GetType() == typeof(RotateTransform3D))
                     tempTransform3DGroup.Children.Add(transform3D);
             }
-            foreach (Transform3D Transform3D in tempTransform3DGroup.Children)
+            foreach (Transform3D transform3D in tempTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 modelTransform3DGroup.Children.Remove(transform3D);
             }
 
