@@ -177,7 +177,7 @@ namespace Axon
                             timeMinutes = double.Parse(Numbers[1]);
 
                         // account for speed multiplier
-                        timeMinutes = (int)(timeMinutes / (double)SelectedBuildStyleProfile.SpeedMultiplier[0]);
+                        timeMinutes = (int)(timeMinutes / SelectedBuildStyleProfile.SpeedMultiplier[0]);
 
                         // For 125 minutes this gives 2 hours and 5 minutes.
                         int hours = (int)(timeMinutes / 60d);

@@ -2002,7 +2002,7 @@ namespace Axon
                 float rotateX = float.Parse(TxtRotateX.Text);
                 // The X and Z rotations use the negative of the entered angle, while Y uses it as
                 // entered.
-                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -((double)rotateX)));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -rotateX));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Add(rotation);
@@ -2019,7 +2019,7 @@ namespace Axon
             try
             {
                 float rotateY = float.Parse(TxtRotateY.Text);
-                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (double)rotateY));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), rotateY));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Add(rotation);
@@ -2035,7 +2035,7 @@ namespace Axon
             try
             {
                 float rotateZ = float.Parse(TxtRotateZ.Text);
-                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -((double)rotateZ)));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -rotateZ));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Add(rotation);
