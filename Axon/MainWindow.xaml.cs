@@ -2287,7 +2287,7 @@ namespace Axon
                 else
                 {
                     // Multimaterial build
-                    MultiMaterailBuild();
+                    MultiMaterialBuild();
                 }
             }
 
@@ -2355,7 +2355,7 @@ namespace Axon
             }
         }
 
-        private void MultiMaterailBuild()
+        private void MultiMaterialBuild()
         {
             try
             {
@@ -2667,7 +2667,7 @@ namespace Axon
                 // An unattended multi-material build starts only after all three models have
                 // loaded.
                 if (automatedBuildFilePath != null)
-                    MultiMaterailBuild();
+                    MultiMaterialBuild();
             }
         }
 
