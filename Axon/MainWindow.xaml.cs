@@ -1186,7 +1186,7 @@ namespace Axon
 
             // The selected profile name is saved so the gallery binding selects it again on the
             // next start.
-            Axon.Properties.Settings.Default.SelectedBuildStyleProfileName = (string)GalProfile2.SelectedValue;
+            Axon.Properties.Settings.Default.SelectedBuildStyleProfileName = (string)GalProfile.SelectedValue;
             Axon.Properties.Settings.Default.Save();
 
             // Delete the exported build file on exit
@@ -2205,7 +2205,7 @@ namespace Axon
             dlgBuildSettings.Owner = this;
             dlgBuildSettings.MaterialProfiles = ProfileManager.LoadMaterialProfiles();
             dlgBuildSettings.BuildStyleProfiles = (List<BuildStyleProfile>)GalCatProfile.ItemsSource;
-            dlgBuildSettings.SelectedBuildStyleProfileName = (string)GalProfile2.SelectedValue;
+            dlgBuildSettings.SelectedBuildStyleProfileName = (string)GalProfile.SelectedValue;
             dlgBuildSettings.OKbuttonText = okButtonText;
             returnDlgValue = dlgBuildSettings.ShowDialog();
             if (returnDlgValue == true)
@@ -2214,7 +2214,7 @@ namespace Axon
                 selectedBuildStyleProfile.Save();
 
                 GalCatProfile.ItemsSource = dlgBuildSettings.BuildStyleProfiles;
-                GalProfile2.SelectedItem = selectedBuildStyleProfile;
+                GalProfile.SelectedItem = selectedBuildStyleProfile;
             }
             return returnDlgValue;
         }
