@@ -1065,7 +1065,7 @@ namespace Axon
             // Build settings
             float layerThickness = iniFile.IniReadFloat(BuildIniFileSection, "layer thickness", 0);
             // Check layer thickness
-            if (layerThickness != 0.125F && layerThickness != 0.25F && layerThickness != 0.5F)
+            if (layerThickness != LayerThicknessZ0125 && layerThickness != LayerThicknessZ025 && layerThickness != LayerThicknessZ05)
                 throw new ApplicationException("Layer thickness must be 0.125 or 0.25 or 0.5");
             selectedBuildStyleProfile.LayerThickness = layerThickness;
 
