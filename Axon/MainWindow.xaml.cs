@@ -1065,7 +1065,7 @@ namespace Axon
             // Build settings
             float layerThickness = iniFile.IniReadFloat(BuildIniFileSection, "layer thickness", 0);
             // Check layer thickness
-            if (layerThickness != 0.125F && layerThickness != 0.25F && layerThickness != 0.5F)
+            if (layerThickness != LayerThicknessZ0125 && layerThickness != LayerThicknessZ025 && layerThickness != LayerThicknessZ05)
                 throw new ApplicationException("Layer thickness must be 0.125 or 0.25 or 0.5");
             selectedBuildStyleProfile.LayerThickness = layerThickness;
 
@@ -1186,7 +1186,7 @@ namespace Axon
 
             // The selected profile name is saved so the gallery binding selects it again on the
             // next start.
-            Axon.Properties.Settings.Default.SelectedBuildStyleProfileName = (string)GalProfile2.SelectedValue;
+            Axon.Properties.Settings.Default.SelectedBuildStyleProfileName = (string)GalProfile.SelectedValue;
             Axon.Properties.Settings.Default.Save();
 
             // Delete the exported build file on exit
@@ -1552,7 +1552,7 @@ namespace Axon
 
                 // Update the bed alignment, calc the size of the selected plane
                 centreToBedTranslateTransform3D.OffsetZ = 0;
-                double z = AlignObjectToBed(objectGeometryModel3D);
+                AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
 
                 // Stop ends the hit test after the object is handled, so faces further along the
@@ -1936,12 +1936,12 @@ namespace Axon
             try
             {
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
-                ScaleTransform3D rotation = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
+                ScaleTransform3D scale = new ScaleTransform3D(scaleMultiplierX, scaleMultiplierY, scaleMultiplierZ);
 
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 // Each scale is appended, so repeated scales multiply. 150 percent twice gives
                 // 2.25.
-                transform3DGroup.Children.Add(rotation);
+                transform3DGroup.Children.Add(scale);
 
                 AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
@@ -1955,17 +1955,15 @@ namespace Axon
             Transform3DGroup modelTransform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
 
             Transform3DGroup tempTransform3DGroup = new Transform3DGroup();
-            foreach (Transform3D Transform3D in modelTransform3DGroup.Children)
+            foreach (Transform3D transform3D in modelTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 // Every ScaleTransform3D is removed, including the shared unit scale, which is
                 // then reset to 1 and added back.
                 if (transform3D.GetType() == typeof(ScaleTransform3D))
                     tempTransform3DGroup.Children.Add(transform3D);
             }
-            foreach (Transform3D Transform3D in tempTransform3DGroup.Children)
+            foreach (Transform3D transform3D in tempTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 modelTransform3DGroup.Children.Remove(transform3D);
             }
             //Reset the inch/mm transform matrix
@@ -1981,17 +1979,17 @@ namespace Axon
 
         private void TxtScalePC_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
         {
-            bool x = true;
+            bool invalid = true;
             try
             {
                 float scalePC = float.Parse(TxtScalePC.Text);
                 // Only values strictly between 1 and 10000 percent are kept. Anything else, or
                 // text that does not parse, falls back to the last good value.
                 if (scalePC > 1 && scalePC < 10000)
-                    x = false;
+                    invalid = false;
             }
             catch { }
-            if (x == true)
+            if (invalid == true)
                 TxtScalePC.Text = previousScalePC;
             else
                 previousScalePC = TxtScalePC.Text;
@@ -2004,7 +2002,7 @@ namespace Axon
                 float rotateX = float.Parse(TxtRotateX.Text);
                 // The X and Z rotations use the negative of the entered angle, while Y uses it as
                 // entered.
-                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -((double)rotateX)));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), -rotateX));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Add(rotation);
@@ -2021,10 +2019,10 @@ namespace Axon
             try
             {
                 float rotateY = float.Parse(TxtRotateY.Text);
-                RotateTransform3D Mysquareseg4 = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), (double)rotateY));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), rotateY));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
-                transform3DGroup.Children.Add(Mysquareseg4);
+                transform3DGroup.Children.Add(rotation);
 
                 AlignObjectToBed(objectGeometryModel3D);
                 CheckPrintMargins();
@@ -2037,7 +2035,7 @@ namespace Axon
             try
             {
                 float rotateZ = float.Parse(TxtRotateZ.Text);
-                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -((double)rotateZ)));
+                RotateTransform3D rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), -rotateZ));
                 Transform3DGroup transform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
                 transform3DGroup.Children.Remove(alignZToBedTranslateTransform3D);
                 transform3DGroup.Children.Add(rotation);
@@ -2059,17 +2057,15 @@ namespace Axon
             Transform3DGroup modelTransform3DGroup = objectGeometryModel3D.Transform as Transform3DGroup;
 
             Transform3DGroup tempTransform3DGroup = new Transform3DGroup();
-            foreach (Transform3D Transform3D in modelTransform3DGroup.Children)
+            foreach (Transform3D transform3D in modelTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 // Only RotateTransform3D children are removed. Translates and scales stay, so
                 // undoing rotation keeps position and size.
                 if (transform3D.GetType() == typeof(RotateTransform3D))
                     tempTransform3DGroup.Children.Add(transform3D);
             }
-            foreach (Transform3D Transform3D in tempTransform3DGroup.Children)
+            foreach (Transform3D transform3D in tempTransform3DGroup.Children)
             {
-                Transform3D transform3D = Transform3D;
                 modelTransform3DGroup.Children.Remove(transform3D);
             }
 
@@ -2098,18 +2094,18 @@ namespace Axon
 
         private void ValidateRotationAmount(System.Windows.Controls.Ribbon.RibbonTextBox textBox, ref string previousValue)
         {
-            bool x = true;
+            bool invalid = true;
             try
             {
                 float rotate = float.Parse(textBox.Text);
                 // Angles must be strictly inside -360..360 degrees.
                 if (rotate > -360 && rotate < 360)
-                    x = false;
+                    invalid = false;
             }
             catch
             {
             }
-            if (x)
+            if (invalid)
                 textBox.Text = previousValue;   // Restore to the old value
             else
                 previousValue = textBox.Text;           // Save it
@@ -2209,7 +2205,7 @@ namespace Axon
             dlgBuildSettings.Owner = this;
             dlgBuildSettings.MaterialProfiles = ProfileManager.LoadMaterialProfiles();
             dlgBuildSettings.BuildStyleProfiles = (List<BuildStyleProfile>)GalCatProfile.ItemsSource;
-            dlgBuildSettings.SelectedBuildStyleProfileName = (string)GalProfile2.SelectedValue;
+            dlgBuildSettings.SelectedBuildStyleProfileName = (string)GalProfile.SelectedValue;
             dlgBuildSettings.OKbuttonText = okButtonText;
             returnDlgValue = dlgBuildSettings.ShowDialog();
             if (returnDlgValue == true)
@@ -2218,7 +2214,7 @@ namespace Axon
                 selectedBuildStyleProfile.Save();
 
                 GalCatProfile.ItemsSource = dlgBuildSettings.BuildStyleProfiles;
-                GalProfile2.SelectedItem = selectedBuildStyleProfile;
+                GalProfile.SelectedItem = selectedBuildStyleProfile;
             }
             return returnDlgValue;
         }
@@ -2291,7 +2287,7 @@ namespace Axon
                 else
                 {
                     // Multimaterial build
-                    MultiMaterailBuild();
+                    MultiMaterialBuild();
                 }
             }
 
@@ -2359,7 +2355,7 @@ namespace Axon
             }
         }
 
-        private void MultiMaterailBuild()
+        private void MultiMaterialBuild()
         {
             try
             {
@@ -2671,7 +2667,7 @@ namespace Axon
                 // An unattended multi-material build starts only after all three models have
                 // loaded.
                 if (automatedBuildFilePath != null)
-                    MultiMaterailBuild();
+                    MultiMaterialBuild();
             }
         }
 
