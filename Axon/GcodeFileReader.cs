@@ -28,17 +28,17 @@ namespace Axon
         public static GcodeStatistics ReadGcodeFile(string filepath, AddG1PointDelegate addG1PointDelegate)
         {
             // Read our numbers with a decimal point, independent of the user's culture.
-            CultureInfo sendNumbersWithSixDecimalPlaces = new CultureInfo("en-GB", false);
+            CultureInfo enGbCultureInfo = new CultureInfo("en-GB", false);
 
             GcodeStatistics statsOut = new GcodeStatistics();
 
             byte activeExtruder = 0;
 
             // Tis section opens our Gcode file.                        
-            StreamReader streamForFileI_O = null;
+            StreamReader gcodeFileStreamReader = null;
             try
             {                        
-                streamForFileI_O = File.OpenText(filepath);
+                gcodeFileStreamReader = File.OpenText(filepath);
             }
             catch (Exception e)
             {
@@ -50,15 +50,15 @@ namespace Axon
             try
             {
 
-                while (!streamForFileI_O.EndOfStream)
+                while (!gcodeFileStreamReader.EndOfStream)
                 {
-                    string line = streamForFileI_O.ReadLine();
+                    string line = gcodeFileStreamReader.ReadLine();
                     Match match;
                     statsOut.ProcessLine(line);
 
                     match = Mn01MatchRegex.Match(line);
                     if (match.Success)
-                        activeExtruder = byte.Parse(match.Groups[1].Value, sendNumbersWithSixDecimalPlaces);
+                        activeExtruder = byte.Parse(match.Groups[1].Value, enGbCultureInfo);
                     else
                     {
                         match = M103MatchRegex.Match(line);
@@ -69,11 +69,11 @@ namespace Axon
                         {
                             match = G1MatchRegex.Match(line);
                             if (match.Success)
-                                addG1PointDelegate((double.Parse(match.Groups[1].Value, sendNumbersWithSixDecimalPlaces)),
-                                    (double.Parse(match.Groups[2].Value, sendNumbersWithSixDecimalPlaces)),
-                                    (double.Parse(match.Groups[3].Value, sendNumbersWithSixDecimalPlaces)),
+                                addG1PointDelegate((double.Parse(match.Groups[1].Value, enGbCultureInfo)),
+                                    (double.Parse(match.Groups[2].Value, enGbCultureInfo)),
+                                    (double.Parse(match.Groups[3].Value, enGbCultureInfo)),
                                     activeExtruder,
-                                    (byte) (100*streamForFileI_O.BaseStream.Position/streamForFileI_O.BaseStream.Length)
+                                    (byte) (100*gcodeFileStreamReader.BaseStream.Position/gcodeFileStreamReader.BaseStream.Length)
                                 );
                         }
                     }
@@ -88,8 +88,8 @@ namespace Axon
             }
             finally
             {
-                if (streamForFileI_O != null)
-                    streamForFileI_O.Close();
+                if (gcodeFileStreamReader != null)
+                    gcodeFileStreamReader.Close();
             }
             return statsOut;
         }
