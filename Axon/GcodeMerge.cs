@@ -29,7 +29,7 @@ namespace Axon
         internal GcodeStatistics MergeGcodeFiles(PrinterConfig printerConfig, BuildStyleProfile buildStyleProfile, string raftSupportFile, string material1File, string material2File, string mergeFile)
         {
             // We write our numbers with a decimal point, independent of the user's culture.
-            CultureInfo sendNumbersOutWithSixDecimalPlaces = new CultureInfo("en-GB", false);  
+            CultureInfo enGbCultureInfo = new CultureInfo("en-GB", false);  
 
             GcodeStatistics printstats = new GcodeStatistics();
             printstats.SetMaterialParameters(printerConfig);
@@ -57,7 +57,7 @@ namespace Axon
                 // The flowrate command is flowrate × speed multiplier × 10, written with one
                 // decimal. For example, 2.5 × 1.2 × 10 gives "M108 S30.0". Support uses the
                 // multiplier at index 0.
-                startingRaftSupportMaterialGcode.Add("M108 S" + (buildStyleProfile.SupportMaterialLayerThicknessProfile.Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+                startingRaftSupportMaterialGcode.Add("M108 S" + (buildStyleProfile.SupportMaterialLayerThicknessProfile.Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
                 StartSupport = string.Join("\r\n", startingRaftSupportMaterialGcode);
 
                 List<string> endingRaftSupportMaterialGcode = ProfileManager.GenerateMacroEndMaterial(printerConfig, buildStyleProfile.SupportMaterialProfile);
@@ -72,21 +72,21 @@ namespace Axon
 
             // The first-layer variant differs from the normal start macro only in the true flag
             // passed to GenerateMacroStartPartMaterial.
-            startingMaterialAfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialAfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialAfirstLayer = string.Join("\r\n", startingMaterialAfirstLayerGcodeToSend);
 
             List<string> startingMaterialAgcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 0, false);
-            startingMaterialAgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialAgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialA = string.Join("\r\n", startingMaterialAgcodeToSend);
 
             //STARTING MATERIAL B    ****************************
             List<string> startingMaterialBfirstLayerGcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 1, true);  // Generate gcode for first layer
 
-            startingMaterialBfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialBfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialBfirstLayer = string.Join("\r\n", startingMaterialBfirstLayerGcodeToSend);
 
             List<string> startingMaterialBgcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 1, false);
-            startingMaterialBgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialBgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialB = string.Join("\r\n", startingMaterialBgcodeToSend);
 
  
