@@ -173,7 +173,7 @@ namespace Axon
                 }
 
                 // We look at whether we're at the raft interface height.
-                if(zValueToWatch == 1.0d)
+                if(zValueToWatch == RaftInterfaceLayerZ)
                 {
                     firstLayer = true;
                 }
@@ -214,7 +214,7 @@ namespace Axon
                 }
 
                 // Toggle our flag for second layer.
-                if (zValueToWatch == 1.0d)
+                if (zValueToWatch == RaftInterfaceLayerZ)
                 {
                     firstLayer = true;
                 }
