@@ -355,7 +355,7 @@ namespace Axon
 
             // After the raft, only lines between the support layer tags are kept. They are keyed
             // by their Z height above the raft interface.
-            float trackSubsequentRaftLayers = 0f;  // Track information in subsequent layers, sometimes NON-RAFT EMBEDDED INTO RAFT LAYER.
+            float layerZ = 0f;  // Track information in subsequent layers, sometimes NON-RAFT EMBEDDED INTO RAFT LAYER.
             while (rsfLine != null)
             {
                 if (rsfLine.StartsWith("(</supportLayer>")) lastRaftSupportExtruder = LastRaftSupportExtruder.Part;
@@ -373,9 +373,9 @@ namespace Axon
                             {
                                 // A new builder is started only when Z changes. If Z returns to an
                                 // earlier height, that height's previous content is replaced.
-                                if (zCheck != trackSubsequentRaftLayers)
+                                if (zCheck != layerZ)
                                 {
-                                    trackSubsequentRaftLayers = zCheck;
+                                    layerZ = zCheck;
                                     raftSupportLayers[zCheck] = new StringBuilder();
                                 }
                                 raftSupportLayers[zCheck].AppendLine(rsfLine);
@@ -386,7 +386,7 @@ namespace Axon
                     {
                         // Motor commands are attached to the current layer. They are dropped until
                         // the first layer above the raft has been seen.
-                        if (trackSubsequentRaftLayers > 0f) raftSupportLayers[trackSubsequentRaftLayers].AppendLine(rsfLine);
+                        if (layerZ > 0f) raftSupportLayers[layerZ].AppendLine(rsfLine);
                     }
                 }
                 rsfLine = readStreamForFileI_O.ReadLine();
@@ -398,7 +398,7 @@ namespace Axon
         private void ReadMaterialFile(string materialFile, Dictionary<float, StringBuilder> materialLayers)
         {
             Match match;
-            float keepZValueFlowing = 0f;
+            float layerZ = 0f;
             StreamReader readStreamForFileI_O = new StreamReader(materialFile);
             string mfLine = readStreamForFileI_O.ReadLine();
             
@@ -417,9 +417,9 @@ namespace Axon
                         {
                             // Same rule as for the support layers: returning to an earlier Z
                             // replaces the builder stored for that height.
-                            if (currentZvalue != keepZValueFlowing)
+                            if (currentZvalue != layerZ)
                             {
-                                keepZValueFlowing = currentZvalue;
+                                layerZ = currentZvalue;
                                 materialLayers[currentZvalue] = new StringBuilder();
                             }
                             materialLayers[currentZvalue].AppendLine(mfLine);
@@ -428,16 +428,16 @@ namespace Axon
                 }
                 else if (mfLine.StartsWith("M101") || mfLine.StartsWith("M201") || mfLine.StartsWith("M301") || mfLine.StartsWith("M103"))  // Motors.
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
                 else if (mfLine.StartsWith("M108"))  // Actual flowrate value.
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
 
                 else if (mfLine.StartsWith("M551") || mfLine.StartsWith("M552") || mfLine.StartsWith("M553"))
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
 
                 mfLine = readStreamForFileI_O.ReadLine();
