@@ -305,23 +305,23 @@ namespace Axon
         /// duplicate test ignores case, so "abs RED" clashes with "ABS red.axm", matching how
         /// Windows treats file names. The parameter is used for material names too.
         /// </summary>
-        private static ProfileNameValidationStatus ValidateNewProfileName(string newBuildStyleProfileName, string[] existingProfilePaths)
+        private static ProfileNameValidationStatus ValidateNewProfileName(string newProfileName, string[] existingProfilePaths)
         {
             ProfileNameValidationStatus validationStatus = ProfileNameValidationStatus.Valid;
 
             // Lowercasing happens before the character check. That is harmless, because the
             // forbidden characters have no case.
-            newBuildStyleProfileName = newBuildStyleProfileName.ToLower();
-            if (newBuildStyleProfileName.Length == 0)
+            newProfileName = newProfileName.ToLower();
+            if (newProfileName.Length == 0)
                 validationStatus = ProfileNameValidationStatus.Invalid;
-            else if (newBuildStyleProfileName.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
+            else if (newProfileName.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
                 validationStatus = ProfileNameValidationStatus.IllegalCharacter;
             else
             {
                 foreach (string profilePath in existingProfilePaths)
                 {
                     string existingProfileName = Path.GetFileNameWithoutExtension(profilePath);
-                    if (existingProfileName.ToLower().CompareTo(newBuildStyleProfileName) == 0)
+                    if (existingProfileName.ToLower().CompareTo(newProfileName) == 0)
                     {
                         validationStatus = ProfileNameValidationStatus.AlreadyExists;
                         break;
