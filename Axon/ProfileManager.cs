@@ -755,15 +755,15 @@ namespace Axon
         /// </summary>
         internal static string GetMaterialNameFromExtruder(PrinterConfig printerConfig, Extruder extruder)
         {
-            string materialProfile = null;
+            string materialName = null;
             if (extruder == Extruder.E1)
-                materialProfile = printerConfig.Extruder1MaterialProfile.Name;
+                materialName = printerConfig.Extruder1MaterialProfile.Name;
             else if (extruder == Extruder.E2)
-                materialProfile = printerConfig.Extruder2MaterialProfile.Name;
+                materialName = printerConfig.Extruder2MaterialProfile.Name;
             else if (extruder == Extruder.E3)
-                materialProfile = printerConfig.Extruder3MaterialProfile.Name;
+                materialName = printerConfig.Extruder3MaterialProfile.Name;
 
-            return materialProfile;
+            return materialName;
         }
 
         internal enum BuildComponent
