@@ -504,8 +504,6 @@ namespace Axon
         {
             string[] profileCsvContents;
 
-            System.Globalization.CultureInfo cultureInfo = new System.Globalization.CultureInfo("en-GB", false);
-
             // Carve CSV - need to modify Layer Height (mm), Edge Width over Height (ratio)
             profileCsvContents = File.ReadAllLines(Path.Combine(skeinforgeProfileDirectory, SkeinforgeCarveCsv));
             StreamWriter sw = new StreamWriter(Path.Combine(skeinforgeProfileDirectory, SkeinforgeCarveCsv), false);
