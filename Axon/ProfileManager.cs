@@ -659,7 +659,7 @@ namespace Axon
                     sw.WriteLine("Extra Shells on Sparse Layer (layers):\t" + (buildStyleProfile.NumExtraSkins[partMaterialIdx].ToString(cultureInfo)));
                 // Others
                 else if (line.StartsWith("Infill Solidity (ratio):"))
-                    sw.WriteLine("Infill Solidity (ratio):\t" + ((double)(buildStyleProfile.FillDensity[partMaterialIdx] / 100.0)).ToString(cultureInfo));
+                    sw.WriteLine("Infill Solidity (ratio):\t" + (buildStyleProfile.FillDensity[partMaterialIdx] / 100.0).ToString(cultureInfo));
                 else if (line.StartsWith("Grid Circular"))
                 {
                     // The four pattern lines each get True only for their own FillPattern value,
