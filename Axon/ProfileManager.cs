@@ -942,7 +942,7 @@ namespace Axon
         {
             BuildStyleProfile defaultProfile = new BuildStyleProfile();
             defaultProfile.Name = ProfileManager.DefaultBuildStyleProfileName;
-            defaultProfile.LayerThickness = 0.25f;
+            defaultProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             defaultProfile.RaftMaterialProfileName = "ABS white";
             defaultProfile.SupportMaterialProfileName = "ABS white";
             defaultProfile.PartMaterialProfileName[0] = "ABS white";
@@ -975,15 +975,15 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
 
             return materialProfile;
@@ -1005,7 +1005,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 3.0f;
             materialLayerThicknessProfile.SupportFlowrate = 8.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1021,7 +1021,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 2.0f;
             materialLayerThicknessProfile.SupportFlowrate = 20.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1037,7 +1037,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 1.0f;
             materialLayerThicknessProfile.SupportFlowrate = 40.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1071,7 +1071,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 4.0f;
             materialLayerThicknessProfile.SupportFlowrate = 7.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
@@ -1087,7 +1087,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 1.5f;
             materialLayerThicknessProfile.SupportFlowrate = 20.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
@@ -1103,7 +1103,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 0.75f;
             materialLayerThicknessProfile.SupportFlowrate = 45.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
