@@ -250,24 +250,21 @@ namespace Axon
 
                         foreach (String MacroLine in MacroEndSupportMaterial)
                         {
-                            String newLine = MacroLine;
-                            supportRingNode.List.AddBefore(supportRingNode, newLine);
+                            supportRingNode.List.AddBefore(supportRingNode, MacroLine);
                         }
 
                         if (firstLayer == false)
                         {
                             foreach (String MacroLine in MacroStartPartMaterial)
                             {
-                                String newLine = MacroLine;
-                                supportRingNode.List.AddBefore(supportRingNode, newLine);
+                                supportRingNode.List.AddBefore(supportRingNode, MacroLine);
                             }
                         }
                         else
                         {
                             foreach (String MacroLine in MacroStartPartMaterialFirstLayer)
                             {
-                                String newLine = MacroLine;
-                                supportRingNode.List.AddBefore(supportRingNode, newLine);
+                                supportRingNode.List.AddBefore(supportRingNode, MacroLine);
                             }
                         }
                     }
@@ -306,14 +303,12 @@ namespace Axon
                     {
                         foreach (String MacroLine in MacroEndPartMaterial)
                         {
-                            String newLine = MacroLine;
-                            layerEndNode.List.AddBefore(layerEndNode, newLine);
+                            layerEndNode.List.AddBefore(layerEndNode, MacroLine);
                         }
 
                         foreach (String MacroLine in MacroStartSupportMaterial)
                         {
-                            String newLine = MacroLine;
-                            layerEndNode.List.AddBefore(layerEndNode, newLine);
+                            layerEndNode.List.AddBefore(layerEndNode, MacroLine);
                         }
                     }
                 }
@@ -339,25 +334,22 @@ namespace Axon
                 {
                     foreach (String MacroLine in MacroEndRaftMaterial)
                     {
-                        String newLine = MacroLine;
                         // Each AddAfter moves layerStartNode forward, so the macro lines keep
                         // their order straight after the layer tag.
-                        layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                        layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                     }
                     if (firstLayer == false)
                     {
                         foreach (String MacroLine in MacroStartSupportMaterial)
                         {
-                            String newLine = MacroLine;
-                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                         }
                     }
                     else
                     {
                         foreach (String MacroLine in MacroStartSupportMaterialFirstLayer)
                         {
-                            String newLine = MacroLine;
-                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                         }
                     }
                 }
@@ -380,23 +372,20 @@ namespace Axon
                 {
                     foreach (String MacroLine in MacroEndRaftMaterial)
                     {
-                        String newLine = MacroLine;
-                        layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                        layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                     }
                     if (firstLayer == false)
                     {
                         foreach (String MacroLine in MacroStartPartMaterial)
                         {
-                            String newLine = MacroLine;
-                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                         }
                     }
                     else
                     {
                         foreach (String MacroLine in MacroStartPartMaterialFirstLayer)
                         {
-                            String newLine = MacroLine;
-                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                            layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                         }
                     }
                 }
@@ -416,8 +405,7 @@ namespace Axon
             { // first layer with no raft
                 foreach (String MacroLine in MacroStartSupportMaterialFirstLayer)
                 {
-                    String newLine = MacroLine;
-                    layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                    layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                 }
             }
             else if (fromBuildComponent == ProfileManager.BuildComponent.Undefined && toBuildComponent == ProfileManager.BuildComponent.Part)
@@ -425,8 +413,7 @@ namespace Axon
 
                 foreach (String MacroLine in MacroStartPartMaterialFirstLayer)
                 {
-                    String newLine = MacroLine;
-                    layerStartNode = layerStartNode.List.AddAfter(layerStartNode, newLine);
+                    layerStartNode = layerStartNode.List.AddAfter(layerStartNode, MacroLine);
                 }
                 if (buildStyleProfile.PartMaterialLayerThicknessProfile(partMaterialIdx).Temperature !=  ProfileManager.FirstLayerTemperature(buildStyleProfile, partMaterialIdx, ProfileManager.BuildComponent.Part))
                 {
