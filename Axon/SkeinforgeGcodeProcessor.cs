@@ -714,10 +714,10 @@ namespace Axon
         private void PreProcessGcode(BuildStyleProfile buildStyleProfile, int partMaterialIdx, LinkedListNode<string> startNode)
         {
             LinkedListNode<String> nodeCursor = startNode;
-            bool raft = false;
+            bool afterRaft = false;
             while (nodeCursor != null)
             {
-                if (raft == true && nodeCursor.Value.StartsWith("G1"))
+                if (afterRaft == true && nodeCursor.Value.StartsWith("G1"))
                 {
                     // Assumes F is the last field on the line. For example, "G1 X1 F1200" with a
                     // multiplier of 1.5 becomes "G1 X1 F1800.0". A G1 with no F throws.
@@ -728,7 +728,7 @@ namespace Axon
                    nodeCursor.Value = value + (speed * buildStyleProfile.SpeedMultiplier[partMaterialIdx]).ToString("F1", cultureInfo); // Infill speed multiplier
 
                 }
-                else if (raft == true && nodeCursor.Value.StartsWith("M108"))
+                else if (afterRaft == true && nodeCursor.Value.StartsWith("M108"))
                 {
                     // Assumes the line has the form "M108 S<value>", where the number starts at
                     // index 6.
@@ -740,7 +740,7 @@ namespace Axon
                     nodeCursor.Value = "~" + nodeCursor.Value;
                 }
                 else if (nodeCursor.Value.StartsWith("(<raftLayerEnd>"))
-                    raft = true;
+                    afterRaft = true;
                      
                 nodeCursor = nodeCursor.Next;
             }
