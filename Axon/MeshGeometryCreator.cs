@@ -20,21 +20,21 @@ namespace Axon
         {
             // The third coordinate runs from this constant 0 up to the Zmax margin. The walls
             // always start at zero, whatever the printer's margins.
-            const float Right = 0;
+            const float ZminPos = 0;
             // The margins are read with Extruder.None, so the box does not depend on the chosen
             // print head.
-            float Top = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Zmax);
-            float Left = PrinterConfig.Margin(printerConfig,Extruder.None,PrinterConfig.Margins.Xmin);
-            float Front = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Xmax);
-            float Back = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Ymin);
-            float Bottom = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Ymax);
+            float ZmaxPos = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Zmax);
+            float XminPos = PrinterConfig.Margin(printerConfig,Extruder.None,PrinterConfig.Margins.Xmin);
+            float XmaxPos = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Xmax);
+            float YminPos = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Ymin);
+            float YmaxPos = PrinterConfig.Margin(printerConfig, Extruder.None, PrinterConfig.Margins.Ymax);
 
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Right));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZminPos));
             // Each index is taken from TriangleIndices.Count, which points at the matching new
             // position only while Positions.Count equals TriangleIndices.Count. Any mesh passed in
             // must keep the two lists the same length, or every later triangle points at the wrong
@@ -46,12 +46,12 @@ namespace Axon
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
 
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Right));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZminPos));
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
@@ -59,12 +59,12 @@ namespace Axon
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
 
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Right));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZminPos));
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
@@ -72,12 +72,12 @@ namespace Axon
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
 
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Right));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Right));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZminPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZminPos));
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
@@ -86,13 +86,13 @@ namespace Axon
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
 
             // The top face lies in the plane at the Zmax height. Its two triangles share the
-            // (Left, Back) and (Front, Bottom) corners, which are added twice.
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Back, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Front, Bottom, Top));
-            boundBoxMesh.Positions.Add(new Point3D(Left, Bottom, Top));
+            // (Xmin, Ymin) and (Xmax, Ymax) corners, which are added twice.
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YminPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XmaxPos, YmaxPos, ZmaxPos));
+            boundBoxMesh.Positions.Add(new Point3D(XminPos, YmaxPos, ZmaxPos));
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
             boundBoxMesh.TriangleIndices.Add(boundBoxMesh.TriangleIndices.Count);
