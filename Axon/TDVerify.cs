@@ -52,7 +52,7 @@ namespace Axon
     {
       // Runs on the thread that started the worker, so the callback can touch the UI when begun
       // from it. The result file is read whether or not DoWork threw.
-      TDVerifyResult tdVerifyResult = ReadTDVeriryResult(tdVerifyResultFilePath);
+      TDVerifyResult tdVerifyResult = ReadTDVerifyResult(tdVerifyResultFilePath);
 
       if (tdVerifyCompletedEventHandler != null)
         tdVerifyCompletedEventHandler(tdVerifyResult);
@@ -65,7 +65,7 @@ namespace Axon
     /// Scans from the last line backwards so the final verdict in the file wins. A missing file, a
     /// read failure or no matching line all give Undefined.
     /// </summary>
-    private TDVerifyResult ReadTDVeriryResult(string tdVerifyResultFilePath)
+    private TDVerifyResult ReadTDVerifyResult(string tdVerifyResultFilePath)
     {
       TDVerifyResult tdVerifyResult = TDVerifyResult.Undefined;
       if (File.Exists(tdVerifyResultFilePath))
