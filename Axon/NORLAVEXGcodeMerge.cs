@@ -400,13 +400,13 @@ namespace Axon
 			LastRaftSupportExtruder lastRaftSupportExtruder = LastRaftSupportExtruder.Undefined;
 			// This holds the most recent Z parsed from any G1 line. At the end of the raft it
 			// becomes the raft's last Z.
-			float lastXY = 0;
+			float lastZ = 0;
 			float lastRaftSupportLayerZ = 0;
 			while (line != null)
 			{
 				match = G1MatchRegex.Match(line);
 				if (match.Success)
-					lastXY = (float)Math.Round(float.Parse(match.Groups[1].Value, cultureInfo), 3);
+					lastZ = (float)Math.Round(float.Parse(match.Groups[1].Value, cultureInfo), 3);
 				// Only lines ending in exactly "F4200.0" are changed, so that line becomes
 				// "...F30000.0".
 				if (line.StartsWith("G1") && line.EndsWith("F4200.0"))
@@ -422,7 +422,7 @@ namespace Axon
 				if (line.StartsWith("#End component: 1"))
 				{
 					// End of raft. All raft layers are kept in a single block.
-					lastRaftSupportLayerZ = lastXY;
+					lastRaftSupportLayerZ = lastZ;
 					// Reading stops here, so the support loop below continues from the line after
 					// the marker.
 					break;
