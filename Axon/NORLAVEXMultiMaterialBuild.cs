@@ -233,10 +233,10 @@ namespace Axon
             // Merge Gcode files
             if (multiMaterialBuildProgressEventHandler != null)
                 multiMaterialBuildProgressEventHandler("^Step final: Merging Gcode files", 0);
-            NORLAVEXGcodeMerge norlavexGocdeMerge = new NORLAVEXGcodeMerge();
+            NORLAVEXGcodeMerge norlavexGcodeMerge = new NORLAVEXGcodeMerge();
             // The merged file sits beside the matrix STL, e.g. "part.stl" becomes "part_mrg.bfbe".
             mergedFilePath = materialStlFilePath[0].Remove(materialStlFilePath[0].Length - 4) + "_mrg.bfbe";
-            gcodeStatistics = norlavexGocdeMerge.MergeGcodeFiles(printerConfig, buildStyleProfile, gcodeFilePath, mergedFilePath);
+            gcodeStatistics = norlavexGcodeMerge.MergeGcodeFiles(printerConfig, buildStyleProfile, gcodeFilePath, mergedFilePath);
 
             // Remove intermediate stl & bfbe files
             try
