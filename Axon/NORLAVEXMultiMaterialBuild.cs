@@ -270,7 +270,7 @@ namespace Axon
 
             StreamReader gcodeFileStreamReader = GcodeFile.OpenEncrypted(bfbFilePath);  // Filename to open for reading
             MemoryStream gcodeMemoryStream = new MemoryStream();  // Stream for writing to
-            StreamWriter gcodeStreamWriter = new StreamWriter((Stream)gcodeMemoryStream);
+            StreamWriter gcodeStreamWriter = new StreamWriter(gcodeMemoryStream);
 
             // Skip everything before #End component: 1
             Regex g1Match = new Regex(@"^G1\sX.*\sY.*\sZ(.*?)\s");
