@@ -90,7 +90,7 @@ namespace Axon
 
 					// The Python installer is started but not awaited, so Commit can return while
 					// it is still running.
-					Process p = Process.Start(target);
+					Process.Start(target);
 				}
 			}
 			catch (Exception ex)

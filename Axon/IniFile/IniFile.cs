@@ -41,7 +41,7 @@ namespace IniFile
       StringBuilder temp = new StringBuilder(255);
       // A missing key or section returns the empty default, so callers cannot tell it apart from
       // an empty value.
-      int i = GetPrivateProfileString(section, key, "", temp, 255, path);
+      GetPrivateProfileString(section, key, "", temp, 255, path);
       return temp.ToString();
     }
 
