@@ -289,7 +289,7 @@ namespace Axon
         }
 
         /// <summary>
-        /// Shared by both name validators and by ValidateNewMaterialLayerThicknes.
+        /// Shared by both name validators and by ValidateNewMaterialLayerThickness.
         /// </summary>
         internal enum ProfileNameValidationStatus
         {
@@ -346,16 +346,16 @@ namespace Axon
         /// Uses the current culture's float parsing, unlike the en-GB culture the output uses. Any
         /// parseable value is accepted, including zero and negative numbers.
         /// </summary>
-        internal static ProfileNameValidationStatus ValidateNewMaterialLayerThicknes(string newMaterialLayerThicknes)
+        internal static ProfileNameValidationStatus ValidateNewMaterialLayerThickness(string newMaterialLayerThickness)
         {
             ProfileNameValidationStatus validationStatus = ProfileNameValidationStatus.Valid;
 
-            if (newMaterialLayerThicknes.Length == 0)
+            if (newMaterialLayerThickness.Length == 0)
                 validationStatus = ProfileNameValidationStatus.Invalid;
             else
             {
                 float newValue;
-                if (!float.TryParse(newMaterialLayerThicknes, out newValue))
+                if (!float.TryParse(newMaterialLayerThickness, out newValue))
                     validationStatus = ProfileNameValidationStatus.Invalid;
                 else
                 {

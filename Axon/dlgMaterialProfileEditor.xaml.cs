@@ -128,7 +128,7 @@ namespace Axon
 
     private void BtnLayerThicknessAdd_Click(object sender, RoutedEventArgs e)
     {
-      DlgNewProfile dlg = new DlgNewProfile(new DlgNewProfile.VerifyProfileNameEventHandler(ProfileManager.ValidateNewMaterialLayerThicknes));
+      DlgNewProfile dlg = new DlgNewProfile(new DlgNewProfile.VerifyProfileNameEventHandler(ProfileManager.ValidateNewMaterialLayerThickness));
       dlg.Owner = this;
 
       if (dlg.ShowDialog() == true)
