@@ -334,8 +334,8 @@ namespace Axon
 
             Match match;
             LastRaftSupportExtruder lastRaftSupportExtruder = LastRaftSupportExtruder.Undefined;
-            StreamReader readStreamForFileI_O = new StreamReader(raftSupportFile);
-            string rsfLine = readStreamForFileI_O.ReadLine();
+            StreamReader gcodeFileStreamReader = new StreamReader(raftSupportFile);
+            string rsfLine = gcodeFileStreamReader.ReadLine();
 
             while (rsfLine != null)
             {
@@ -350,7 +350,7 @@ namespace Axon
                     break;
                 }
 
-                rsfLine = readStreamForFileI_O.ReadLine();
+                rsfLine = gcodeFileStreamReader.ReadLine();
             }
 
             // After the raft, only lines between the support layer tags are kept. They are keyed
@@ -389,18 +389,18 @@ namespace Axon
                         if (layerZ > 0f) raftSupportLayers[layerZ].AppendLine(rsfLine);
                     }
                 }
-                rsfLine = readStreamForFileI_O.ReadLine();
+                rsfLine = gcodeFileStreamReader.ReadLine();
             }
 
-            readStreamForFileI_O.Close();
+            gcodeFileStreamReader.Close();
         }
 
         private void ReadMaterialFile(string materialFile, Dictionary<float, StringBuilder> materialLayers)
         {
             Match match;
             float layerZ = 0f;
-            StreamReader readStreamForFileI_O = new StreamReader(materialFile);
-            string mfLine = readStreamForFileI_O.ReadLine();
+            StreamReader gcodeFileStreamReader = new StreamReader(materialFile);
+            string mfLine = gcodeFileStreamReader.ReadLine();
             
             while (mfLine != null)
             {
@@ -440,10 +440,10 @@ namespace Axon
                     if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
 
-                mfLine = readStreamForFileI_O.ReadLine();
+                mfLine = gcodeFileStreamReader.ReadLine();
             }
 
-            readStreamForFileI_O.Close();
+            gcodeFileStreamReader.Close();
         }
 
         /// <summary>
