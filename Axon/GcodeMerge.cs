@@ -29,7 +29,7 @@ namespace Axon
         internal GcodeStatistics MergeGcodeFiles(PrinterConfig printerConfig, BuildStyleProfile buildStyleProfile, string raftSupportFile, string material1File, string material2File, string mergeFile)
         {
             // We write our numbers with a decimal point, independent of the user's culture.
-            CultureInfo sendNumbersOutWithSixDecimalPlaces = new CultureInfo("en-GB", false);  
+            CultureInfo enGbCultureInfo = new CultureInfo("en-GB", false);  
 
             GcodeStatistics printstats = new GcodeStatistics();
             printstats.SetMaterialParameters(printerConfig);
@@ -57,7 +57,7 @@ namespace Axon
                 // The flowrate command is flowrate × speed multiplier × 10, written with one
                 // decimal. For example, 2.5 × 1.2 × 10 gives "M108 S30.0". Support uses the
                 // multiplier at index 0.
-                startingRaftSupportMaterialGcode.Add("M108 S" + (buildStyleProfile.SupportMaterialLayerThicknessProfile.Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+                startingRaftSupportMaterialGcode.Add("M108 S" + (buildStyleProfile.SupportMaterialLayerThicknessProfile.Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
                 StartSupport = string.Join("\r\n", startingRaftSupportMaterialGcode);
 
                 List<string> endingRaftSupportMaterialGcode = ProfileManager.GenerateMacroEndMaterial(printerConfig, buildStyleProfile.SupportMaterialProfile);
@@ -72,21 +72,21 @@ namespace Axon
 
             // The first-layer variant differs from the normal start macro only in the true flag
             // passed to GenerateMacroStartPartMaterial.
-            startingMaterialAfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialAfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialAfirstLayer = string.Join("\r\n", startingMaterialAfirstLayerGcodeToSend);
 
             List<string> startingMaterialAgcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 0, false);
-            startingMaterialAgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialAgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(0).Flowrate * buildStyleProfile.SpeedMultiplier[0] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialA = string.Join("\r\n", startingMaterialAgcodeToSend);
 
             //STARTING MATERIAL B    ****************************
             List<string> startingMaterialBfirstLayerGcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 1, true);  // Generate gcode for first layer
 
-            startingMaterialBfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialBfirstLayerGcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialBfirstLayer = string.Join("\r\n", startingMaterialBfirstLayerGcodeToSend);
 
             List<string> startingMaterialBgcodeToSend = ProfileManager.GenerateMacroStartPartMaterial(printerConfig, buildStyleProfile, 1, false);
-            startingMaterialBgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", sendNumbersOutWithSixDecimalPlaces));
+            startingMaterialBgcodeToSend.Add("M108 S" + (buildStyleProfile.PartMaterialLayerThicknessProfile(1).Flowrate * buildStyleProfile.SpeedMultiplier[1] * 10.0f).ToString("F1", enGbCultureInfo));
             StartMaterialB = string.Join("\r\n", startingMaterialBgcodeToSend);
 
  
@@ -173,7 +173,7 @@ namespace Axon
                 }
 
                 // We look at whether we're at the raft interface height.
-                if(zValueToWatch == 1.0d)
+                if(zValueToWatch == RaftInterfaceLayerZ)
                 {
                     firstLayer = true;
                 }
@@ -214,7 +214,7 @@ namespace Axon
                 }
 
                 // Toggle our flag for second layer.
-                if (zValueToWatch == 1.0d)
+                if (zValueToWatch == RaftInterfaceLayerZ)
                 {
                     firstLayer = true;
                 }
@@ -334,8 +334,8 @@ namespace Axon
 
             Match match;
             LastRaftSupportExtruder lastRaftSupportExtruder = LastRaftSupportExtruder.Undefined;
-            StreamReader readStreamForFileI_O = new StreamReader(raftSupportFile);
-            string rsfLine = readStreamForFileI_O.ReadLine();
+            StreamReader gcodeFileStreamReader = new StreamReader(raftSupportFile);
+            string rsfLine = gcodeFileStreamReader.ReadLine();
 
             while (rsfLine != null)
             {
@@ -350,12 +350,12 @@ namespace Axon
                     break;
                 }
 
-                rsfLine = readStreamForFileI_O.ReadLine();
+                rsfLine = gcodeFileStreamReader.ReadLine();
             }
 
             // After the raft, only lines between the support layer tags are kept. They are keyed
             // by their Z height above the raft interface.
-            float trackSubsequentRaftLayers = 0f;  // Track information in subsequent layers, sometimes NON-RAFT EMBEDDED INTO RAFT LAYER.
+            float layerZ = 0f;  // Track information in subsequent layers, sometimes NON-RAFT EMBEDDED INTO RAFT LAYER.
             while (rsfLine != null)
             {
                 if (rsfLine.StartsWith("(</supportLayer>")) lastRaftSupportExtruder = LastRaftSupportExtruder.Part;
@@ -373,9 +373,9 @@ namespace Axon
                             {
                                 // A new builder is started only when Z changes. If Z returns to an
                                 // earlier height, that height's previous content is replaced.
-                                if (zCheck != trackSubsequentRaftLayers)
+                                if (zCheck != layerZ)
                                 {
-                                    trackSubsequentRaftLayers = zCheck;
+                                    layerZ = zCheck;
                                     raftSupportLayers[zCheck] = new StringBuilder();
                                 }
                                 raftSupportLayers[zCheck].AppendLine(rsfLine);
@@ -386,21 +386,21 @@ namespace Axon
                     {
                         // Motor commands are attached to the current layer. They are dropped until
                         // the first layer above the raft has been seen.
-                        if (trackSubsequentRaftLayers > 0f) raftSupportLayers[trackSubsequentRaftLayers].AppendLine(rsfLine);
+                        if (layerZ > 0f) raftSupportLayers[layerZ].AppendLine(rsfLine);
                     }
                 }
-                rsfLine = readStreamForFileI_O.ReadLine();
+                rsfLine = gcodeFileStreamReader.ReadLine();
             }
 
-            readStreamForFileI_O.Close();
+            gcodeFileStreamReader.Close();
         }
 
         private void ReadMaterialFile(string materialFile, Dictionary<float, StringBuilder> materialLayers)
         {
             Match match;
-            float keepZValueFlowing = 0f;
-            StreamReader readStreamForFileI_O = new StreamReader(materialFile);
-            string mfLine = readStreamForFileI_O.ReadLine();
+            float layerZ = 0f;
+            StreamReader gcodeFileStreamReader = new StreamReader(materialFile);
+            string mfLine = gcodeFileStreamReader.ReadLine();
             
             while (mfLine != null)
             {
@@ -417,9 +417,9 @@ namespace Axon
                         {
                             // Same rule as for the support layers: returning to an earlier Z
                             // replaces the builder stored for that height.
-                            if (currentZvalue != keepZValueFlowing)
+                            if (currentZvalue != layerZ)
                             {
-                                keepZValueFlowing = currentZvalue;
+                                layerZ = currentZvalue;
                                 materialLayers[currentZvalue] = new StringBuilder();
                             }
                             materialLayers[currentZvalue].AppendLine(mfLine);
@@ -428,22 +428,22 @@ namespace Axon
                 }
                 else if (mfLine.StartsWith("M101") || mfLine.StartsWith("M201") || mfLine.StartsWith("M301") || mfLine.StartsWith("M103"))  // Motors.
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
                 else if (mfLine.StartsWith("M108"))  // Actual flowrate value.
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
 
                 else if (mfLine.StartsWith("M551") || mfLine.StartsWith("M552") || mfLine.StartsWith("M553"))
                 {
-                    if (keepZValueFlowing > 0f) materialLayers[keepZValueFlowing].AppendLine(mfLine);
+                    if (layerZ > 0f) materialLayers[layerZ].AppendLine(mfLine);
                 }
 
-                mfLine = readStreamForFileI_O.ReadLine();
+                mfLine = gcodeFileStreamReader.ReadLine();
             }
 
-            readStreamForFileI_O.Close();
+            gcodeFileStreamReader.Close();
         }
 
         /// <summary>

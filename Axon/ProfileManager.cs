@@ -289,7 +289,7 @@ namespace Axon
         }
 
         /// <summary>
-        /// Shared by both name validators and by ValidateNewMaterialLayerThicknes.
+        /// Shared by both name validators and by ValidateNewMaterialLayerThickness.
         /// </summary>
         internal enum ProfileNameValidationStatus
         {
@@ -305,23 +305,23 @@ namespace Axon
         /// duplicate test ignores case, so "abs RED" clashes with "ABS red.axm", matching how
         /// Windows treats file names. The parameter is used for material names too.
         /// </summary>
-        private static ProfileNameValidationStatus ValidateNewProfileName(string newBuildStyleProfileName, string[] existingProfilePaths)
+        private static ProfileNameValidationStatus ValidateNewProfileName(string newProfileName, string[] existingProfilePaths)
         {
             ProfileNameValidationStatus validationStatus = ProfileNameValidationStatus.Valid;
 
             // Lowercasing happens before the character check. That is harmless, because the
             // forbidden characters have no case.
-            newBuildStyleProfileName = newBuildStyleProfileName.ToLower();
-            if (newBuildStyleProfileName.Length == 0)
+            newProfileName = newProfileName.ToLower();
+            if (newProfileName.Length == 0)
                 validationStatus = ProfileNameValidationStatus.Invalid;
-            else if (newBuildStyleProfileName.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
+            else if (newProfileName.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
                 validationStatus = ProfileNameValidationStatus.IllegalCharacter;
             else
             {
                 foreach (string profilePath in existingProfilePaths)
                 {
                     string existingProfileName = Path.GetFileNameWithoutExtension(profilePath);
-                    if (existingProfileName.ToLower().CompareTo(newBuildStyleProfileName) == 0)
+                    if (existingProfileName.ToLower().CompareTo(newProfileName) == 0)
                     {
                         validationStatus = ProfileNameValidationStatus.AlreadyExists;
                         break;
@@ -346,16 +346,16 @@ namespace Axon
         /// Uses the current culture's float parsing, unlike the en-GB culture the output uses. Any
         /// parseable value is accepted, including zero and negative numbers.
         /// </summary>
-        internal static ProfileNameValidationStatus ValidateNewMaterialLayerThicknes(string newMaterialLayerThicknes)
+        internal static ProfileNameValidationStatus ValidateNewMaterialLayerThickness(string newMaterialLayerThickness)
         {
             ProfileNameValidationStatus validationStatus = ProfileNameValidationStatus.Valid;
 
-            if (newMaterialLayerThicknes.Length == 0)
+            if (newMaterialLayerThickness.Length == 0)
                 validationStatus = ProfileNameValidationStatus.Invalid;
             else
             {
                 float newValue;
-                if (!float.TryParse(newMaterialLayerThicknes, out newValue))
+                if (!float.TryParse(newMaterialLayerThickness, out newValue))
                     validationStatus = ProfileNameValidationStatus.Invalid;
                 else
                 {
@@ -503,8 +503,6 @@ namespace Axon
         private static void ModifySkeinforgeProfile(BuildStyleProfile buildStyleProfile, int partMaterialIdx, string skeinforgeProfileDirectory)
         {
             string[] profileCsvContents;
-
-            System.Globalization.CultureInfo cultureInfo = new System.Globalization.CultureInfo("en-GB", false);
 
             // Carve CSV - need to modify Layer Height (mm), Edge Width over Height (ratio)
             profileCsvContents = File.ReadAllLines(Path.Combine(skeinforgeProfileDirectory, SkeinforgeCarveCsv));
@@ -661,7 +659,7 @@ namespace Axon
                     sw.WriteLine("Extra Shells on Sparse Layer (layers):\t" + (buildStyleProfile.NumExtraSkins[partMaterialIdx].ToString(cultureInfo)));
                 // Others
                 else if (line.StartsWith("Infill Solidity (ratio):"))
-                    sw.WriteLine("Infill Solidity (ratio):\t" + ((double)(buildStyleProfile.FillDensity[partMaterialIdx] / 100.0)).ToString(cultureInfo));
+                    sw.WriteLine("Infill Solidity (ratio):\t" + (buildStyleProfile.FillDensity[partMaterialIdx] / 100.0).ToString(cultureInfo));
                 else if (line.StartsWith("Grid Circular"))
                 {
                     // The four pattern lines each get True only for their own FillPattern value,
@@ -755,15 +753,15 @@ namespace Axon
         /// </summary>
         internal static string GetMaterialNameFromExtruder(PrinterConfig printerConfig, Extruder extruder)
         {
-            string materialProfile = null;
+            string materialName = null;
             if (extruder == Extruder.E1)
-                materialProfile = printerConfig.Extruder1MaterialProfile.Name;
+                materialName = printerConfig.Extruder1MaterialProfile.Name;
             else if (extruder == Extruder.E2)
-                materialProfile = printerConfig.Extruder2MaterialProfile.Name;
+                materialName = printerConfig.Extruder2MaterialProfile.Name;
             else if (extruder == Extruder.E3)
-                materialProfile = printerConfig.Extruder3MaterialProfile.Name;
+                materialName = printerConfig.Extruder3MaterialProfile.Name;
 
-            return materialProfile;
+            return materialName;
         }
 
         internal enum BuildComponent
@@ -944,7 +942,7 @@ namespace Axon
         {
             BuildStyleProfile defaultProfile = new BuildStyleProfile();
             defaultProfile.Name = ProfileManager.DefaultBuildStyleProfileName;
-            defaultProfile.LayerThickness = 0.25f;
+            defaultProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             defaultProfile.RaftMaterialProfileName = "ABS white";
             defaultProfile.SupportMaterialProfileName = "ABS white";
             defaultProfile.PartMaterialProfileName[0] = "ABS white";
@@ -977,15 +975,15 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
 
             return materialProfile;
@@ -1007,7 +1005,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 3.0f;
             materialLayerThicknessProfile.SupportFlowrate = 8.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1023,7 +1021,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 2.0f;
             materialLayerThicknessProfile.SupportFlowrate = 20.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1039,7 +1037,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 1.0f;
             materialLayerThicknessProfile.SupportFlowrate = 40.0f;
             materialLayerThicknessProfile.SupportTemperature = 260.0f;
@@ -1073,7 +1071,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles = new ObservableCollection<MaterialLayerThicknessProfile>();
             // Support layer thickness profile
             MaterialLayerThicknessProfile materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.125f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ0125;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 4.0f;
             materialLayerThicknessProfile.SupportFlowrate = 7.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
@@ -1089,7 +1087,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.25) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.25f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ025;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 1.5f;
             materialLayerThicknessProfile.SupportFlowrate = 20.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
@@ -1105,7 +1103,7 @@ namespace Axon
             materialProfile.MaterialLayerThicknessProfiles.Add(materialLayerThicknessProfile);
             // Part (0.5) layer thickness profile
             materialLayerThicknessProfile = new MaterialLayerThicknessProfile();
-            materialLayerThicknessProfile.LayerThickness = 0.5f;
+            materialLayerThicknessProfile.LayerThickness = AxonDataTypes.LayerThicknessZ05;
             materialLayerThicknessProfile.RaftInterfaceFlowRateMultiplier = 0.75f;
             materialLayerThicknessProfile.SupportFlowrate = 45.0f;
             materialLayerThicknessProfile.SupportTemperature = 195.0f;
