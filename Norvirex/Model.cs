@@ -615,7 +615,7 @@ namespace Norvirex
             }
         }
 
-        public string ReadASCIIISTL(string filename)
+        public string ReadASCIISTL(string filename)
         {
             string line;
             // The text format has no binary header, so an 80-byte one is built, padded with
@@ -731,7 +731,7 @@ namespace Norvirex
         {
             if (IsSTLFileASCII(filename))
             {
-                return (ReadASCIIISTL(filename));
+                return (ReadASCIISTL(filename));
             }
             else
             {
