@@ -1205,7 +1205,7 @@ namespace Norvirex
             ModifiedState = true;
         }
 
-        public void TranslateToOrigion(float MinZHt)
+        public void TranslateToOrigin(float MinZHt)
         {
             // The minimum corner is moved to the origin. The MinZHt argument plays no part in the
             // move.
