@@ -52,7 +52,7 @@ namespace Norvirex
         float m_fillRetraction = 0.0F;               // retraction for hatches. mm         (-reFill)
         float m_fillSpacing;                         // hatch spacing. mm                  (-fillSpacing)
         float m_fillDownSpacing;                     // half hatch spacing. mm             (-fillDownSpacing)
-        float m_fillMinium;                          // minimum hatch length to fill. mm   (-fillMinimum)
+        float m_fillMinimum;                          // minimum hatch length to fill. mm   (-fillMinimum)
         int m_numberOfSkins = 2;                     // number of skins.                   (-fill)
         int m_multipleBorders = 2;                   // nubmer of border to be printed.    (-mb)
         float m_multipleBorderOffset = 0.4F;         // border offset                      (-mb)
@@ -402,15 +402,15 @@ namespace Norvirex
             }
         }
 
-        public float FillMinium
+        public float FillMinimum
         {
             get
             {
-                return (m_fillMinium);
+                return (m_fillMinimum);
             }
             set
             {
-                m_fillMinium = value;
+                m_fillMinimum = value;
             }
         }
 

@@ -735,7 +735,7 @@ namespace telmenix
 							currentModel.FillRetraction = fillRetraction;
 							currentModel.FillDownSpacing = fillDownSpacing;
 							currentModel.FillSpacing = fillSpacing;
-							currentModel.FillMinium = fillMinimum;
+							currentModel.FillMinimum = fillMinimum;
 							currentModel.Scale = modelScale;
 							currentModel.RotateX = rotateX;
 							currentModel.RotateY = rotateY;
