@@ -536,8 +536,8 @@ namespace Norvirex
             m_NumberOfTriangles = 0;
             // The stack always starts with an identity matrix, so CurrentMatrix has an element to
             // return even before any transform.
-            ModelMatrix MatIdenity = new ModelMatrix();
-            m_MatrixList.Add(MatIdenity);
+            ModelMatrix MatIdentity = new ModelMatrix();
+            m_MatrixList.Add(MatIdentity);
         }
 
         /// <summary>
@@ -1242,15 +1242,15 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix RotateMatrixX = new ModelMatrix();
             ModelMatrix RotateMatrixY = new ModelMatrix();
             ModelMatrix RotateMatrixZ = new ModelMatrix();
 
             //trans
-            TrasToorgn.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
-            TrasToorgn.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
-            TrasToorgn.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
+            TransToOrigin.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
+            TransToOrigin.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
+            TransToOrigin.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
 
             double cx = Math.Cos(AngleX / 180.0 * TD_PI);
             double sx = Math.Sin(AngleX / 180.0 * TD_PI);
@@ -1287,7 +1287,7 @@ namespace Norvirex
             newMatrix = newMatrix * (RotateMatrixZ);   //z rotation
             newMatrix = newMatrix * (RotateMatrixY);   //y rotation
             newMatrix = newMatrix * (RotateMatrixX);   //x rotation
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             // If the three scale factors carried on the matrix are not all equal, all three are
             // set to 1.0. The element values of the product are left as computed.
@@ -1311,13 +1311,13 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix RotationMatrix = new ModelMatrix();
 
             //trans
-            TrasToorgn.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
-            TrasToorgn.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
-            TrasToorgn.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
+            TransToOrigin.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
+            TransToOrigin.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
+            TransToOrigin.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
             for (int i = 0; i < 4; i++)
             {
                 for (int j = 0; j < 4; j++)
@@ -1330,7 +1330,7 @@ namespace Norvirex
             newMatrix.SetElementValue(2, 3, (MaxExtents[2] + MinExtents[2]) / 2.0F);
 
             newMatrix = newMatrix * (RotationMatrix);   //rotation
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             if ((newMatrix.scale[0] != newMatrix.scale[1])
                 || (newMatrix.scale[0] != newMatrix.scale[2])
@@ -1349,14 +1349,14 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix ScaleMatrix = new ModelMatrix();
 
             // Scaling is anchored at the minimum corner, so that corner stays fixed. For example,
             // with MinX 10 and ScaleX 2, a vertex at x = 12 moves to x = 14.
-            TrasToorgn.SetElementValue(0, 3, -MinExtents[0]);
-            TrasToorgn.SetElementValue(1, 3, -MinExtents[1]);
-            TrasToorgn.SetElementValue(2, 3, -MinExtents[2]);
+            TransToOrigin.SetElementValue(0, 3, -MinExtents[0]);
+            TransToOrigin.SetElementValue(1, 3, -MinExtents[1]);
+            TransToOrigin.SetElementValue(2, 3, -MinExtents[2]);
             ScaleMatrix.SetElementValue(0, 0, ScaleX);
             ScaleMatrix.SetElementValue(1, 1, ScaleY);
             ScaleMatrix.SetElementValue(2, 2, ScaleZ);
@@ -1365,7 +1365,7 @@ namespace Norvirex
             newMatrix.SetElementValue(2, 3, MinExtents[2]);
 
             newMatrix = newMatrix * ScaleMatrix;   //scale matrix
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             // The scale array holds the running product of all scale factors, separately from the
             // matrix elements. For example, 2 then 1.5 gives 3.
