@@ -640,7 +640,7 @@ namespace Norvirex
 
             Vertex v;
             Triangle t;
-            List<Triangle> l = new List<Triangle>();
+            List<Triangle> triangles = new List<Triangle>();
             try
             {
                 using (StreamReader sr = new StreamReader(filename))
@@ -678,10 +678,10 @@ namespace Norvirex
                                 for (j = 0; j < 3; j++)
                                 {
                                     line = sr.ReadLine();
-                                    string[] words1 = line.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                                    x = Convert.ToDouble(words1[1], CultureInfo.InvariantCulture);
-                                    y = Convert.ToDouble(words1[2], CultureInfo.InvariantCulture);
-                                    z = Convert.ToDouble(words1[3], CultureInfo.InvariantCulture);
+                                    string[] vertexWords = line.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                                    x = Convert.ToDouble(vertexWords[1], CultureInfo.InvariantCulture);
+                                    y = Convert.ToDouble(vertexWords[2], CultureInfo.InvariantCulture);
+                                    z = Convert.ToDouble(vertexWords[3], CultureInfo.InvariantCulture);
                                     v = new Vertex();
                                     v.x = (float)x;
                                     v.y = (float)y;
@@ -701,13 +701,13 @@ namespace Norvirex
                                     t.Vertices[j] = v;
                                 }
                             }
-                            l.Add(t);
+                            triangles.Add(t);
                         }
                     }
                 }
                 // The volume is not computed on this path.
-                m_NumberOfTriangles = l.Count;
-                m_Triangles = l.ToArray();
+                m_NumberOfTriangles = triangles.Count;
+                m_Triangles = triangles.ToArray();
             }
             catch (Exception e)
             {
