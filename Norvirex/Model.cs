@@ -1420,7 +1420,7 @@ namespace Norvirex
 
         public int CreateSliceParamsFile(string fileName, MODEL_TYPE type)
         {
-            int j;
+            int dotIndex;
             string line;
             // The en-US format forces '.' as the decimal separator in the numbers written for the
             // slicer, whatever the machine locale.
@@ -1428,14 +1428,14 @@ namespace Norvirex
             CultureInfo cul = CultureInfo.GetCultureInfo("");
             // The .sli, .smf and .crg names share the input name up to its last '.', which must
             // exist.
-            j = fileName.LastIndexOf(@".");
-            sliFileName = fileName.Substring(0, j);
+            dotIndex = fileName.LastIndexOf(@".");
+            sliFileName = fileName.Substring(0, dotIndex);
             sliFileName += ".sli";
 
-            sliMessageFileName = fileName.Substring(0, j);
+            sliMessageFileName = fileName.Substring(0, dotIndex);
             sliMessageFileName += ".smf";
             //-------------------------------------------------
-            crgFileName = fileName.Substring(0, j);
+            crgFileName = fileName.Substring(0, dotIndex);
             crgFileName += ".crg";
             try
             {
@@ -1461,11 +1461,11 @@ namespace Norvirex
                     line = "-zs " + m_layerThickness.ToString(nfi);
                     string strLineWidthComp = m_lineWidthCompensation.ToString("0.000", nfi);
                     crgFile.WriteLine(line);
-                    string dummyStr;
+                    string rangeLine;
                     // line still holds "-zs <thickness>", so the same setting appears again inside
                     // the -range line.
-                    dummyStr = "-range -0.0 " + line + " -lbo " + strLineWidthComp + " -rmInterior 0";
-                    crgFile.WriteLine(dummyStr);
+                    rangeLine = "-range -0.0 " + line + " -lbo " + strLineWidthComp + " -rmInterior 0";
+                    crgFile.WriteLine(rangeLine);
                     crgFile.WriteLine("-axis z");
 
                     if (type == MODEL_TYPE.STL)
