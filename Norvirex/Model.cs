@@ -711,8 +711,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
         }
@@ -826,8 +825,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
 
@@ -901,8 +899,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
 
@@ -974,8 +971,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             finally
             {
@@ -1039,8 +1035,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             finally
             {
