@@ -27,7 +27,7 @@ namespace Norvirex
         private double m_Progress;              // progres for read/write operation.
         public bool Selected;                        // to store if the model is selected.
 
-        private double TD_PI = 3.141592653589793;
+        private double TD_PI = Math.PI;
 
         private int m_ModelID;                   // unique identifier for the model in the scene.
         private string m_ModelName;                  // full path name for the model as loaded.
