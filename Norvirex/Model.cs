@@ -1445,12 +1445,12 @@ namespace Norvirex
                         crgFile.WriteLine("-asgstl");
                     }
 
-                    int u;
-                    u = 0;
+                    int unitsFlag;
+                    unitsFlag = 0;
                     // The units flag is 1 for millimetres and 0 for any other unit.
                     if (m_modelUnits == Units.MM)
-                        u = 1;
-                    line = string.Format("-units {0}", u);
+                        unitsFlag = 1;
+                    line = string.Format("-units {0}", unitsFlag);
                     crgFile.WriteLine(line);
                     crgFile.WriteLine("-res 400");
                     line = "-zs " + m_layerThickness.ToString(nfi);
