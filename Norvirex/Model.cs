@@ -27,7 +27,7 @@ namespace Norvirex
         private double m_Progress;              // progres for read/write operation.
         public bool Selected;                        // to store if the model is selected.
 
-        private double TD_PI = 3.141592653589793;
+        private double TD_PI = Math.PI;
 
         private int m_ModelID;                   // unique identifier for the model in the scene.
         private string m_ModelName;                  // full path name for the model as loaded.
@@ -52,7 +52,7 @@ namespace Norvirex
         float m_fillRetraction = 0.0F;               // retraction for hatches. mm         (-reFill)
         float m_fillSpacing;                         // hatch spacing. mm                  (-fillSpacing)
         float m_fillDownSpacing;                     // half hatch spacing. mm             (-fillDownSpacing)
-        float m_fillMinium;                          // minimum hatch length to fill. mm   (-fillMinimum)
+        float m_fillMinimum;                          // minimum hatch length to fill. mm   (-fillMinimum)
         int m_numberOfSkins = 2;                     // number of skins.                   (-fill)
         int m_multipleBorders = 2;                   // nubmer of border to be printed.    (-mb)
         float m_multipleBorderOffset = 0.4F;         // border offset                      (-mb)
@@ -402,15 +402,15 @@ namespace Norvirex
             }
         }
 
-        public float FillMinium
+        public float FillMinimum
         {
             get
             {
-                return (m_fillMinium);
+                return (m_fillMinimum);
             }
             set
             {
-                m_fillMinium = value;
+                m_fillMinimum = value;
             }
         }
 
@@ -536,8 +536,8 @@ namespace Norvirex
             m_NumberOfTriangles = 0;
             // The stack always starts with an identity matrix, so CurrentMatrix has an element to
             // return even before any transform.
-            ModelMatrix MatIdenity = new ModelMatrix();
-            m_MatrixList.Add(MatIdenity);
+            ModelMatrix MatIdentity = new ModelMatrix();
+            m_MatrixList.Add(MatIdentity);
         }
 
         /// <summary>
@@ -615,7 +615,7 @@ namespace Norvirex
             }
         }
 
-        public string ReadASCIIISTL(string filename)
+        public string ReadASCIISTL(string filename)
         {
             string line;
             // The text format has no binary header, so an 80-byte one is built, padded with
@@ -640,7 +640,7 @@ namespace Norvirex
 
             Vertex v;
             Triangle t;
-            List<Triangle> l = new List<Triangle>();
+            List<Triangle> triangles = new List<Triangle>();
             try
             {
                 using (StreamReader sr = new StreamReader(filename))
@@ -678,10 +678,10 @@ namespace Norvirex
                                 for (j = 0; j < 3; j++)
                                 {
                                     line = sr.ReadLine();
-                                    string[] words1 = line.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                                    x = Convert.ToDouble(words1[1], CultureInfo.InvariantCulture);
-                                    y = Convert.ToDouble(words1[2], CultureInfo.InvariantCulture);
-                                    z = Convert.ToDouble(words1[3], CultureInfo.InvariantCulture);
+                                    string[] vertexWords = line.Split(new Char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                                    x = Convert.ToDouble(vertexWords[1], CultureInfo.InvariantCulture);
+                                    y = Convert.ToDouble(vertexWords[2], CultureInfo.InvariantCulture);
+                                    z = Convert.ToDouble(vertexWords[3], CultureInfo.InvariantCulture);
                                     v = new Vertex();
                                     v.x = (float)x;
                                     v.y = (float)y;
@@ -701,18 +701,17 @@ namespace Norvirex
                                     t.Vertices[j] = v;
                                 }
                             }
-                            l.Add(t);
+                            triangles.Add(t);
                         }
                     }
                 }
                 // The volume is not computed on this path.
-                m_NumberOfTriangles = l.Count;
-                m_Triangles = l.ToArray();
+                m_NumberOfTriangles = triangles.Count;
+                m_Triangles = triangles.ToArray();
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
         }
@@ -731,7 +730,7 @@ namespace Norvirex
         {
             if (IsSTLFileASCII(filename))
             {
-                return (ReadASCIIISTL(filename));
+                return (ReadASCIISTL(filename));
             }
             else
             {
@@ -826,8 +825,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
 
@@ -901,8 +899,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             return ("OK");
 
@@ -974,8 +971,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             finally
             {
@@ -1039,8 +1035,7 @@ namespace Norvirex
             }
             catch (Exception e)
             {
-                string message = e.Message;
-                return (message);
+                return (e.Message);
             }
             finally
             {
@@ -1205,7 +1200,7 @@ namespace Norvirex
             ModifiedState = true;
         }
 
-        public void TranslateToOrigion(float MinZHt)
+        public void TranslateToOrigin(float MinZHt)
         {
             // The minimum corner is moved to the origin. The MinZHt argument plays no part in the
             // move.
@@ -1242,15 +1237,15 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix RotateMatrixX = new ModelMatrix();
             ModelMatrix RotateMatrixY = new ModelMatrix();
             ModelMatrix RotateMatrixZ = new ModelMatrix();
 
             //trans
-            TrasToorgn.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
-            TrasToorgn.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
-            TrasToorgn.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
+            TransToOrigin.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
+            TransToOrigin.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
+            TransToOrigin.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
 
             double cx = Math.Cos(AngleX / 180.0 * TD_PI);
             double sx = Math.Sin(AngleX / 180.0 * TD_PI);
@@ -1287,7 +1282,7 @@ namespace Norvirex
             newMatrix = newMatrix * (RotateMatrixZ);   //z rotation
             newMatrix = newMatrix * (RotateMatrixY);   //y rotation
             newMatrix = newMatrix * (RotateMatrixX);   //x rotation
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             // If the three scale factors carried on the matrix are not all equal, all three are
             // set to 1.0. The element values of the product are left as computed.
@@ -1311,13 +1306,13 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix RotationMatrix = new ModelMatrix();
 
             //trans
-            TrasToorgn.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
-            TrasToorgn.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
-            TrasToorgn.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
+            TransToOrigin.SetElementValue(0, 3, -((MaxExtents[0] + MinExtents[0]) / 2.0F));
+            TransToOrigin.SetElementValue(1, 3, -((MaxExtents[1] + MinExtents[1]) / 2.0F));
+            TransToOrigin.SetElementValue(2, 3, -((MaxExtents[2] + MinExtents[2]) / 2.0F));
             for (int i = 0; i < 4; i++)
             {
                 for (int j = 0; j < 4; j++)
@@ -1330,7 +1325,7 @@ namespace Norvirex
             newMatrix.SetElementValue(2, 3, (MaxExtents[2] + MinExtents[2]) / 2.0F);
 
             newMatrix = newMatrix * (RotationMatrix);   //rotation
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             if ((newMatrix.scale[0] != newMatrix.scale[1])
                 || (newMatrix.scale[0] != newMatrix.scale[2])
@@ -1349,14 +1344,14 @@ namespace Norvirex
         {
             ModelMatrix temp = CurrentMatrix;
             ModelMatrix newMatrix = new ModelMatrix();
-            ModelMatrix TrasToorgn = new ModelMatrix();
+            ModelMatrix TransToOrigin = new ModelMatrix();
             ModelMatrix ScaleMatrix = new ModelMatrix();
 
             // Scaling is anchored at the minimum corner, so that corner stays fixed. For example,
             // with MinX 10 and ScaleX 2, a vertex at x = 12 moves to x = 14.
-            TrasToorgn.SetElementValue(0, 3, -MinExtents[0]);
-            TrasToorgn.SetElementValue(1, 3, -MinExtents[1]);
-            TrasToorgn.SetElementValue(2, 3, -MinExtents[2]);
+            TransToOrigin.SetElementValue(0, 3, -MinExtents[0]);
+            TransToOrigin.SetElementValue(1, 3, -MinExtents[1]);
+            TransToOrigin.SetElementValue(2, 3, -MinExtents[2]);
             ScaleMatrix.SetElementValue(0, 0, ScaleX);
             ScaleMatrix.SetElementValue(1, 1, ScaleY);
             ScaleMatrix.SetElementValue(2, 2, ScaleZ);
@@ -1365,7 +1360,7 @@ namespace Norvirex
             newMatrix.SetElementValue(2, 3, MinExtents[2]);
 
             newMatrix = newMatrix * ScaleMatrix;   //scale matrix
-            newMatrix = newMatrix * TrasToorgn;   //revers translation
+            newMatrix = newMatrix * TransToOrigin;   //revers translation
             newMatrix = newMatrix * temp;
             // The scale array holds the running product of all scale factors, separately from the
             // matrix elements. For example, 2 then 1.5 gives 3.
@@ -1420,7 +1415,7 @@ namespace Norvirex
 
         public int CreateSliceParamsFile(string fileName, MODEL_TYPE type)
         {
-            int j;
+            int dotIndex;
             string line;
             // The en-US format forces '.' as the decimal separator in the numbers written for the
             // slicer, whatever the machine locale.
@@ -1428,14 +1423,14 @@ namespace Norvirex
             CultureInfo cul = CultureInfo.GetCultureInfo("");
             // The .sli, .smf and .crg names share the input name up to its last '.', which must
             // exist.
-            j = fileName.LastIndexOf(@".");
-            sliFileName = fileName.Substring(0, j);
+            dotIndex = fileName.LastIndexOf(@".");
+            sliFileName = fileName.Substring(0, dotIndex);
             sliFileName += ".sli";
 
-            sliMessageFileName = fileName.Substring(0, j);
+            sliMessageFileName = fileName.Substring(0, dotIndex);
             sliMessageFileName += ".smf";
             //-------------------------------------------------
-            crgFileName = fileName.Substring(0, j);
+            crgFileName = fileName.Substring(0, dotIndex);
             crgFileName += ".crg";
             try
             {
@@ -1450,22 +1445,22 @@ namespace Norvirex
                         crgFile.WriteLine("-asgstl");
                     }
 
-                    int u;
-                    u = 0;
+                    int unitsFlag;
+                    unitsFlag = 0;
                     // The units flag is 1 for millimetres and 0 for any other unit.
                     if (m_modelUnits == Units.MM)
-                        u = 1;
-                    line = string.Format("-units {0}", u);
+                        unitsFlag = 1;
+                    line = string.Format("-units {0}", unitsFlag);
                     crgFile.WriteLine(line);
                     crgFile.WriteLine("-res 400");
                     line = "-zs " + m_layerThickness.ToString(nfi);
                     string strLineWidthComp = m_lineWidthCompensation.ToString("0.000", nfi);
                     crgFile.WriteLine(line);
-                    string dummyStr;
+                    string rangeLine;
                     // line still holds "-zs <thickness>", so the same setting appears again inside
                     // the -range line.
-                    dummyStr = "-range -0.0 " + line + " -lbo " + strLineWidthComp + " -rmInterior 0";
-                    crgFile.WriteLine(dummyStr);
+                    rangeLine = "-range -0.0 " + line + " -lbo " + strLineWidthComp + " -rmInterior 0";
+                    crgFile.WriteLine(rangeLine);
                     crgFile.WriteLine("-axis z");
 
                     if (type == MODEL_TYPE.STL)
