@@ -23,13 +23,13 @@ namespace telmenix
 
 		//zslicent.dll
 		[DllImport("zslicent.dll", EntryPoint = "zsliceAbortAPI", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void zsliceAbortAPI(int foo);
+		public static extern void zsliceAbortAPI(int abort);
 		[DllImport("zslicent.dll", EntryPoint = "getCurrentLayerAPI", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int getCurrentLayerAPI();
 		[DllImport("zslicent.dll", EntryPoint = "getTotalLayersAPI", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int getTotalLayersAPI();
 		[DllImport("zslicent.dll", EntryPoint = "zsliceAPI", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int zsliceAPI(string foo);
+		public static extern int zsliceAPI(string crgFileName);
 
 
 		[DllImport("zslicent.dll", EntryPoint = "waitForSliceToComplete", CallingConvention = CallingConvention.Cdecl)]
@@ -62,7 +62,7 @@ namespace telmenix
 		[DllImport("convergecube.dll", EntryPoint = "AddDRM", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void AddDRM(string Name);
 		[DllImport("convergecube.dll", EntryPoint = "SetFirmwareVersion", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void SetFirmwareVersion(string Name);
+		public static extern void SetFirmwareVersion(string version);
 		[DllImport("convergecube.dll", EntryPoint = "AddSliceModel", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AddSliceModel(string fileNamePtr, float fillSpacing, float fillDownSpacing, float fillDownAngle, float hatchSpacing, float minFillVector, float fillRetraction, float hatchRetraction, bool newRetraction, float raftBaseSpacing, float raftPlatformSpacing, float raftInterfaceSpacing);
 		[DllImport("convergecube.dll", EntryPoint = "ConvergeAbort", CallingConvention = CallingConvention.Cdecl)]
@@ -73,7 +73,7 @@ namespace telmenix
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_JUMP_SPEED", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SET_CUBE_JUMP_SPEED(float value);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_MIN_LAYER_TIME", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void SET_CUBE_MIN_LAYER_TIME(int valueQuickLayerDwellTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime);
+		public static extern void SET_CUBE_MIN_LAYER_TIME(int minLayerTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_DRAW_RAFT_PART_SPEED", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SET_CUBE_DRAW_RAFT_PART_SPEED(float value);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_DRAW_RAFT_PLATFORM_SPEED", CallingConvention = CallingConvention.Cdecl)]
