@@ -196,7 +196,7 @@ namespace telmenix
 			float lineWidthCompensation;
 			lineWidthCompensation = 0.0f;
 			float multipleBordersOffset;
-			multipleBordersOffset = 0.400000005960464f;
+			multipleBordersOffset = 0.4f;
 			bool newComp;
 			newComp = false;
 			bool createRaft;
@@ -356,7 +356,7 @@ namespace telmenix
 							modelLayerThickness = 0.25f;
 							modelType = Norvirex.MODEL_TYPE.STL;
 							multipleBorders = 1;
-							multipleBordersOffset = 0.400000005960464f;
+							multipleBordersOffset = 0.4f;
 							newComp = randomizeBoundaries = newRetraction = overrideConfigurationParams = false;
 							createRaft = createSupports = true;
 							supportAngle = 30.0f;
