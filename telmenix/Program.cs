@@ -996,11 +996,11 @@ namespace telmenix
 			if (buildStyleProfile == null)
 			{
 				// The layer thickness is divided by IN_MM before being passed on.
-				LayerThickness = Convert.ToSingle(m_Config.CUBE_LAYER_THICKNESS) / Convert.ToSingle(model.IN_MM);
+				LayerThickness = m_Config.CUBE_LAYER_THICKNESS / model.IN_MM;
 			}
 			else
 			{
-				LayerThickness = Convert.ToSingle(buildStyleProfile.LayerThickness) / Convert.ToSingle(model.IN_MM);
+				LayerThickness = buildStyleProfile.LayerThickness / model.IN_MM;
 			}
 
 			int SpecialAlignLicense;
@@ -1253,7 +1253,7 @@ namespace telmenix
 
 							currentModel.MultipleBorders = BuildShells;
 							currentModel.MultipleBorderOffset = (float) m_Config.MultipleBoundersOffset;
-							currentModel.LineWidthCompensation = (float) m_Config.LineWidthCompensation;
+							currentModel.LineWidthCompensation = m_Config.LineWidthCompensation;
 
 							currentModel.RandomizeBoundaries = m_Config.RandomizePolylists;
 							currentModel.NumberOfSkins = m_Config.NumberOfSkins;
@@ -1284,7 +1284,7 @@ namespace telmenix
 					currentModel.CreateSliceParamsFile(currentModel.ModelWorkName, currentModel.ModelType);
 
 					//Call zslice
-					zscanPlanFile = currentModel.crgFileName.ToString();
+					zscanPlanFile = currentModel.crgFileName;
 					LogMessage("Preparing: " + currentModel.ModelName, LogFilePath);
 					if (OnProgressUpdate != null)
 					{
@@ -1379,7 +1379,7 @@ namespace telmenix
 					{
 						LogMessage("Adding Slice File: " + currentModel.sliFileName, LogFilePath);
 
-						retStatus = AddSliceModel((currentModel.sliFileName),
+						retStatus = AddSliceModel(currentModel.sliFileName,
 							buildMaterialProfile.FillSpacing,
 							buildMaterialProfile.DownSpacing,
 							buildMaterialProfile.FillDownAngle,
@@ -1498,7 +1498,7 @@ namespace telmenix
 							licensKeyEnable,
 							printerConfig,
 							buildStyleProfile,
-							(int) partIndex);
+							partIndex);
 					}
 
 					if (retStatus == 0)
