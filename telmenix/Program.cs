@@ -1340,9 +1340,9 @@ namespace telmenix
 						float BUILD_FILL_FIX;
 						BUILD_FILL_FIX = 0.0f;
 
-						// A PrintFill of 0 uses the low hatch, SemiSolid the high hatch, and any
+						// AlmostHollow uses the low hatch, SemiSolid the high hatch, and any
 						// other value the medium hatch.
-						if ((int) m_Config.PrintFill == 0)
+						if (m_Config.PrintFill == Norvirex.PRINTFILL.AlmostHollow)
 						{
 							BUILD_FILL_FIX = m_Config.CUBE_LOW_HATCH;
 						}
