@@ -250,7 +250,7 @@ namespace telmenix
 
 			// en-GB parsing expects '.' as the decimal separator whatever the machine's culture
 			// is.
-			System.Globalization.CultureInfo usCulture = new System.Globalization.CultureInfo("en-GB", false);
+			System.Globalization.CultureInfo parseCulture = new System.Globalization.CultureInfo("en-GB", false);
 
 			//Open XML file. Parse values and models to load.
 			try
@@ -329,7 +329,7 @@ namespace telmenix
 							if (reader.Name == "default_support_angle")
 							{
 								value = reader.ReadString();
-								config.SupportAngleDeg = (int) System.Convert.ToSingle(value, usCulture);
+								config.SupportAngleDeg = (int) System.Convert.ToSingle(value, parseCulture);
 							}
 						}
 
@@ -339,7 +339,7 @@ namespace telmenix
 							if (reader.Name == "default_linewidth_comp")
 							{
 								value = reader.ReadString();
-								config.LineWidthCompensation = System.Convert.ToSingle(value, usCulture);
+								config.LineWidthCompensation = System.Convert.ToSingle(value, parseCulture);
 							}
 						}
 
@@ -447,7 +447,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									modelLayerThickness = System.Convert.ToSingle(value, usCulture);
+									modelLayerThickness = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -471,7 +471,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									supportAngle = System.Convert.ToSingle(value, usCulture);
+									supportAngle = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -519,7 +519,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									lineWidthCompensation = System.Convert.ToSingle(value, usCulture);
+									lineWidthCompensation = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -531,7 +531,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									multipleBorders = System.Convert.ToInt32(value, usCulture);
+									multipleBorders = System.Convert.ToInt32(value, parseCulture);
 								}
 							}
 						}
@@ -543,7 +543,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									numberOfSkins = System.Convert.ToInt32(value, usCulture);
+									numberOfSkins = System.Convert.ToInt32(value, parseCulture);
 								}
 							}
 						}
@@ -555,7 +555,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									multipleBordersOffset = System.Convert.ToSingle(value, usCulture);
+									multipleBordersOffset = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -579,7 +579,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									hatchRetraction = System.Convert.ToSingle(value, usCulture);
+									hatchRetraction = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -591,7 +591,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillRetraction = System.Convert.ToSingle(value, usCulture);
+									fillRetraction = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -602,7 +602,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillSpacing = System.Convert.ToSingle(value, usCulture);
+									fillSpacing = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -614,7 +614,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillDownSpacing = System.Convert.ToSingle(value, usCulture);
+									fillDownSpacing = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -625,7 +625,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillMinimum = System.Convert.ToSingle(value, usCulture);
+									fillMinimum = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -637,7 +637,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									modelScale = System.Convert.ToSingle(value, usCulture);
+									modelScale = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -649,7 +649,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									translateX = System.Convert.ToSingle(value, usCulture);
+									translateX = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -661,7 +661,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									translateY = System.Convert.ToSingle(value, usCulture);
+									translateY = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -673,7 +673,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateX = System.Convert.ToSingle(value, usCulture);
+									rotateX = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -685,7 +685,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateY = System.Convert.ToSingle(value, usCulture);
+									rotateY = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -697,7 +697,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateZ = System.Convert.ToSingle(value, usCulture);
+									rotateZ = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
