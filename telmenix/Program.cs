@@ -1745,20 +1745,20 @@ namespace telmenix
 			FileSize = 0;
 
 			byte[] data;
-			byte[] out80 = new byte[84];
+			byte[] header = new byte[84];
 			int i;
 
 			// The header buffer starts zeroed so that bytes 80–83 stay 0 after the 80 header bytes
 			// are copied in.
 			for (i = 0; i < 84; i++)
 			{
-				out80[i] = 0x00;
+				header[i] = 0x00;
 			}
 
 			int j;
 			for (j = 0; j < 80; j++)
 			{
-				out80[j] = model.m_header[j];
+				header[j] = model.m_header[j];
 			}
 
 			int MaxTriangleCount;
@@ -1774,24 +1774,24 @@ namespace telmenix
 				using (writer = new BinaryWriter(new FileStream(model.ModelWorkName, FileMode.Create)))
 				{
 					//Instead run them 16384 at a time and throw them in the memory stream, alternating between adding and writing
-					ms.Write(out80, 0, 84);
+					ms.Write(header, 0, 84);
 					FileSize = FileSize + 80;
 					data = System.BitConverter.GetBytes(model.m_NumberOfTriangles);
 					ms.Write(data, 0, 4);
 					FileSize = FileSize + 4;
 
-					byte[] bt = ms.ToArray();
+					byte[] headerBytes = ms.ToArray();
 					// The buffer is pinned so the native call gets an address the garbage
 					// collector cannot move. It stays pinned until after the managed write and is
 					// freed right after.
-					GCHandle gch = GCHandle.Alloc(bt, GCHandleType.Pinned);
-					IntPtr pbox = gch.AddrOfPinnedObject();
+					GCHandle headerHandle = GCHandle.Alloc(headerBytes, GCHandleType.Pinned);
+					IntPtr headerPointer = headerHandle.AddrOfPinnedObject();
 
 					// Every buffer goes first to SaveEncryptFile and then through writer, in that
 					// order, for the header and for each triangle chunk alike.
-					SaveEncryptFile(model.ModelWorkName, pbox, bt.Length, Blowfish.UnScrambleKey(keyString));
-					writer.Write(bt, 0, bt.Length);
-					gch.Free();
+					SaveEncryptFile(model.ModelWorkName, headerPointer, headerBytes.Length, Blowfish.UnScrambleKey(keyString));
+					writer.Write(headerBytes, 0, headerBytes.Length);
+					headerHandle.Free();
 
 					int TotalTrianglesLeft = model.m_NumberOfTriangles;
 					int currentWrite = TotalTrianglesLeft;
@@ -1877,29 +1877,29 @@ namespace telmenix
 
 						if (rest > 0)
 						{
-							int j2;
-							for (j2 = 0; j2 < (8 - rest); j2++)
+							int pad;
+							for (pad = 0; pad < (8 - rest); pad++)
 							{
 								ms.Write(zero, 0, 1);
 								FileSize = FileSize + 1;
 							}
 						}
 
-						byte[] bt2 = ms.ToArray();
+						byte[] chunkBytes = ms.ToArray();
 
-						GCHandle gch2 = GCHandle.Alloc(bt2, GCHandleType.Pinned);
-						IntPtr pbox2 = gch2.AddrOfPinnedObject();
+						GCHandle chunkHandle = GCHandle.Alloc(chunkBytes, GCHandleType.Pinned);
+						IntPtr chunkPointer = chunkHandle.AddrOfPinnedObject();
 
 						//Encrypt this chunk
-						SaveEncryptFile(model.ModelWorkName, pbox2, bt2.Length, Blowfish.UnScrambleKey(keyString));
-						writer.Write(bt2, 0, bt2.Length);
+						SaveEncryptFile(model.ModelWorkName, chunkPointer, chunkBytes.Length, Blowfish.UnScrambleKey(keyString));
+						writer.Write(chunkBytes, 0, chunkBytes.Length);
 
-						gch2.Free();
+						chunkHandle.Free();
 						currentChunk++;
 					}
 				}
 			}
-			catch (Exception ee)
+			catch (Exception ex)
 			{
 				if (writer != null)
 				{
@@ -1907,7 +1907,7 @@ namespace telmenix
 				}
 				ms.Close();
 				ms.Dispose();
-				return ee.Message;
+				return ex.Message;
 			}
 			finally
 			{
