@@ -962,11 +962,11 @@ namespace telmenix
 			int retStatus;
 			//Generate .fll/.ful files
 			//GenerateDefaults [Filename] [/t Support Type] [/cx PlatformSizeX] [/cy PlatformsizeY] [/cz PlatformSizeZ] [/s SupportHeight] [/z MinZ] [/cl LayerThickness] [/unitsInches] [/unitsMicrons]
-			string[] argv2 = new string[4];
-			argv2[0] = "GenerateDefaultsMain";
-			argv2[1] = model.ODFFileName;
-			argv2[2] = "-p";
-			argv2[3] = m_Config.SupportStyleFile;
+			string[] argv = new string[4];
+			argv[0] = "GenerateDefaultsMain";
+			argv[1] = model.ODFFileName;
+			argv[2] = "-p";
+			argv[3] = m_Config.SupportStyleFile;
 
 			int SupportPattern;
 			SupportPattern = 0;
@@ -1014,7 +1014,7 @@ namespace telmenix
 
 			//Calliing find_feedplate prior to GenerateDefaults is not necessary
 
-			retStatus = GenerateDefaults(4, argv2,
+			retStatus = GenerateDefaults(4, argv,
 				SupportPattern,
 				machineType,
 				ResinType,
