@@ -1214,8 +1214,8 @@ namespace telmenix
 
 
 			//Prepare slice files for each model
-			int m_Lines;
-			m_Lines = 0;
+			int totalLayers;
+			totalLayers = 0;
 
 			float percent;
 			percent = 0.0f;
@@ -1304,12 +1304,12 @@ namespace telmenix
 
 
 
-					m_Lines = getTotalLayersAPI();
+					totalLayers = getTotalLayersAPI();
 					// Polls once a second until the current layer reaches total − 1 or an abort is
 					// requested. For example, layer 50 of 200 reports 25 percent.
-					while ((getCurrentLayerAPI() < m_Lines - 1) && (!abortPrint))
+					while ((getCurrentLayerAPI() < totalLayers - 1) && (!abortPrint))
 					{
-						percent = (((float) getCurrentLayerAPI()) / ((float) m_Lines)) * 100.0f;
+						percent = (((float) getCurrentLayerAPI()) / ((float) totalLayers)) * 100.0f;
 						if (OnProgressUpdate != null)
 						{
 							OnProgressUpdate("Slicing layers", (int) percent);
