@@ -1337,22 +1337,22 @@ namespace telmenix
 
 					if (buildStyleProfile == null)
 					{
-						float BUILD_FILL_FIX;
-						BUILD_FILL_FIX = 0.0f;
+						float hatchSpacing;
+						hatchSpacing = 0.0f;
 
 						// AlmostHollow uses the low hatch, SemiSolid the high hatch, and any
 						// other value the medium hatch.
 						if (m_Config.PrintFill == Norvirex.PRINTFILL.AlmostHollow)
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_LOW_HATCH;
+							hatchSpacing = m_Config.CUBE_LOW_HATCH;
 						}
 						else if (m_Config.PrintFill == Norvirex.PRINTFILL.SemiSolid)
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_HIGH_HATCH;
+							hatchSpacing = m_Config.CUBE_HIGH_HATCH;
 						}
 						else
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_MEDIUM_HATCH;
+							hatchSpacing = m_Config.CUBE_MEDIUM_HATCH;
 						}
 
 						LogMessage("Adding Slice File: " + currentModel.sliFileName, LogFilePath);
@@ -1364,7 +1364,7 @@ namespace telmenix
 							m_Config.CUBE_FILL_SPACING,
 							m_Config.CUBE_FILL_DOWN_SPACING,
 							m_Config.CUBE_FILL_DOWN_ANGLE,
-							BUILD_FILL_FIX,
+							hatchSpacing,
 
 
 							m_Config.CUBE_MIN_FILL_VECTOR,
