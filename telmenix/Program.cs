@@ -1160,20 +1160,20 @@ namespace telmenix
 							//Clean-up intermediate files
 							if (m_Config.NorvirexCleanUp)
 							{
-								System.IO.FileInfo fi1 = new System.IO.FileInfo(currentModel.ODFFileName);
+								System.IO.FileInfo odfFile = new System.IO.FileInfo(currentModel.ODFFileName);
 								try
 								{
-									fi1.Delete();
+									odfFile.Delete();
 								}
 								catch (System.IO.IOException ex)
 								{
 									LogMessage("Error deleting intermediate file: " + ex.Message, LogFilePath);
 								}
 
-								System.IO.FileInfo fi2 = new System.IO.FileInfo(currentModel.CTLFileName);
+								System.IO.FileInfo ctlFile = new System.IO.FileInfo(currentModel.CTLFileName);
 								try
 								{
-									fi2.Delete();
+									ctlFile.Delete();
 								}
 								catch (System.IO.IOException ex)
 								{
@@ -1580,10 +1580,10 @@ namespace telmenix
 				//delete work file
 				if (currentModel.ModelWorkName != "")
 				{
-					System.IO.FileInfo fi1 = new System.IO.FileInfo(currentModel.ModelWorkName);
+					System.IO.FileInfo workFile = new System.IO.FileInfo(currentModel.ModelWorkName);
 					try
 					{
-						fi1.Delete();
+						workFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1594,10 +1594,10 @@ namespace telmenix
 				//delete message file
 				if (currentModel.sliMessageFileName != "")
 				{
-					System.IO.FileInfo fi2 = new System.IO.FileInfo(currentModel.sliMessageFileName);
+					System.IO.FileInfo messageFile = new System.IO.FileInfo(currentModel.sliMessageFileName);
 					try
 					{
-						fi2.Delete();
+						messageFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1609,10 +1609,10 @@ namespace telmenix
 				//delete slice file
 				if (currentModel.sliFileName != "")
 				{
-					System.IO.FileInfo fi3 = new System.IO.FileInfo(currentModel.sliFileName);
+					System.IO.FileInfo sliceFile = new System.IO.FileInfo(currentModel.sliFileName);
 					try
 					{
-						fi3.Delete();
+						sliceFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1623,10 +1623,10 @@ namespace telmenix
 				//delete crg file
 				if (currentModel.crgFileName != "")
 				{
-					System.IO.FileInfo fi4 = new System.IO.FileInfo(currentModel.crgFileName);
+					System.IO.FileInfo crgFile = new System.IO.FileInfo(currentModel.crgFileName);
 					try
 					{
-						fi4.Delete();
+						crgFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1637,10 +1637,10 @@ namespace telmenix
 				//delete support file
 				if (currentModel.ModelType == Norvirex.MODEL_TYPE.STL_SUPPORTS)
 				{
-					System.IO.FileInfo fi5 = new System.IO.FileInfo(currentModel.ModelName);
+					System.IO.FileInfo supportFile = new System.IO.FileInfo(currentModel.ModelName);
 					try
 					{
-						fi5.Delete();
+						supportFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
