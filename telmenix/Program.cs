@@ -23,13 +23,13 @@ namespace telmenix
 
 		//zslicent.dll
 		[DllImport("zslicent.dll", EntryPoint = "zsliceAbortAPI", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void zsliceAbortAPI(int foo);
+		public static extern void zsliceAbortAPI(int abort);
 		[DllImport("zslicent.dll", EntryPoint = "getCurrentLayerAPI", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int getCurrentLayerAPI();
 		[DllImport("zslicent.dll", EntryPoint = "getTotalLayersAPI", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int getTotalLayersAPI();
 		[DllImport("zslicent.dll", EntryPoint = "zsliceAPI", CallingConvention = CallingConvention.Cdecl)]
-		public static extern int zsliceAPI(string foo);
+		public static extern int zsliceAPI(string crgFileName);
 
 
 		[DllImport("zslicent.dll", EntryPoint = "waitForSliceToComplete", CallingConvention = CallingConvention.Cdecl)]
@@ -62,7 +62,7 @@ namespace telmenix
 		[DllImport("convergecube.dll", EntryPoint = "AddDRM", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void AddDRM(string Name);
 		[DllImport("convergecube.dll", EntryPoint = "SetFirmwareVersion", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void SetFirmwareVersion(string Name);
+		public static extern void SetFirmwareVersion(string version);
 		[DllImport("convergecube.dll", EntryPoint = "AddSliceModel", CallingConvention = CallingConvention.Cdecl)]
 		public static extern int AddSliceModel(string fileNamePtr, float fillSpacing, float fillDownSpacing, float fillDownAngle, float hatchSpacing, float minFillVector, float fillRetraction, float hatchRetraction, bool newRetraction, float raftBaseSpacing, float raftPlatformSpacing, float raftInterfaceSpacing);
 		[DllImport("convergecube.dll", EntryPoint = "ConvergeAbort", CallingConvention = CallingConvention.Cdecl)]
@@ -73,7 +73,7 @@ namespace telmenix
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_JUMP_SPEED", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SET_CUBE_JUMP_SPEED(float value);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_MIN_LAYER_TIME", CallingConvention = CallingConvention.Cdecl)]
-		public static extern void SET_CUBE_MIN_LAYER_TIME(int valueQuickLayerDwellTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime);
+		public static extern void SET_CUBE_MIN_LAYER_TIME(int minLayerTime, int QuickLayerMaxTime, int QuickLayerTemperature, int QuickLayerDwellTime);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_DRAW_RAFT_PART_SPEED", CallingConvention = CallingConvention.Cdecl)]
 		public static extern void SET_CUBE_DRAW_RAFT_PART_SPEED(float value);
 		[DllImport("convergecube.dll", EntryPoint = "SET_CUBE_DRAW_RAFT_PLATFORM_SPEED", CallingConvention = CallingConvention.Cdecl)]
@@ -196,7 +196,7 @@ namespace telmenix
 			float lineWidthCompensation;
 			lineWidthCompensation = 0.0f;
 			float multipleBordersOffset;
-			multipleBordersOffset = 0.400000005960464f;
+			multipleBordersOffset = 0.4f;
 			bool newComp;
 			newComp = false;
 			bool createRaft;
@@ -250,7 +250,7 @@ namespace telmenix
 
 			// en-GB parsing expects '.' as the decimal separator whatever the machine's culture
 			// is.
-			System.Globalization.CultureInfo usCulture = new System.Globalization.CultureInfo("en-GB", false);
+			System.Globalization.CultureInfo parseCulture = new System.Globalization.CultureInfo("en-GB", false);
 
 			//Open XML file. Parse values and models to load.
 			try
@@ -329,7 +329,7 @@ namespace telmenix
 							if (reader.Name == "default_support_angle")
 							{
 								value = reader.ReadString();
-								config.SupportAngleDeg = (int) System.Convert.ToSingle(value, usCulture);
+								config.SupportAngleDeg = (int) System.Convert.ToSingle(value, parseCulture);
 							}
 						}
 
@@ -339,7 +339,7 @@ namespace telmenix
 							if (reader.Name == "default_linewidth_comp")
 							{
 								value = reader.ReadString();
-								config.LineWidthCompensation = System.Convert.ToSingle(value, usCulture);
+								config.LineWidthCompensation = System.Convert.ToSingle(value, parseCulture);
 							}
 						}
 
@@ -356,7 +356,7 @@ namespace telmenix
 							modelLayerThickness = 0.25f;
 							modelType = Norvirex.MODEL_TYPE.STL;
 							multipleBorders = 1;
-							multipleBordersOffset = 0.400000005960464f;
+							multipleBordersOffset = 0.4f;
 							newComp = randomizeBoundaries = newRetraction = overrideConfigurationParams = false;
 							createRaft = createSupports = true;
 							supportAngle = 30.0f;
@@ -447,7 +447,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									modelLayerThickness = System.Convert.ToSingle(value, usCulture);
+									modelLayerThickness = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -471,7 +471,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									supportAngle = System.Convert.ToSingle(value, usCulture);
+									supportAngle = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -519,7 +519,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									lineWidthCompensation = System.Convert.ToSingle(value, usCulture);
+									lineWidthCompensation = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -531,7 +531,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									multipleBorders = System.Convert.ToInt32(value, usCulture);
+									multipleBorders = System.Convert.ToInt32(value, parseCulture);
 								}
 							}
 						}
@@ -543,7 +543,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									numberOfSkins = System.Convert.ToInt32(value, usCulture);
+									numberOfSkins = System.Convert.ToInt32(value, parseCulture);
 								}
 							}
 						}
@@ -555,7 +555,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									multipleBordersOffset = System.Convert.ToSingle(value, usCulture);
+									multipleBordersOffset = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -579,7 +579,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									hatchRetraction = System.Convert.ToSingle(value, usCulture);
+									hatchRetraction = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -591,7 +591,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillRetraction = System.Convert.ToSingle(value, usCulture);
+									fillRetraction = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -602,7 +602,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillSpacing = System.Convert.ToSingle(value, usCulture);
+									fillSpacing = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -614,7 +614,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillDownSpacing = System.Convert.ToSingle(value, usCulture);
+									fillDownSpacing = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -625,7 +625,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									fillMinimum = System.Convert.ToSingle(value, usCulture);
+									fillMinimum = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -637,7 +637,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									modelScale = System.Convert.ToSingle(value, usCulture);
+									modelScale = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -649,7 +649,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									translateX = System.Convert.ToSingle(value, usCulture);
+									translateX = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -661,7 +661,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									translateY = System.Convert.ToSingle(value, usCulture);
+									translateY = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -673,7 +673,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateX = System.Convert.ToSingle(value, usCulture);
+									rotateX = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -685,7 +685,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateY = System.Convert.ToSingle(value, usCulture);
+									rotateY = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -697,7 +697,7 @@ namespace telmenix
 								if (modelNode)
 								{
 									value = reader.ReadString();
-									rotateZ = System.Convert.ToSingle(value, usCulture);
+									rotateZ = System.Convert.ToSingle(value, parseCulture);
 								}
 							}
 						}
@@ -962,11 +962,11 @@ namespace telmenix
 			int retStatus;
 			//Generate .fll/.ful files
 			//GenerateDefaults [Filename] [/t Support Type] [/cx PlatformSizeX] [/cy PlatformsizeY] [/cz PlatformSizeZ] [/s SupportHeight] [/z MinZ] [/cl LayerThickness] [/unitsInches] [/unitsMicrons]
-			string[] argv2 = new string[4];
-			argv2[0] = "GenerateDefaultsMain";
-			argv2[1] = model.ODFFileName;
-			argv2[2] = "-p";
-			argv2[3] = m_Config.SupportStyleFile;
+			string[] argv = new string[4];
+			argv[0] = "GenerateDefaultsMain";
+			argv[1] = model.ODFFileName;
+			argv[2] = "-p";
+			argv[3] = m_Config.SupportStyleFile;
 
 			int SupportPattern;
 			SupportPattern = 0;
@@ -996,11 +996,11 @@ namespace telmenix
 			if (buildStyleProfile == null)
 			{
 				// The layer thickness is divided by IN_MM before being passed on.
-				LayerThickness = Convert.ToSingle(m_Config.CUBE_LAYER_THICKNESS) / Convert.ToSingle(model.IN_MM);
+				LayerThickness = m_Config.CUBE_LAYER_THICKNESS / model.IN_MM;
 			}
 			else
 			{
-				LayerThickness = Convert.ToSingle(buildStyleProfile.LayerThickness) / Convert.ToSingle(model.IN_MM);
+				LayerThickness = buildStyleProfile.LayerThickness / model.IN_MM;
 			}
 
 			int SpecialAlignLicense;
@@ -1014,7 +1014,7 @@ namespace telmenix
 
 			//Calliing find_feedplate prior to GenerateDefaults is not necessary
 
-			retStatus = GenerateDefaults(4, argv2,
+			retStatus = GenerateDefaults(4, argv,
 				SupportPattern,
 				machineType,
 				ResinType,
@@ -1160,20 +1160,20 @@ namespace telmenix
 							//Clean-up intermediate files
 							if (m_Config.NorvirexCleanUp)
 							{
-								System.IO.FileInfo fi1 = new System.IO.FileInfo(currentModel.ODFFileName);
+								System.IO.FileInfo odfFile = new System.IO.FileInfo(currentModel.ODFFileName);
 								try
 								{
-									fi1.Delete();
+									odfFile.Delete();
 								}
 								catch (System.IO.IOException ex)
 								{
 									LogMessage("Error deleting intermediate file: " + ex.Message, LogFilePath);
 								}
 
-								System.IO.FileInfo fi2 = new System.IO.FileInfo(currentModel.CTLFileName);
+								System.IO.FileInfo ctlFile = new System.IO.FileInfo(currentModel.CTLFileName);
 								try
 								{
-									fi2.Delete();
+									ctlFile.Delete();
 								}
 								catch (System.IO.IOException ex)
 								{
@@ -1214,8 +1214,8 @@ namespace telmenix
 
 
 			//Prepare slice files for each model
-			int m_Lines;
-			m_Lines = 0;
+			int totalLayers;
+			totalLayers = 0;
 
 			float percent;
 			percent = 0.0f;
@@ -1253,7 +1253,7 @@ namespace telmenix
 
 							currentModel.MultipleBorders = BuildShells;
 							currentModel.MultipleBorderOffset = (float) m_Config.MultipleBoundersOffset;
-							currentModel.LineWidthCompensation = (float) m_Config.LineWidthCompensation;
+							currentModel.LineWidthCompensation = m_Config.LineWidthCompensation;
 
 							currentModel.RandomizeBoundaries = m_Config.RandomizePolylists;
 							currentModel.NumberOfSkins = m_Config.NumberOfSkins;
@@ -1284,7 +1284,7 @@ namespace telmenix
 					currentModel.CreateSliceParamsFile(currentModel.ModelWorkName, currentModel.ModelType);
 
 					//Call zslice
-					zscanPlanFile = currentModel.crgFileName.ToString();
+					zscanPlanFile = currentModel.crgFileName;
 					LogMessage("Preparing: " + currentModel.ModelName, LogFilePath);
 					if (OnProgressUpdate != null)
 					{
@@ -1304,12 +1304,12 @@ namespace telmenix
 
 
 
-					m_Lines = getTotalLayersAPI();
+					totalLayers = getTotalLayersAPI();
 					// Polls once a second until the current layer reaches total − 1 or an abort is
 					// requested. For example, layer 50 of 200 reports 25 percent.
-					while ((getCurrentLayerAPI() < m_Lines - 1) && (!abortPrint))
+					while ((getCurrentLayerAPI() < totalLayers - 1) && (!abortPrint))
 					{
-						percent = (((float) getCurrentLayerAPI()) / ((float) m_Lines)) * 100.0f;
+						percent = (((float) getCurrentLayerAPI()) / ((float) totalLayers)) * 100.0f;
 						if (OnProgressUpdate != null)
 						{
 							OnProgressUpdate("Slicing layers", (int) percent);
@@ -1337,22 +1337,22 @@ namespace telmenix
 
 					if (buildStyleProfile == null)
 					{
-						float BUILD_FILL_FIX;
-						BUILD_FILL_FIX = 0.0f;
+						float hatchSpacing;
+						hatchSpacing = 0.0f;
 
-						// A PrintFill of 0 uses the low hatch, SemiSolid the high hatch, and any
+						// AlmostHollow uses the low hatch, SemiSolid the high hatch, and any
 						// other value the medium hatch.
-						if ((int) m_Config.PrintFill == 0)
+						if (m_Config.PrintFill == Norvirex.PRINTFILL.AlmostHollow)
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_LOW_HATCH;
+							hatchSpacing = m_Config.CUBE_LOW_HATCH;
 						}
 						else if (m_Config.PrintFill == Norvirex.PRINTFILL.SemiSolid)
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_HIGH_HATCH;
+							hatchSpacing = m_Config.CUBE_HIGH_HATCH;
 						}
 						else
 						{
-							BUILD_FILL_FIX = m_Config.CUBE_MEDIUM_HATCH;
+							hatchSpacing = m_Config.CUBE_MEDIUM_HATCH;
 						}
 
 						LogMessage("Adding Slice File: " + currentModel.sliFileName, LogFilePath);
@@ -1364,7 +1364,7 @@ namespace telmenix
 							m_Config.CUBE_FILL_SPACING,
 							m_Config.CUBE_FILL_DOWN_SPACING,
 							m_Config.CUBE_FILL_DOWN_ANGLE,
-							BUILD_FILL_FIX,
+							hatchSpacing,
 
 
 							m_Config.CUBE_MIN_FILL_VECTOR,
@@ -1379,7 +1379,7 @@ namespace telmenix
 					{
 						LogMessage("Adding Slice File: " + currentModel.sliFileName, LogFilePath);
 
-						retStatus = AddSliceModel((currentModel.sliFileName),
+						retStatus = AddSliceModel(currentModel.sliFileName,
 							buildMaterialProfile.FillSpacing,
 							buildMaterialProfile.DownSpacing,
 							buildMaterialProfile.FillDownAngle,
@@ -1498,7 +1498,7 @@ namespace telmenix
 							licensKeyEnable,
 							printerConfig,
 							buildStyleProfile,
-							(int) partIndex);
+							partIndex);
 					}
 
 					if (retStatus == 0)
@@ -1580,10 +1580,10 @@ namespace telmenix
 				//delete work file
 				if (currentModel.ModelWorkName != "")
 				{
-					System.IO.FileInfo fi1 = new System.IO.FileInfo(currentModel.ModelWorkName);
+					System.IO.FileInfo workFile = new System.IO.FileInfo(currentModel.ModelWorkName);
 					try
 					{
-						fi1.Delete();
+						workFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1594,10 +1594,10 @@ namespace telmenix
 				//delete message file
 				if (currentModel.sliMessageFileName != "")
 				{
-					System.IO.FileInfo fi2 = new System.IO.FileInfo(currentModel.sliMessageFileName);
+					System.IO.FileInfo messageFile = new System.IO.FileInfo(currentModel.sliMessageFileName);
 					try
 					{
-						fi2.Delete();
+						messageFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1609,10 +1609,10 @@ namespace telmenix
 				//delete slice file
 				if (currentModel.sliFileName != "")
 				{
-					System.IO.FileInfo fi3 = new System.IO.FileInfo(currentModel.sliFileName);
+					System.IO.FileInfo sliceFile = new System.IO.FileInfo(currentModel.sliFileName);
 					try
 					{
-						fi3.Delete();
+						sliceFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1623,10 +1623,10 @@ namespace telmenix
 				//delete crg file
 				if (currentModel.crgFileName != "")
 				{
-					System.IO.FileInfo fi4 = new System.IO.FileInfo(currentModel.crgFileName);
+					System.IO.FileInfo crgFile = new System.IO.FileInfo(currentModel.crgFileName);
 					try
 					{
-						fi4.Delete();
+						crgFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1637,10 +1637,10 @@ namespace telmenix
 				//delete support file
 				if (currentModel.ModelType == Norvirex.MODEL_TYPE.STL_SUPPORTS)
 				{
-					System.IO.FileInfo fi5 = new System.IO.FileInfo(currentModel.ModelName);
+					System.IO.FileInfo supportFile = new System.IO.FileInfo(currentModel.ModelName);
 					try
 					{
-						fi5.Delete();
+						supportFile.Delete();
 					}
 					catch (System.IO.IOException ex)
 					{
@@ -1745,20 +1745,20 @@ namespace telmenix
 			FileSize = 0;
 
 			byte[] data;
-			byte[] out80 = new byte[84];
+			byte[] header = new byte[84];
 			int i;
 
 			// The header buffer starts zeroed so that bytes 80–83 stay 0 after the 80 header bytes
 			// are copied in.
 			for (i = 0; i < 84; i++)
 			{
-				out80[i] = 0x00;
+				header[i] = 0x00;
 			}
 
 			int j;
 			for (j = 0; j < 80; j++)
 			{
-				out80[j] = model.m_header[j];
+				header[j] = model.m_header[j];
 			}
 
 			int MaxTriangleCount;
@@ -1774,24 +1774,24 @@ namespace telmenix
 				using (writer = new BinaryWriter(new FileStream(model.ModelWorkName, FileMode.Create)))
 				{
 					//Instead run them 16384 at a time and throw them in the memory stream, alternating between adding and writing
-					ms.Write(out80, 0, 84);
+					ms.Write(header, 0, 84);
 					FileSize = FileSize + 80;
 					data = System.BitConverter.GetBytes(model.m_NumberOfTriangles);
 					ms.Write(data, 0, 4);
 					FileSize = FileSize + 4;
 
-					byte[] bt = ms.ToArray();
+					byte[] headerBytes = ms.ToArray();
 					// The buffer is pinned so the native call gets an address the garbage
 					// collector cannot move. It stays pinned until after the managed write and is
 					// freed right after.
-					GCHandle gch = GCHandle.Alloc(bt, GCHandleType.Pinned);
-					IntPtr pbox = gch.AddrOfPinnedObject();
+					GCHandle headerHandle = GCHandle.Alloc(headerBytes, GCHandleType.Pinned);
+					IntPtr headerPointer = headerHandle.AddrOfPinnedObject();
 
 					// Every buffer goes first to SaveEncryptFile and then through writer, in that
 					// order, for the header and for each triangle chunk alike.
-					SaveEncryptFile(model.ModelWorkName, pbox, bt.Length, Blowfish.UnScrambleKey(keyString));
-					writer.Write(bt, 0, bt.Length);
-					gch.Free();
+					SaveEncryptFile(model.ModelWorkName, headerPointer, headerBytes.Length, Blowfish.UnScrambleKey(keyString));
+					writer.Write(headerBytes, 0, headerBytes.Length);
+					headerHandle.Free();
 
 					int TotalTrianglesLeft = model.m_NumberOfTriangles;
 					int currentWrite = TotalTrianglesLeft;
@@ -1877,29 +1877,29 @@ namespace telmenix
 
 						if (rest > 0)
 						{
-							int j2;
-							for (j2 = 0; j2 < (8 - rest); j2++)
+							int pad;
+							for (pad = 0; pad < (8 - rest); pad++)
 							{
 								ms.Write(zero, 0, 1);
 								FileSize = FileSize + 1;
 							}
 						}
 
-						byte[] bt2 = ms.ToArray();
+						byte[] chunkBytes = ms.ToArray();
 
-						GCHandle gch2 = GCHandle.Alloc(bt2, GCHandleType.Pinned);
-						IntPtr pbox2 = gch2.AddrOfPinnedObject();
+						GCHandle chunkHandle = GCHandle.Alloc(chunkBytes, GCHandleType.Pinned);
+						IntPtr chunkPointer = chunkHandle.AddrOfPinnedObject();
 
 						//Encrypt this chunk
-						SaveEncryptFile(model.ModelWorkName, pbox2, bt2.Length, Blowfish.UnScrambleKey(keyString));
-						writer.Write(bt2, 0, bt2.Length);
+						SaveEncryptFile(model.ModelWorkName, chunkPointer, chunkBytes.Length, Blowfish.UnScrambleKey(keyString));
+						writer.Write(chunkBytes, 0, chunkBytes.Length);
 
-						gch2.Free();
+						chunkHandle.Free();
 						currentChunk++;
 					}
 				}
 			}
-			catch (Exception ee)
+			catch (Exception ex)
 			{
 				if (writer != null)
 				{
@@ -1907,7 +1907,7 @@ namespace telmenix
 				}
 				ms.Close();
 				ms.Dispose();
-				return ee.Message;
+				return ex.Message;
 			}
 			finally
 			{
